@@ -69,7 +69,7 @@ namespace TheGreatestMap
             {
                 return false;
             }
-            if (LegendPanel.Typing || KindMenu.Typing)
+            if (KindMenu.Typing)
             {
                 return false;
             }

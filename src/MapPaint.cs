@@ -1089,7 +1089,7 @@ namespace TheGreatestMap
             lines.Add("map texture " + map.m_textureSize + " px across, "
                 + map.m_pixelSize.ToString("0.#") + " m per pixel "
                 + "(a cell is " + CellSize.ToString("0") + " m, so about "
-                + Mathf.Max(1f, CellSize / map.m_pixelSize).ToString("0.0")
+                + Mathf.Max(1f, map.m_pixelSize / CellSize).ToString("0.0")
                 + " cell(s) per pixel)");
             lines.Add("drawing: " + (!On() ? "OFF (Server Shares Player Developments, the server's)" : (Wanted() ? "on" : "OFF (Show Player Developments)")) + ", buildings "
                 + (Wants(BuiltKind.Wood) ? "on" : "off") + ", roads "

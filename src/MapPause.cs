@@ -30,7 +30,7 @@ namespace TheGreatestMap
         {
             Minimap map = Minimap.instance;
             // An open legend counts too, even when the map is not in its large mode.
-            bool showing = (map != null && map.m_mode == Minimap.MapMode.Large) || LegendPanel.IsOpen;
+            bool showing = (map != null && map.m_mode == Minimap.MapMode.Large) || KindMenu.IsOpen;
             bool wanted = TgmConfig.PauseWhileMapOpen != null && TgmConfig.PauseWhileMapOpen.Value
                 && showing && Player.m_localPlayer != null;
             // The game is called only when the wanted state changes, so each Pause pairs with

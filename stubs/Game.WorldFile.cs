@@ -1,0 +1,36 @@
+// Host-side control of the host game's stand-in (nothing in the real game has this): a world read from a small text
+// file of what stands where, as the stand-in for the game's own generated world. One a line:
+//   <prefab> <x> <z>            an object standing there (on the ground)
+//   location <prefab> <x> <z>   a place the world generator put down there
+// A rune stone's line may end with the location its stone tells of: "RuneStone_Boars 40 40 Crypt2".
+// Blank lines and lines starting with '#' are skipped.
+using System;
+using System.Globalization;
+using System.IO;
+using UnityEngine;
+
+public static partial class GameHost
+{
+    /// <summary>Places everything the file names in the running game's world (after StartGame).</summary>
+    public static void LoadWorld(string path)
+    {
+        foreach (string line in File.ReadAllLines(path))
+        {
+            string[] w = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0 || w[0].StartsWith("#", StringComparison.Ordinal)) continue;
+            int at = w[0] == "location" ? 1 : 0;
+            if (w.Length < at + 3 || !float.TryParse(w[at + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(w[at + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
+                throw new FormatException(path + ": not \"[location] <prefab> <x> <z>\": " + line);
+            Vector3 pos = new Vector3(x, WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(x, z) : 0f, z);
+            if (at == 1)
+            {
+                SpawnLocation(w[1], pos);
+                continue;
+            }
+            RuneStone stone = Prefab(w[0]).GetComponent<RuneStone>();
+            if (stone != null && w.Length > 3) stone.m_locationName = stone.m_pinName = w[3];
+            Spawn(w[0], pos);
+        }
+    }
+}

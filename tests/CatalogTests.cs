@@ -1,0 +1,181 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace TheGreatestMap.Tests
+{
+    // The catalog's rows as the settings write them, icon keys, and Tiers' recording choices.
+    public class CatalogTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "tgm-catalog-" + Guid.NewGuid().ToString("N"));
+
+        public CatalogTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            Tiers.Forget();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        // Starts the catalog and the recording choices from a .cfg holding these lines.
+        private ConfigFile Start(params string[] lines)
+        {
+            string path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".cfg");
+            File.WriteAllLines(path, lines);
+            ConfigFile config = new ConfigFile(path, true);
+            TgmConfig.RecordingExceptions = config.Bind("Recording", "Recording Exceptions", "", "");
+            Catalog.Bind(config);
+            Tiers.Forget();
+            return config;
+        }
+
+        private static Found Object(string prefab)
+        {
+            return Catalog.TryClassifyPrefab(null, prefab, new Vector3(10.4f, 0f, -3.6f), out Found found) ? found : null;
+        }
+
+        private static Found Place(string prefab)
+        {
+            var entry = new LocationIndex.Entry { Prefab = prefab, Pos = new Vector3(100f, 5f, 200f), Radius = 20f };
+            return Catalog.TryClassifyLocation(entry, out Found found) ? found : null;
+        }
+
+        [Fact]
+        public void RowsMatchByExactNameThenLongestPrefix()
+        {
+            Start("[Catalog]", "Structures = Hut*=Hut|Stone, Hut_big=Big Hut, Tower*=Tower|item:Wood, Tower_old*=Old Tower, Wall");
+
+            Found hut = Object("hut_small");
+            Assert.Equal(Category.Structure, hut.Cat);
+            Assert.Equal("Hut", hut.Name);
+            Assert.Equal("item:Stone", hut.Icon);
+            Assert.Equal("hut_small", hut.Source);
+            Assert.Equal("hut_small@10,-4", hut.Key);
+
+            // An exact row beats a prefix, and a row with no icon wears its kind's.
+            Found big = Object("Hut_big");
+            Assert.Equal("Big Hut", big.Name);
+            Assert.Equal(IconRegistry.Normalize(Categories.DefaultIcon(Category.Structure)), big.Icon);
+
+            Assert.Equal("Old Tower", Object("Tower_old_2").Name);
+            Assert.Equal("Tower", Object("Tower_new").Name);
+
+            // A bare prefab names nothing, and without a '*' it matches only itself.
+            Assert.Equal("", Object("Wall").Name);
+            Assert.Null(Catalog.NameForSource("Wall"));
+            Assert.Null(Object("Wall2"));
+            Assert.Null(Catalog.CategoryOf("Wall2"));
+        }
+
+        [Fact]
+        public void MalformedRowsAreSkipped()
+        {
+            Start("[Catalog]", "Dungeons = =Nameless|Stone, *=Everything,, Cave=Cave|");
+
+            Catalog.LegendRow[] dungeons = Catalog.Legend().Where(row => row.Cat == Category.Dungeon).ToArray();
+            Assert.Single(dungeons);
+            Assert.Equal("Cave", dungeons[0].Prefab);
+            // An empty icon after '|' is no icon.
+            Assert.Equal(Catalog.FallbackIcon(Category.Dungeon), dungeons[0].Icon);
+            Assert.Equal(Category.Dungeon, Place("Cave").Cat);
+            Assert.NotEqual(Category.Dungeon, Place("Anything").Cat);
+        }
+
+        [Fact]
+        public void UnlistedPlacesAreStructuresUnlessExcludedOrSwitchedOff()
+        {
+            Start("[Catalog]", "Structures Exclude Prefixes = Cairn_, temple*");
+
+            Found camp = Place("MyCamp_01");
+            Assert.Equal(Category.Structure, camp.Cat);
+            Assert.Equal("My Camp 01", camp.Name);
+            Assert.Equal(20f, camp.Radius);
+            Assert.Null(Catalog.CategoryOf("MyCamp_01"));
+            Assert.Null(Place("Cairn_big"));
+            Assert.Null(Place("Temple3"));
+            // Only places are swept in, never a loose object.
+            Assert.Null(Object("MyCamp_01"));
+
+            Start("[Catalog]", "Structures Include Unlisted = false");
+            Assert.Null(Place("MyCamp_01"));
+            Assert.Equal("Surtling Geyser", Place("FireHole_2").Name);
+        }
+
+        [Fact]
+        public void TiersDecideWhatTheirRowsRecord()
+        {
+            Start();
+
+            Found geyser = Object("FireHole");
+            Assert.Equal(Category.Spawner, geyser.Cat);
+            Assert.Equal("Surtling Geyser", geyser.Name);
+            Assert.Equal("item:SurtlingCore", geyser.Icon);
+            Found copper = Object("rock4_copper_frac");
+            Assert.Equal(Category.Ore, copper.Cat);
+            Assert.Equal("item:CopperOre", copper.Icon);
+            Assert.Equal("CopperOre", Catalog.DepositYield(new GameObject("rock4_copper(Clone)")));
+
+            // A Never group is listed and never recorded; the longer prefix keeps a fallen tower
+            // out of the standing ones.
+            Assert.Null(Object("StoneCircle2"));
+            Assert.Equal(Category.Structure, Catalog.CategoryOf("StoneCircle2"));
+            Assert.Null(Place("Mistlands_GuardTower1_ruined_new"));
+            Assert.Equal(Category.Camp, Place("Mistlands_GuardTower2_new").Cat);
+
+            // An Off group records once the player turns it on.
+            Assert.Null(Place("ShipWreck03"));
+            Tiers.SetRecording("Shipwrecks", true);
+            Assert.Equal("Shipwreck", Place("ShipWreck03").Name);
+        }
+
+        [Fact]
+        public void RecordingChoicesAreReadFromAndWrittenToTheSetting()
+        {
+            Start("[Recording]", "Recording Exceptions = Shipwrecks=on| Tar Puddles = OFF|junk|Mountain Graves=maybe");
+
+            Assert.True(Tiers.Recording("Shipwrecks"));
+            Assert.False(Tiers.Recording("Mountain Graves"));
+            Assert.False(Tiers.Chosen("Mountain Graves"));
+            // A Never group stays off whatever the setting says, though the setting names it.
+            Assert.False(Tiers.Recording("Tar Puddles"));
+            Assert.True(Tiers.Chosen("Tar Puddles"));
+
+            Tiers.SetRecording("Surtling Geysers", false);
+            Assert.Equal("Shipwrecks=on|Surtling Geysers=off|Tar Puddles=off", TgmConfig.RecordingExceptions.Value);
+            // Back to the default is no exception; a Never group cannot be chosen.
+            Tiers.SetRecording("Shipwrecks", false);
+            Tiers.SetRecording("Standing Stones", true);
+            Assert.Equal("Surtling Geysers=off|Tar Puddles=off", TgmConfig.RecordingExceptions.Value);
+
+            Tiers.Forget();
+            Assert.False(Tiers.Recording("Surtling Geysers"));
+            Assert.False(Tiers.Recording("Shipwrecks"));
+        }
+
+        [Fact]
+        public void IconKeysHaveOneSpelling()
+        {
+            Assert.Equal("item:Tar", IconRegistry.Normalize("Tar"));
+            Assert.Equal("item:Tar", IconRegistry.Normalize(" ITEM: Tar "));
+            Assert.Equal("piece:blackmarble_2x2x2", IconRegistry.Normalize("Piece:blackmarble_2x2x2"));
+            Assert.Equal("pin:Icon3", IconRegistry.Normalize("pin:icon3"));
+            Assert.Null(IconRegistry.Normalize(null));
+            Assert.Null(IconRegistry.Normalize("  "));
+            Assert.Null(IconRegistry.Normalize("item:"));
+            Assert.Null(IconRegistry.Normalize("kind:Ore"));
+
+            Assert.True(IconRegistry.SameKey("VoltureEgg", "item:VoltureEgg"));
+            Assert.True(IconRegistry.SameKey("item:tar", "Tar"));
+            Assert.True(IconRegistry.SameKey("pin:ICON3", "pin:Icon3"));
+            Assert.True(IconRegistry.SameKey(null, ""));
+            Assert.False(IconRegistry.SameKey(null, "Tar"));
+            Assert.False(IconRegistry.SameKey("item:Tar", "piece:Tar"));
+        }
+    }
+}
