@@ -54,6 +54,17 @@ namespace TheGreatestMap
             Buildings.Update();
             MapPaint.Update();
             MapPaint.FollowView();
+            MapFrame.Update();
+            KindMenu.Update();
+            PicturePanel.Update();
+            ManualPlace.Update();
+            PauseButton.Update();
+            MapPause.Refresh();
+        }
+
+        private void OnDestroy()
+        {
+            MapPause.Release();
         }
     }
 
@@ -76,6 +87,14 @@ namespace TheGreatestMap
             SurveyPreview.Reset();
             Rediscover.Forget();
             Watchdog.Reset();
+            PauseButton.Reset();
         }
+    }
+
+    // A pause the map holds is let go when the game shuts down.
+    [HarmonyPatch(typeof(ZNet), nameof(ZNet.Shutdown))]
+    internal static class ZNet_Shutdown_Release_Patch
+    {
+        private static void Prefix() => MapPause.Release();
     }
 }

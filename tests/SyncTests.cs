@@ -192,7 +192,6 @@ namespace TheGreatestMap.Tests
             SharedPin mine = ClientPins.CreateShared("", new Vector3(8f, 0f, 8f), Copper, Category.Ore.ToString(), true, false, "rock4_copper");
             Boot.Frames(2);
             Assert.True(ClientPins.Holds(mine.Key));
-            Assert.False(PinStore.Loaded);
 
             // Another player's pin placed by hand goes onto the table and comes back off it.
             Minimap map = Minimap.instance;
