@@ -3,7 +3,9 @@
 // standard input to the game's console. At the end of input it saves and shuts down.
 //
 //   dotnet run --project example -- [config folder] [--host PORT | --connect 127.0.0.1:PORT | --dedicated PORT]
+//                                   [--world FILE]
 //
+// --world reads what stands where from a small text file into the world (GameHost.LoadWorld).
 // --host serves the world to other processes on 127.0.0.1:PORT with a local player; --dedicated
 // does the same with none; --connect joins such a server as a client with a local player. With
 // any of them the frames go on while input waits, so the other end's calls are answered.
@@ -17,7 +19,8 @@ internal static class Program
     private static int Main(string[] args)
     {
         string configRoot = args.Length > 0 && !args[0].StartsWith("--") ? args[0] : Directory.GetCurrentDirectory();
-        int flag = System.Array.FindIndex(args, a => a.StartsWith("--"));
+        int flag = System.Array.FindIndex(args, a => a.StartsWith("--") && a != "--world");
+        int world = System.Array.IndexOf(args, "--world");
         string mode = flag >= 0 ? args[flag] : null;
         string where = flag >= 0 && flag + 1 < args.Length ? args[flag + 1] : "";
         BepInEx.Bootstrap.Chainloader.LoadPlugins(configRoot, typeof(TheGreatestMap.TheGreatestMapMod).Assembly);
@@ -30,6 +33,7 @@ internal static class Program
         else
         {
             GameHost.StartGame("World", true);
+            if (world >= 0) GameHost.LoadWorld(args[world + 1]);
             if (mode == "--host" || mode == "--dedicated") GameHost.Host(int.Parse(where), mode == "--dedicated");
         }
         EngineHost.Frame();

@@ -6,6 +6,22 @@ namespace TheGreatestMap.Tests
 {
     public class ConfigTests
     {
+        // Loaded as the example loads it, the plug-in writes every setting to its .cfg, and a
+        // patched game method runs its code: saving puts the found ledger into the character.
+        [Fact]
+        public void StartWritesTheSettingsAndPatchesTheGame()
+        {
+            Player player = Boot.Game();
+
+            string cfg = File.ReadAllText(Boot.CfgPath);
+            Assert.Contains("Locate Seconds = 6", cfg);
+            Assert.Contains("Paint Detail Meters = ", cfg);
+            Assert.Contains("Structures Include Unlisted = true", cfg);
+            Assert.False(player.m_customData.ContainsKey("TheGreatestMap.Found"));
+            GameHost.Save();
+            Assert.True(player.m_customData.ContainsKey("TheGreatestMap.Found"));
+        }
+
         // A colour the converter can't read is logged with its message, and the setting keeps
         // its default, which the saved file then holds.
         [Fact]
