@@ -11,7 +11,7 @@ using UnityEngine;
 
 public static partial class GameHost
 {
-    /// <summary>Places everything the file names in the running game's world (after StartGame).</summary>
+    /// <summary>Places everything the file names in the running game's world (once Game.Start has run).</summary>
     public static void LoadWorld(string path)
     {
         foreach (string line in File.ReadAllLines(path))
