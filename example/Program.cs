@@ -33,11 +33,10 @@ internal static class Program
         else
         {
             GameHost.StartGame("World", true);
+            if (world >= 0) GameHost.LoadWorld(args[world + 1]);
             if (mode == "--host" || mode == "--dedicated") GameHost.Host(int.Parse(where), mode == "--dedicated");
         }
         EngineHost.Frame();
-        // The world's things are put down once the game has started, as its zones load.
-        if (world >= 0 && mode != "--connect") GameHost.LoadWorld(args[world + 1]);
         if (mode != "--dedicated") GameHost.SpawnPlayer("Player", Vector3.zero);
         for (int i = 0; i < 10; i++) EngineHost.Frame();
 

@@ -736,14 +736,15 @@ namespace TheGreatestMap
 
             foreach (LocationNames.Placed placed in LocationNames.Snapshot())
             {
+                bool asked = Catalog.TryClassifyLocation(Entry(placed.Prefab, placed.Pos, placed.Radius), out Found eligible)
+                    && (kinds == null || kinds.Contains(eligible.Cat));
                 // A location and an object outside the explored area both add to `outside`.
                 if (!everywhere && !Explored(map, placed.Pos))
                 {
-                    outside++;
+                    if (asked) outside++;
                     continue;
                 }
-                if (Catalog.TryClassifyLocation(Entry(placed.Prefab, placed.Pos, placed.Radius), out Found eligible)
-                    && (kinds == null || kinds.Contains(eligible.Cat)))
+                if (asked)
                 {
                     locations++;
                     // A location is measured from its dedupe centre, and an object from its own

@@ -15,7 +15,7 @@ namespace TheGreatestMap
         internal static void Register()
         {
             Add("tgm_adopt", "[apply] [plants] [metres] -- turn the pins you placed by hand into recorded markers", Adopt);
-            Add("tgm_survey", "[apply] [all] [most] [kind, kind...] -- write markers for what the world holds; "
+            Add("tgm_survey", "[apply] [all] [how many at most] [kind, kind...] -- write markers for what the world holds; "
                 + "tgm_survey places [word] lists the places the world generator put down", Survey);
             Add("tgm_identify", "[apply] | orphans [strip|confirm] -- tell the markers what they stand for", Identify);
             Add("tgm_scrub", "<source> confirm -- erase the markers of one source the catalog no longer names", Scrub);
@@ -216,15 +216,14 @@ namespace TheGreatestMap
             }
             MapStore back = MapStore.FromBytes(File.ReadAllBytes(found));
             string saved = MapBackup.Snapshot(PersonalMap.Label, "tgm_restore", PersonalMap.Store.ToBytes());
+            // Made as edits, erasures and markers written now, so they go to the server as any edit does
+            // and the world's map does not hand the old ones back at the next sync.
             MapStore map = PersonalMap.Store;
-            map.Pins.Clear();
-            map.Tombstones.Clear();
+            foreach (PinKey key in new List<PinKey>(map.Pins.Keys)) if (!back.Pins.ContainsKey(key)) map.Delete(key, out SharedPin _, false);
+            foreach (SharedPin pin in back.Pins.Values) map.Upsert(pin);
             map.Suppressions.Clear();
-            map.LegacyTombstones.Clear();
-            foreach (KeyValuePair<PinKey, SharedPin> kv in back.Pins) map.Pins[kv.Key] = kv.Value;
-            foreach (KeyValuePair<PinKey, long> kv in back.Tombstones) map.Tombstones[kv.Key] = kv.Value;
-            foreach (KeyValuePair<string, long> kv in back.LegacyTombstones) map.LegacyTombstones[kv.Key] = kv.Value;
             map.Suppressions.AddRange(back.Suppressions);
+            map.OnSuppressed?.Invoke();
             ClientPins.RebuildPins();
             List<string> lines = Say("Put back " + Path.GetFileName(found) + ": " + map.Pins.Count + " marker(s).");
             if (saved != null) lines.Add("The map as it was a moment ago is in " + Path.GetFileName(saved) + ".");
@@ -260,7 +259,7 @@ namespace TheGreatestMap
             TgmConfig.ShowEverything();
             ClientPins.Restyle();
             string counts = PutBack.Counts();
-            return Say(counts.Length > 0 ? "Everything is shown again: " + counts + " had been hidden." : "Everything is shown; nothing was hidden.");
+            return Say("Everything is shown again" + (counts.Length > 0 ? ": " + counts + " had been hidden." : "."));
         }
 
         private static List<string> Find(List<string> words)

@@ -90,6 +90,12 @@ public static partial class GameHost
         prefab.SetActive(false);
         prefab.AddComponent<ZNetView>();
         foreach (Type type in Implied(name.ToLowerInvariant())) prefab.AddComponent(type);
+        // A piece has its icon, blank as an item's is.
+        if (prefab.GetComponent<Piece>() is Piece piece)
+        {
+            piece.m_icon = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
+            piece.m_icon.name = name;
+        }
         ZNetScene.instance.m_prefabs.Add(prefab);
         return prefab;
     }

@@ -5,15 +5,21 @@
 // A rune stone's line may end with the location its stone tells of: "RuneStone_Boars 40 40 Crypt2".
 // Blank lines and lines starting with '#' are skipped.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using UnityEngine;
 
 public static partial class GameHost
 {
-    /// <summary>Places everything the file names in the running game's world (once Game.Start has run).</summary>
+    /// <summary>
+    /// Reads the file into the game just started (after StartGame, before its first frame): the prefabs now, as the
+    /// game has them before it starts, and what stands where on that first frame, right after Game.Start, as the
+    /// zones load once a game has started.
+    /// </summary>
     public static void LoadWorld(string path)
     {
+        var place = new List<Action>();
         foreach (string line in File.ReadAllLines(path))
         {
             string[] w = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
@@ -23,14 +29,27 @@ public static partial class GameHost
                 || !float.TryParse(w[at + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
                 throw new FormatException(path + ": not \"[location] <prefab> <x> <z>\": " + line);
             Vector3 pos = new Vector3(x, WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(x, z) : 0f, z);
+            string name = w[at];
             if (at == 1)
             {
-                SpawnLocation(w[1], pos);
+                place.Add(() => SpawnLocation(name, pos));
                 continue;
             }
-            RuneStone stone = Prefab(w[0]).GetComponent<RuneStone>();
+            RuneStone stone = Prefab(name).GetComponent<RuneStone>();
             if (stone != null && w.Length > 3) stone.m_locationName = stone.m_pinName = w[3];
-            Spawn(w[0], pos);
+            place.Add(() => Spawn(name, pos));
         }
+        Root("World file", typeof(WorldFile)).GetComponent<WorldFile>().m_place = place;
+    }
+}
+
+/// <summary>Puts the world file's things down at its first frame.</summary>
+public partial class WorldFile : MonoBehaviour
+{
+    public List<Action> m_place = new List<Action>();
+
+    private void Start()
+    {
+        foreach (Action one in m_place) one();
     }
 }

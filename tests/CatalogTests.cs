@@ -46,6 +46,39 @@ namespace TheGreatestMap.Tests
             return Catalog.TryClassifyLocation(entry, out Found found) ? found : null;
         }
 
+        // The job: a place the player looks at and what a survey finds are marked as the catalog's
+        // rows say, each drawn with its item's picture; the rows are read from the .cfg at each
+        // start, a malformed one skipped.
+        [Fact]
+        public void TheRowsMarkWhatTheWorldHoldsWithTheirPicturesAndAnEditedRowTakesAtTheNextStart()
+        {
+            Boot.Game();
+            foreach (string item in new[] { "SurtlingCore", "CopperOre", "TrophyGoblin" }) GameHost.Item(item);
+            GameHost.SpawnLocation("Mistlands_GuardTower2_new", new Vector3(0f, 0f, 40f));
+            Boot.Frames(60);
+            Assert.Equal("TrophyGoblin", Assert.Single(Access.Pins(Minimap.instance)).m_icon.name);
+
+            GameHost.Spawn("FireHole", new Vector3(20f, 0f, 10f));
+            GameHost.Spawn("rock4_copper", new Vector3(30f, 0f, 20f));
+            Console.instance.TryRunCommand("tgm_survey all apply");
+            Boot.Frames();
+
+            var drawn = Access.Pins(Minimap.instance).ToDictionary(pin => pin.m_icon.name);
+            Assert.Equal(new[] { "CopperOre", "SurtlingCore", "TrophyGoblin" }, drawn.Keys.OrderBy(name => name));
+            Assert.All(drawn.Values, pin => Assert.True(PinTypes.IsCustom((int)pin.m_type)));
+            SharedPin Marker(string picture) => ClientPins.SharedFor(drawn[picture]);
+            Assert.Equal(("Spawner", "FireHole"), (Marker("SurtlingCore").Kind, Marker("SurtlingCore").Source));
+            Assert.Equal(("Ore", "Copper Deposit"), (Marker("CopperOre").Kind, Marker("CopperOre").Name));
+            Assert.Equal(("Camp", "Dvergr Guard Tower"), (Marker("TrophyGoblin").Kind, Marker("TrophyGoblin").Name));
+
+            File.WriteAllText(Boot.CfgPath, File.ReadAllText(Boot.CfgPath).Replace("Spawners = FireHole*=Surtling Geyser|SurtlingCore",
+                "Spawners = =Nameless|Wood, FireHole*=Fire Vent|Coal"));
+            Boot.Game(Boot.ConfigRoot);
+            Assert.True(Catalog.TryClassify(GameHost.Spawn("FireHole", Vector3.one), out Found vent));
+            Assert.Equal((Category.Spawner, "Fire Vent", "item:Coal"), (vent.Cat, vent.Name, vent.Icon));
+            Assert.Single(Catalog.Legend(), row => row.Cat == Category.Spawner);
+        }
+
         [Fact]
         public void RowsMatchByExactNameThenLongestPrefix()
         {
@@ -76,7 +109,7 @@ namespace TheGreatestMap.Tests
         [Fact]
         public void MalformedRowsAreSkipped()
         {
-            Start("[Catalog]", "Dungeons = =Nameless|Stone, *=Everything,, Cave=Cave|");
+            Start("[Catalog]", "Dungeons = *=Everything,, Cave=Cave|");
 
             Catalog.LegendRow[] dungeons = Catalog.Legend().Where(row => row.Cat == Category.Dungeon).ToArray();
             Assert.Single(dungeons);
@@ -111,14 +144,6 @@ namespace TheGreatestMap.Tests
         public void TiersDecideWhatTheirRowsRecord()
         {
             Start();
-
-            Found geyser = Object("FireHole");
-            Assert.Equal(Category.Spawner, geyser.Cat);
-            Assert.Equal("Surtling Geyser", geyser.Name);
-            Assert.Equal("item:SurtlingCore", geyser.Icon);
-            Found copper = Object("rock4_copper_frac");
-            Assert.Equal(Category.Ore, copper.Cat);
-            Assert.Equal("item:CopperOre", copper.Icon);
             Assert.Equal("CopperOre", Catalog.DepositYield(new GameObject("rock4_copper(Clone)")));
 
             // A Never group is listed and never recorded; the longer prefix keeps a fallen tower
@@ -137,7 +162,7 @@ namespace TheGreatestMap.Tests
         [Fact]
         public void RecordingChoicesAreReadFromAndWrittenToTheSetting()
         {
-            Start("[Recording]", "Recording Exceptions = Shipwrecks=on| Tar Puddles = OFF|junk|Mountain Graves=maybe");
+            Start("[Recording]", "Recording Exceptions = Shipwrecks=on| Tar Puddles = ON|junk|Mountain Graves=maybe");
 
             Assert.True(Tiers.Recording("Shipwrecks"));
             Assert.False(Tiers.Recording("Mountain Graves"));
@@ -147,11 +172,11 @@ namespace TheGreatestMap.Tests
             Assert.True(Tiers.Chosen("Tar Puddles"));
 
             Tiers.SetRecording("Surtling Geysers", false);
-            Assert.Equal("Shipwrecks=on|Surtling Geysers=off|Tar Puddles=off", TgmConfig.RecordingExceptions.Value);
+            Assert.Equal("Shipwrecks=on|Surtling Geysers=off|Tar Puddles=on", TgmConfig.RecordingExceptions.Value);
             // Back to the default is no exception; a Never group cannot be chosen.
             Tiers.SetRecording("Shipwrecks", false);
             Tiers.SetRecording("Standing Stones", true);
-            Assert.Equal("Surtling Geysers=off|Tar Puddles=off", TgmConfig.RecordingExceptions.Value);
+            Assert.Equal("Surtling Geysers=off|Tar Puddles=on", TgmConfig.RecordingExceptions.Value);
 
             Tiers.Forget();
             Assert.False(Tiers.Recording("Surtling Geysers"));
