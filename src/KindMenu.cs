@@ -2663,8 +2663,9 @@ namespace TheGreatestMap
             _pinGlow = null;
             _gearImage = null;
             _gearGlow = null;
-            // The settings menu hangs off the gear, so it closes with the list.
-            SettingsMenu.Close();
+            // The settings menu hangs off the gear, so it closes with the list, though not when the
+            // list is only built again.
+            if (!_rebuilding) SettingsMenu.Close();
             // Stamped so that an Open in this same frame is refused.
             _closedFrame = Time.frameCount;
         }

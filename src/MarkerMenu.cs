@@ -109,6 +109,12 @@ namespace TheGreatestMap
         // Escape, a click elsewhere or the map leaving its large mode closes the menu.
         private sealed class Watch : MonoBehaviour
         {
+            // The map put away takes the menu down with it, before it could run again.
+            private void OnDisable()
+            {
+                if (gameObject == _root) Close();
+            }
+
             private void Update()
             {
                 Minimap map = Minimap.instance;

@@ -242,11 +242,12 @@ namespace TheGreatestMap
         private static void RowAt(float y, string text, string tip, Func<bool> on, Action press)
         {
             // Every row is refreshed, not just this one, because choosing one order clears the
-            // tick on the others.
+            // tick on the others; the marker list is built again, as a setting may change it.
             RectTransform row = MenuKit.Row(_root.transform, "", true, () =>
             {
                 press();
                 ClientPins.Restyle();
+                KindMenu.Relayout();
                 Refresh();
             });
             Place(row, 0f, y, Width, RowHeight);

@@ -517,6 +517,10 @@ public partial class Minimap : MonoBehaviour
         else if (ZInput.GetKeyDown(KeyCode.Escape) && InTextInput()) HidePinTextInput();
         else if (ZInput.GetKeyDown(KeyCode.Escape) && m_mode == MapMode.Large) SetMapMode(MapMode.Small);
 
+        // The wheel zooms the large map in and out.
+        float wheel = m_mode == MapMode.Large ? ZInput.GetMouseScrollWheel() : 0f;
+        if (wheel != 0f) m_largeZoom = Mathf.Clamp(m_largeZoom - wheel * 0.05f, 0.01f, 1f);
+
         foreach (KeyValuePair<PinData, float> ping in new List<KeyValuePair<PinData, float>>(m_pingEnds))
             if (Time.time >= ping.Value) RemovePin(ping.Key);
 

@@ -34,7 +34,7 @@ namespace UnityEngine
             Input.Scroll = Vector2.zero;
         }
 
-        /// <summary>Forgets every object (a fresh scene) and resets time and input.</summary>
+        /// <summary>Forgets every object (a fresh scene) and resets time and input; the frame count runs on, as the engine's does.</summary>
         public static void Reset()
         {
             foreach (GameObject go in Objects.ToArray()) go.m_destroyed = true;
@@ -44,7 +44,6 @@ namespace UnityEngine
             Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
             Time.deltaTime = Time.unscaledDeltaTime = 0.02f;
             Time.timeScale = 1f;
-            Time.frameCount = 0;
             Input.Held.Clear();
             Input.Down.Clear();
             Input.Up.Clear();

@@ -3,113 +3,335 @@ using System.Linq;
 using TheGreatestMap;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace TheGreatestMap.Tests
 {
-    // The find box and "only" over the map, the order types are listed in, and the marker list
-    // standing in for the legend.
+    // The large map's panels and buttons, clicked and typed into as a player does: the marker
+    // list behind the map's button, its settings, a marker's own menu and the pause.
     public class MapUiTests
     {
-        private static SharedPin Mark(string icon, Category kind, float x) =>
-            ClientPins.CreateShared("", new Vector3(x, 0f, 40f), icon, kind.ToString(), true, false, "test");
+        private static SharedPin Mark(string icon, Category kind, float x, bool done = false) =>
+            ClientPins.CreateShared("", new Vector3(x, 0f, 40f), icon, kind.ToString(), true, done, "test");
 
-        // Three copper, two tin, one silver deposit and one trader.
+        // A copper, a silver and two tin deposits, a tin deposit mined out and one trader, on the
+        // large map the player has taken out.
         private static List<SharedPin> World()
         {
             Boot.Game();
-            Focus.Clear();
-            var pins = new List<SharedPin>();
-            for (int i = 0; i < 3; i++) pins.Add(Mark("item:CopperOre", Category.Ore, 10f * i));
-            for (int i = 0; i < 2; i++) pins.Add(Mark("item:TinOre", Category.Ore, 100f + 10f * i));
-            pins.Add(Mark("item:SilverOre", Category.Ore, 200f));
-            pins.Add(Mark("item:Coins", Category.Trader, 300f));
+            foreach (string item in new[] { "CopperOre", "SilverOre", "TinOre", "Coins" }) GameHost.Item(item);
+            var pins = new List<SharedPin> { Mark("item:CopperOre", Category.Ore, 0f), Mark("item:SilverOre", Category.Ore, 50f),
+                Mark("item:TinOre", Category.Ore, 100f), Mark("item:TinOre", Category.Ore, 110f),
+                Mark("item:TinOre", Category.Ore, 150f, true), Mark("item:Coins", Category.Trader, 300f) };
+            EngineHost.PressKey(KeyCode.M);
+            Boot.Frames(2);
             return pins;
         }
 
         private static int Shown(IEnumerable<SharedPin> pins) => pins.Count(ClientPins.IsShown);
+        private static Transform Large => Minimap.instance.m_largeRoot.transform;
+        private static Transform List => Large.Find("TGM_KindMenu");
+        private static GameObject MapImage => Minimap.instance.m_mapImageLarge.gameObject;
+
+        private static void Press(GameObject control, int button = 0)
+        {
+            EngineHost.Click(control, button);
+            Boot.Frames(2);
+        }
+
+        private static void OpenList()
+        {
+            EngineHost.SetMouse(new Vector3(400f, 800f, 0f));
+            Press(Large.Find("TGM_MarkerButton").gameObject);
+        }
+
+        private static string Label(GameObject row) => row.transform.Find("Label")?.GetComponent<TextMeshProUGUI>().text ?? "";
+        private static IEnumerable<GameObject> Rows(Transform panel) =>
+            panel.GetComponentsInChildren<Button>().Select(b => b.gameObject).Where(g => g.name == "Row");
+        private static GameObject Row(string label, Transform panel = null) => Rows(panel ?? List).First(r => Label(r).StartsWith(label));
+        private static List<string> Labels() => Rows(List).Select(Label).ToList();
+
+        // A button on a row, shown while the pointer rests on the row: by its words or its picture.
+        private static GameObject On(string row, string face)
+        {
+            EngineHost.Hover(Row(row), true);
+            Boot.Frames();
+            return Row(row).GetComponentsInChildren<Button>().Select(b => b.gameObject).First(b => b.transform.Find("Glyph") is Transform g
+                && (g.GetComponent<TextMeshProUGUI>()?.text ?? g.GetComponent<Image>().sprite.name) == face);
+        }
+
+        private static GameObject Head(string words) =>
+            List.GetComponentsInChildren<Button>().First(b => b.name == "HeadButton" && b.GetComponentInChildren<TextMeshProUGUI>().text == words).gameObject;
+
+        private static string Said(System.Action act)
+        {
+            int from = Boot.Output.GetStringBuilder().Length;
+            act();
+            return Boot.Output.ToString().Substring(from);
+        }
+
+        private static TMP_InputField NameInput => Large.GetComponentsInChildren<TMP_InputField>().First(f => f.name == "PinNameInput");
 
         [Fact]
-        public void OnlyNarrowsTheMapAndPressingItAgainPutsItBack()
+        public void TheListsSwitchesOnlyPingDoneFoldAndPlaceByHand()
         {
             List<SharedPin> pins = World();
-            Assert.Equal(7, Shown(pins));
+            OpenList();
+            Assert.True(KindMenu.IsOpen);
 
-            Focus.SetIcon("item:CopperOre");
-            Assert.Equal(3, Shown(pins));
-            Assert.True(Focus.On);
-            Focus.SetIcon("CopperOre");
-            Assert.False(Focus.On);
-            Assert.Equal(7, Shown(pins));
-
-            // One "only" replaces another rather than adding to it.
-            Focus.SetKind(Category.Ore);
+            Press(Row("Deposits"));
+            Assert.Equal(1, Shown(pins));
+            Press(Row("Deposits"));
             Assert.Equal(6, Shown(pins));
+
+            Press(On("Deposits", "only"));
+            Assert.Equal(5, Shown(pins));
+            Press(Row("Only Deposits"));
+            Assert.False(Focus.On);
+            Assert.Equal(6, Shown(pins));
+
+            // The deposits wave, the trader does not, and the player is told how many and where.
+            Assert.Contains("[Center] 5 markers: Deposits - nearest 40 m N.", Said(() => Press(On("Deposits", "TGM_Ping"))));
+            Assert.All(pins.Take(4), p => Assert.True(ClientPins.PinDataFor(p.Key).m_uiElement.localScale.x > 1f));
+            Assert.Equal(1f, ClientPins.PinDataFor(pins[5].Key).m_uiElement.localScale.x);
+
+            Press(On("Deposits", "1 done"));
+            Assert.False(ClientPins.IsShown(pins[4]));
+            Press(On("Deposits", "1 done"));
+            Assert.True(ClientPins.IsShown(pins[4]));
+
+            Press(Row("Resources").transform.Find("Twisty").gameObject);
+            Assert.DoesNotContain(Labels(), l => l.StartsWith("Deposits"));
+            Press(Row("Resources").transform.Find("Twisty").gameObject);
+
+            // "+" arms the deposit and puts the list away; the next double-click places one, named.
+            Press(On("Deposits", "+"));
+            Assert.False(KindMenu.IsOpen);
+            EngineHost.SetMouse(new Vector3(1200f, 300f, 0f));
+            EngineHost.Click(MapImage);
+            Boot.Frames();
+            EngineHost.Click(MapImage);
+            EngineHost.Type(NameInput, "Big tin");
+            EngineHost.Submit(NameInput);
+            Boot.Frames(2);
+            Assert.Equal(7, ClientPins.Count);
+            Assert.Contains(ClientPins.All, p => p.Name == "Big tin" && ClientPins.KindOf(p) == Category.Ore);
+        }
+
+        [Fact]
+        public void TheFindBoxNarrowsListsMatchesAndSaysWhenNothingIsFound()
+        {
+            List<SharedPin> pins = World();
+            OpenList();
+            TMP_InputField find = List.GetComponentInChildren<TMP_InputField>();
+            Assert.True(Keys.CanTakeInput());
+            EngineHost.Type(find, "tin");
+            Assert.False(Keys.CanTakeInput());
+            Assert.Equal(3, Shown(pins));
+            EngineHost.Submit(find);
+            Boot.Frames(2);
+            Assert.True(Keys.CanTakeInput());
+            Assert.Equal(new[] { "Only \"tin\" — 3 of 6, click for all", "Back to the kinds", "Tin Ore (3)" }, Labels());
+
+            find = List.GetComponentInChildren<TMP_InputField>();
+            EngineHost.Type(find, "zzz");
+            EngineHost.Submit(find);
+            Boot.Frames(2);
+            Assert.Equal(0, Shown(pins));
+            Assert.Contains("Nothing on the map matches.", List.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text));
+            Press(Row("Back to the kinds"));
+            Assert.Equal(6, Shown(pins));
+
+            // The console's find, nothing typed and nothing matched.
+            Assert.Contains("Nothing to find", Said(() => Console.instance.TryRunCommand("tgm_find")));
+            Assert.Contains("Nothing on the map matches \"zzz\"", Said(() => Console.instance.TryRunCommand("tgm_find zzz")));
+            // A game started anew forgets what the last one's map was narrowed to.
+            Boot.Game();
+            Assert.False(Focus.On);
+        }
+
+        [Fact]
+        public void HideAllAndShowAllAndTheMapButtonsRightClick()
+        {
+            List<SharedPin> pins = World();
+            OpenList();
+            Press(Head("hide all"));
+            Assert.Equal(0, Shown(pins));
+            Press(Head("hide all"));
+            Assert.Equal(6, Shown(pins));
+
+            // "show all" lifts a hidden kind; pressed again, the hiding comes back.
+            Press(Row("Deposits"));
+            Press(Head("show all"));
+            Assert.Equal(6, Shown(pins));
+            Press(Head("show all"));
+            Assert.Equal(1, Shown(pins));
+            Press(Row("Deposits"));
+
+            GameObject button = Large.Find("TGM_MarkerButton").gameObject;
+            Press(button, 1);
+            Assert.Equal(0, Shown(pins));
+            Assert.Equal(Corner.Mode.HideAll, Corner.Now);
+            Press(button, 1);
+            Assert.Equal(6, Shown(pins));
+        }
+
+        [Fact]
+        public void SettingsTicksAndOrdersThenAPinnedListKeepsItsPlaceAndEscapeClosesBoth()
+        {
+            World();
+            OpenList();
+            Press(Row("Deposits").transform.Find("Twisty").gameObject);
+            Press(List.Find("Gear").gameObject);
+            Transform settings = Large.Find("TGM_SettingsMenu");
+            List<string> Ores() => Labels().SkipWhile(l => !l.StartsWith("Deposits")).Skip(1).Take(3).ToList();
+            Assert.Equal(new[] { "Copper Ore (1)", "Silver Ore (1)", "Tin Ore (3)" }, Ores());
+
+            Press(Row("Show counts", settings));
+            Assert.False(TgmConfig.ShowCounts.Value);
+            Assert.Contains("Deposits", Labels());
+            Press(Row("Show counts", settings));
+            Press(Row("Most first", settings));
+            Assert.Equal(TypeOrder.MostFirst, TgmConfig.TypeRowOrder.Value);
+            Assert.StartsWith("Tin Ore", Ores()[0]);
+            Press(Row("A to Z", settings));
+            Assert.Equal(new[] { "Copper Ore (1)", "Silver Ore (1)", "Tin Ore (3)" }, Ores());
+            Press(Row("Deposits").transform.Find("Twisty").gameObject);
+
+            // Pinned and dragged, the list comes back where it was left when the map comes out again.
+            Press(List.Find("Pin").gameObject);
+            Vector2 was = ((RectTransform)List).anchoredPosition;
+            EngineHost.Drag(List.Find("Mover").gameObject, new Vector2(100f, -50f));
+            Vector2 moved = ((RectTransform)List).anchoredPosition;
+            Assert.Equal(was + new Vector2(100f, -50f), moved);
+            EngineHost.PressKey(KeyCode.M);
+            Boot.Frames(2);
+            Assert.False(KindMenu.IsOpen);
+            EngineHost.PressKey(KeyCode.M);
+            Boot.Frames(2);
+            Assert.True((moved - ((RectTransform)List).anchoredPosition).magnitude < 0.01f);
+
+            Press(List.Find("Gear").gameObject);
+            Assert.True(SettingsMenu.IsOpen);
+            EngineHost.PressKey(KeyCode.Escape);
+            Boot.Frames(2);
+            Assert.False(KindMenu.IsOpen);
+            Assert.False(SettingsMenu.IsOpen);
+        }
+
+        [Fact]
+        public void TheWheelScrollsALongListAndZoomsTheMapElsewhere()
+        {
+            Boot.Game();
+            for (int i = 0; i < 40; i++) Mark("item:Ore" + i, Category.Ore, 10f * i);
+            EngineHost.PressKey(KeyCode.M);
+            Boot.Frames(2);
+            OpenList();
+            EngineHost.Type(List.GetComponentInChildren<TMP_InputField>(), "ore");
+            EngineHost.Submit(List.GetComponentInChildren<TMP_InputField>());
+            Boot.Frames(2);
+            RectTransform body = (RectTransform)List.Find("Viewport/Content");
+            Rect zoom = Minimap.instance.m_mapImageLarge.uvRect;
+
+            EngineHost.SetMouse(new Vector3(500f, 700f, 0f));
+            EngineHost.Scroll(-1f);
+            Boot.Frames(2);
+            Assert.Equal(78f, body.anchoredPosition.y);
+            Assert.Equal(zoom, Minimap.instance.m_mapImageLarge.uvRect);
+
+            EngineHost.SetMouse(new Vector3(1800f, 100f, 0f));
+            EngineHost.Scroll(-1f);
+            Boot.Frames(2);
+            Assert.Equal(78f, body.anchoredPosition.y);
+            Assert.NotEqual(zoom, Minimap.instance.m_mapImageLarge.uvRect);
+        }
+
+        [Fact]
+        public void RightClickOnAMarkerOpensItsMenuAndShiftErasesOnlyWhereAllowed()
+        {
+            List<SharedPin> pins = World();
+            void RightClick(SharedPin pin)
+            {
+                EngineHost.SetMouse(RectTransformUtility.WorldToScreenPoint(null, ClientPins.PinDataFor(pin.Key).m_uiElement.position));
+                Press(MapImage, 1);
+            }
+            Transform Menu() => Large.Find("TGM_MarkerMenu");
+
+            RightClick(pins[0]);
+            Press(Row("Rename", Menu()));
+            EngineHost.Type(NameInput, "First copper");
+            EngineHost.Submit(NameInput);
+            Boot.Frames();
+            Assert.True(ClientPins.TryGet(pins[0].Key, out SharedPin renamed));
+            Assert.Equal("First copper", renamed.Name);
+
+            EngineHost.HoldKey(KeyCode.LeftShift, true);
+            TgmConfig.AllowErasingMarkers.Value = false;
+            RightClick(pins[1]);
+            Assert.DoesNotContain(Rows(Menu()), r => Label(r).StartsWith("Erase"));
+            Assert.Equal(6, ClientPins.Count);
+            // A right-click on another marker gives that one's menu in place of the open one.
+            RightClick(pins[0]);
+            Assert.Equal("First copper", Menu().Find("Header").GetComponent<TextMeshProUGUI>().text);
+
+            // Shown by the game rather than taken out, the map may not be written on.
+            TgmConfig.AllowErasingMarkers.Value = true;
+            TgmConfig.RequireMapOutToEdit.Value = true;
+            EngineHost.PressKey(KeyCode.M);
+            Boot.Frames();
+            Minimap.instance.DiscoverLocation(new Vector3(-300f, 0f, 100f), Minimap.PinType.Boss, "Eikthyr", true);
+            Boot.Frames();
+            Assert.Null(Menu());
+            RightClick(pins[1]);
+            Assert.NotNull(Menu());
+            Assert.Equal(6, ClientPins.Count);
+
+            // Put away and taken out, the map takes the menu with it, and Shift erases.
+            EngineHost.PressKey(KeyCode.Escape);
+            Boot.Frames();
+            EngineHost.PressKey(KeyCode.M);
+            Boot.Frames();
+            Assert.Null(Menu());
+            RightClick(pins[1]);
+            EngineHost.HoldKey(KeyCode.LeftShift, false);
+            Assert.Equal(5, ClientPins.Count);
+            Assert.False(ClientPins.Holds(pins[1].Key));
+        }
+
+        [Fact]
+        public void PauseWhileMapOpenHoldsThePauseAndThePauseButtonTogglesIt()
+        {
+            World();
+            Press(Large.Find("TGM_PauseButton").gameObject);
+            Assert.True(TgmConfig.PauseWhileMapOpen.Value);
+            Assert.True(Game.IsPaused());
+            EngineHost.PressKey(KeyCode.M);
+            Boot.Frames(2);
+            Assert.False(Game.IsPaused());
+            EngineHost.PressKey(KeyCode.M);
+            Boot.Frames(2);
+            Assert.True(Game.IsPaused());
+            Press(Large.Find("TGM_PauseButton").gameObject);
+            Assert.False(TgmConfig.PauseWhileMapOpen.Value);
+            Assert.False(Game.IsPaused());
+        }
+
+        [Fact]
+        public void AnOnlyPressedAgainPutsEverythingBackAndOneOnlyReplacesAnother()
+        {
+            List<SharedPin> pins = World();
+            Focus.SetIcon("item:TinOre");
+            Assert.Equal(3, Shown(pins));
+            Focus.SetIcon("TinOre");
+            Assert.False(Focus.On);
+            Focus.SetKind(Category.Ore);
+            Assert.Equal(5, Shown(pins));
             Focus.SetKind(Category.Trader);
             Assert.Equal(1, Shown(pins));
             Assert.Equal(Categories.Label(Category.Trader), Focus.What());
             Focus.Clear();
-            Assert.Equal(7, Shown(pins));
-        }
-
-        [Fact]
-        public void SearchNarrowsToWhatMatchesAndSaysSoWhenNothingOrNothingTyped()
-        {
-            List<SharedPin> pins = World();
-
-            string said = Focus.Search("copper");
-            Assert.Equal(3, Shown(pins));
-            Assert.Contains("3 marker", said);
-            Assert.Single(Focus.Types("copper"));
-
-            said = Focus.Search("zzz");
-            Assert.Contains("Nothing on the map matches", said);
-            Assert.True(Focus.On);
-            Assert.Equal(0, Shown(pins));
-            Assert.Empty(Focus.Types("zzz"));
-
-            said = Focus.Search("  ");
-            Assert.Contains("Nothing to find", said);
-            Assert.False(Focus.On);
-            Assert.Equal(7, Shown(pins));
-        }
-
-        [Fact]
-        public void TypesAreListedInTheChosenOrder()
-        {
-            World();
-            TgmConfig.TypeRowOrder.Value = TypeOrder.MostFirst;
-            List<Focus.TypeCount> ore = Focus.Types("").Where(t => t.Kind == Category.Ore).ToList();
-            Assert.Equal(new[] { 3, 2, 1 }, ore.Select(t => t.Count));
-
-            TgmConfig.TypeRowOrder.Value = TypeOrder.AToZ;
-            List<string> labels = Focus.Types("").Select(t => t.Label).ToList();
-            Assert.Equal(labels.OrderBy(l => l, System.StringComparer.CurrentCultureIgnoreCase), labels);
-
-            // The catalog's own order: copper's row comes before silver's.
-            TgmConfig.TypeRowOrder.Value = TypeOrder.Progression;
-            List<string> icons = Focus.Types("").Select(t => t.Icon).ToList();
-            Assert.True(icons.IndexOf("item:CopperOre") < icons.IndexOf("item:SilverOre"));
-        }
-
-        // The legend the keys and the pause ask about is the marker list.
-        [Fact]
-        public void TypingInTheMarkerListKeepsTheHotkeysQuiet()
-        {
-            World();
-            Minimap.instance.SetMapMode(Minimap.MapMode.Large);
-            Boot.Frames(2);
-            Transform button = Minimap.instance.m_largeRoot.transform.Find("TGM_MarkerButton");
-            Assert.NotNull(button);
-            EngineHost.Click(button.gameObject);
-            Assert.True(KindMenu.IsOpen);
-
-            TMP_InputField find = Minimap.instance.m_largeRoot.GetComponentInChildren<TMP_InputField>();
-            Assert.True(Keys.CanTakeInput());
-            EngineHost.Type(find, "tin");
-            Assert.False(Keys.CanTakeInput());
-            EngineHost.Submit(find);
-            Assert.True(Keys.CanTakeInput());
+            Assert.Equal(6, Shown(pins));
         }
     }
 }
