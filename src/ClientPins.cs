@@ -50,6 +50,8 @@ namespace TheGreatestMap
             Portals.Reset();
             Erasures.Reset();
             PlayerSpotlight.Reset();
+            LabelEditor.Forget();
+            Minimap_GetMapData_Patch.Forget();
         }
 
         // The game rebuilds its pins at its next update, and the styling runs over them again.
@@ -483,12 +485,9 @@ namespace TheGreatestMap
             return PersonalMap.Loaded && PersonalMap.Store.Delete(key, out SharedPin _, false);
         }
 
-        // Taken off as if it was never written: no tombstone (an undo of what a tool wrote).
-        internal static bool Lift(PinKey key)
-        {
-            Undraw(key);
-            return PersonalMap.Loaded && PersonalMap.Store.Lift(key, out SharedPin _);
-        }
+        // An undo of what a tool wrote. It leaves a tombstone, so the world's map lets go of the
+        // marker too, and no suppression, so the same find can be written again.
+        internal static bool Lift(PinKey key) => RemoveStale(key);
 
         // Puts an erased marker back, with the erasure that kept it away.
         internal static bool Restore(SharedPin pin)

@@ -54,6 +54,7 @@ namespace TheGreatestMap
             if (Loaded && label == Label) return;
 
             MapStore store = null;
+            bool converted = false;
             string path = PathOf(label);
             try
             {
@@ -75,6 +76,7 @@ namespace TheGreatestMap
                     {
                         MapBackup.Keep(label, store.ReadVersion, bytes);
                         File.WriteAllBytes(path, store.ToBytes());
+                        converted = true;
                     }
                 }
             }
@@ -87,6 +89,10 @@ namespace TheGreatestMap
             Label = label;
             Loaded = true;
             TheGreatestMapMod.Log.LogInfo("[TheGreatestMap] Loaded your map " + label + ": " + _store.Pins.Count + " marker(s).");
+            // A map an older version wrote is tidied once, as it is converted: the markers that
+            // stand twice for one thing are folded into one.
+            int folded = converted ? Duplicates.Fold() : 0;
+            if (folded > 0) TheGreatestMapMod.Log.LogInfo("[TheGreatestMap] Folded " + folded + " duplicate marker(s) into the ones they repeat.");
         }
 
         internal static void SaveTo(Player player)

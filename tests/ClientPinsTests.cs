@@ -1,3 +1,4 @@
+using System.Linq;
 using TheGreatestMap;
 using UnityEngine;
 using Xunit;
@@ -29,6 +30,30 @@ namespace TheGreatestMap.Tests
             Assert.False(ClientPins.MarkCleared(Copper, new Vector3(11.5f, 0f, 10f), 3f));
             Assert.False(ClientPins.MarkCleared(Tin, new Vector3(40f, 0f, 10f), 3f));
             Assert.True(PersonalMap.Store.Pins[near.Key].Checked);
+        }
+
+        [Fact]
+        public void APinPlacedByHandWithAKindArmedBecomesAMarker()
+        {
+            Boot.Game();
+            GameHost.Item("CopperOre");
+            Minimap map = Minimap.instance;
+            EngineHost.PressKey(KeyCode.M);
+            Boot.Frames();
+            Assert.True(ManualPlace.Arm(map, Category.Ore, Copper));
+            EngineHost.Click(map.m_mapImageLarge.gameObject);
+            EngineHost.Click(map.m_mapImageLarge.gameObject);
+            TMPro.TMP_InputField name = map.m_largeRoot.transform.Find("PinNameInput").GetComponent<TMPro.TMP_InputField>();
+            EngineHost.Type(name, "My copper");
+            EngineHost.Submit(name);
+
+            SharedPin pin = ClientPins.All.Single();
+            Assert.False(pin.Auto);
+            Assert.Equal("My copper", pin.Name);
+            Assert.Equal("Ore", pin.Kind);
+            // The game's own pin gave way to the marker.
+            ClientPins.StrayPins(out int stray, out int _);
+            Assert.Equal(0, stray);
         }
 
         [Fact]
@@ -136,6 +161,8 @@ namespace TheGreatestMap.Tests
         public void HiddenKindsAndCrossedOffGroupsAreNotShown()
         {
             Boot.Game();
+            // An earlier test's find may still narrow the map.
+            Focus.Clear();
             SharedPin ore = Record(Copper, new Vector3(2f, 0f, 2f));
             SharedPin camp = ClientPins.CreateShared("", new Vector3(60f, 0f, 2f), "item:TrophyGoblin", Category.Camp.ToString(), true, true, "GoblinCamp2");
             Assert.True(ClientPins.IsShown(ore));

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -12,14 +13,14 @@ namespace TheGreatestMap.Tests
         private const long Created = 638000000000000000L, Modified = 638000000100000000L;
         private static readonly Vector3 Spot = new Vector3(10.004f, 31.5f, -7.996f);
 
-        // One pin as formats 1 to 7 wrote it.
-        private static void OldPin(ZPackage pkg, int version, bool auto)
+        // One pin as formats 1 to 7 wrote it, dx metres east of Spot.
+        private static void OldPin(ZPackage pkg, int version, bool auto, float dx = 0f)
         {
             pkg.Write(42L);
             pkg.Write((int)Minimap.PinType.Icon3);
             if (version >= 2) pkg.Write("item:CopperOre");
             pkg.Write("Copper");
-            pkg.Write(Spot);
+            pkg.Write(Spot + new Vector3(dx, 0f, 0f));
             pkg.Write(true);
             pkg.Write(auto);
             pkg.Write(Modified);
@@ -28,19 +29,19 @@ namespace TheGreatestMap.Tests
             if (version >= 7) pkg.Write("Ore");
         }
 
-        // A whole store of one pin in an older format, with its pre-rekey erasures (4 and 5).
-        private static byte[] OldStore(int version, bool auto, string erased = null, long erasedAt = 0)
+        // A whole store of pins a metre apart in an older format, with its pre-rekey erasures (4 and 5).
+        private static byte[] OldStore(int version, bool auto, string erased = null, long erasedAt = 0, int pins = 1)
         {
             ZPackage pkg = new ZPackage();
             pkg.Write(version);
-            pkg.Write(1);
-            if (version >= 5)
+            pkg.Write(pins);
+            for (int i = 0; i < pins; i++)
             {
+                if (version < 5) { OldPin(pkg, version, auto, i); continue; }
                 ZPackage one = new ZPackage();
-                OldPin(one, version, auto);
+                OldPin(one, version, auto, i);
                 pkg.Write(one.GetArray());
             }
-            else OldPin(pkg, version, auto);
             if (version >= 4)
             {
                 pkg.Write(erased != null ? 1 : 0);
@@ -149,27 +150,120 @@ namespace TheGreatestMap.Tests
         }
 
         [Fact]
-        public void AMapInAnOlderFormatIsKeptAsideAndWrittenAgain()
+        public void AMapInAnOlderFormatIsKeptAsideWrittenAgainAndItsDuplicatesFolded()
         {
             string root = Path.Combine(Path.GetTempPath(), "tgm-tests", System.Guid.NewGuid().ToString("N"));
             string file = Path.Combine(root, "TheGreatestMap", "Tester.World.pins");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllBytes(file, OldStore(7, true));
+            File.WriteAllBytes(file, OldStore(7, true, pins: 2));
 
             Boot.Game(root);
             Assert.True(PersonalMap.Loaded);
             Assert.Equal("Tester.World.pins", PersonalMap.Label);
+            // The two copies of one deposit a metre apart are one marker now.
             Assert.Equal(new PinKey(42L, Spot, "rock4_copper"), Only(PersonalMap.Store).Key);
+            Assert.Single(PersonalMap.Store.Tombstones);
             Assert.True(File.Exists(Path.Combine(root, "TheGreatestMap", "backups", "Tester.World.format7.pins.bin")));
             Assert.Equal(MapStore.FormatVersion, MapStore.FromBytes(File.ReadAllBytes(file)).ReadVersion);
         }
 
-        private static void Hit(GameObject target, Player by)
+        private static void Hit(GameObject target, Player by, float damage = 1f)
         {
             HitData hit = new HitData();
             hit.SetAttacker(by);
-            hit.m_damage.m_pickaxe = 1f;
+            hit.m_damage.m_pickaxe = damage;
             target.GetComponent<Destructible>().Damage(hit);
+        }
+
+        private static bool[] CrossedOffWestToEast() => ClientPins.All.OrderBy(p => p.Pos.x).Select(p => p.Checked).ToArray();
+
+        [Fact]
+        public void PickingTheLastOfAPlantThatNeverGrowsBackCrossesItsMarkerOff()
+        {
+            Player me = Boot.Game(null, "[Catalog]\nPlants = Pickable_Mushroom*=Mushroom|Mushroom\n");
+            GameHost.Item("Mushroom");
+            Pickable Plant(float x) => GameHost.Spawn("Pickable_Mushroom", new Vector3(x, 0f, 0f)).GetComponent<Pickable>();
+            Pickable regrows = Plant(20f);
+            regrows.m_respawnTimeMinutes = 60f;
+            Assert.True(regrows.Interact(me, false, false));
+            Assert.True(Plant(40f).Interact(me, false, false));
+            Assert.Contains("Picked the last of the Mushroom; marked as cleared.", Boot.Output.ToString());
+
+            // Picked while plants are not recorded, it is written crossed off once they are.
+            TgmConfig.CategoryEnabled[Category.Plant].Value = false;
+            Assert.True(Plant(60f).Interact(me, false, false));
+            TgmConfig.CategoryEnabled[Category.Plant].Value = true;
+            Boot.Frames(60);
+            Assert.Equal(new[] { false, true, true }, CrossedOffWestToEast());
+        }
+
+        [Fact]
+        public void AMinedOutCopperDepositIsCrossedOffOnlyWithItsSwitchOn()
+        {
+            Player me = Boot.Game();
+            GameHost.Item("CopperOre");
+            Hit(GameHost.Spawn("rock4_copper", new Vector3(30f, 0f, 0f)), me, 1000f);
+            TgmConfig.CrossOffMinedCopper.Value = true;
+            Hit(GameHost.Spawn("rock4_copper", new Vector3(-30f, 0f, 0f)), me, 1000f);
+            Assert.Equal(new[] { true, false }, CrossedOffWestToEast());
+            Assert.Single(Regex.Matches(Boot.Output.ToString(), "Mined out the Copper Deposit; marked as cleared"));
+        }
+
+        [Fact]
+        public void WalkingPastAPlaceMarksItLit()
+        {
+            Player me = Boot.Game();
+            GameHost.SpawnLocation("SunkenCrypt4", new Vector3(400f, 0f, 80f));
+            Boot.Frames(60);
+            Assert.Empty(ClientPins.All);
+            me.transform.position = new Vector3(370f, 0f, 60f);
+            Boot.Frames(60);
+            SharedPin crypt = ClientPins.All.Single();
+            Assert.Equal("SunkenCrypt4", crypt.Source);
+            Assert.True(crypt.Auto && Reveals.IsRevealed(crypt.Key));
+        }
+
+        [Fact]
+        public void MarkersCrossingsAndHiddenMarkersOutlastARestartAndAnErasedOneStaysAway()
+        {
+            Player me = Boot.Game();
+            GameHost.Item("CopperOre");
+            Minimap map = Minimap.instance;
+            EngineHost.PressKey(KeyCode.M);
+            EngineHost.SetMouse(new Vector3(960f, 540f, 0f));
+            // The player strikes a deposit and stands at it, under the map's pointer.
+            void AtRock(float x)
+            {
+                Vector3 at = new Vector3(x, 0f, 50f);
+                Hit(GameHost.Spawn("rock4_copper", at), me);
+                me.transform.position = at;
+                Boot.Frames(2);
+            }
+            void Click(int button, bool shift = false)
+            {
+                EngineHost.HoldKey(KeyCode.LeftShift, shift);
+                EngineHost.Click(map.m_mapImageLarge.gameObject, button);
+                EngineHost.HoldKey(KeyCode.LeftShift, false);
+            }
+            AtRock(-100f);
+            AtRock(0f);
+            Click(0);
+            // A right click without Shift opens the marker's menu, which hides it; with Shift it erases.
+            AtRock(100f);
+            Click(1);
+            EngineHost.Click(map.m_largeRoot.transform.Find("TGM_MarkerMenu").GetComponentsInChildren<TMPro.TextMeshProUGUI>()
+                .Single(t => t.text == "Hide this marker").transform.parent.gameObject);
+            AtRock(200f);
+            Click(1, true);
+            Assert.Equal(3, ClientPins.Count);
+
+            GameHost.Save();
+            GameHost.Shutdown();
+            me = Boot.Game(Boot.ConfigRoot);
+            Assert.Equal(new[] { false, true, false }, CrossedOffWestToEast());
+            Assert.True(ViewPrefs.IsHidden(ClientPins.All.Single(p => p.Pos.x > 50f).Key));
+            AtRock(200f);
+            Assert.Equal(3, ClientPins.Count);
         }
 
         [Fact]
