@@ -201,16 +201,30 @@ namespace TheGreatestMap
         }
 
         // The kind the catalog lists the prefab under, recorded or not; null when it lists it nowhere.
+        // A place no list names is a structure while Structures Include Unlisted takes it in.
         internal static Category? CategoryOf(string prefab)
         {
             LegendRow row = Match(prefab);
-            return row != null ? row.Cat : (Category?)null;
+            return row != null ? row.Cat : UnlistedPlace(prefab) ? Category.Structure : (Category?)null;
         }
 
         internal static string IconFor(string prefab)
         {
             LegendRow row = Match(prefab);
+            if (row == null && UnlistedPlace(prefab)) return IconRegistry.Normalize(FallbackIcon(Category.Structure));
             return row != null ? IconRegistry.Normalize(row.Icon) : null;
+        }
+
+        private static bool UnlistedPlace(string prefab)
+        {
+            return !string.IsNullOrEmpty(prefab) && !LeftOut(prefab) && ZoneSystem.instance != null
+                && ZoneSystem.instance.GetLocation(prefab) != null;
+        }
+
+        // Whether an unlisted place is left out: the setting is off or an excluded prefix begins it.
+        private static bool LeftOut(string prefab)
+        {
+            return (_includeUnlisted != null && !_includeUnlisted.Value) || Excluded(prefab);
         }
 
         internal static string NameForSource(string source)
@@ -332,7 +346,7 @@ namespace TheGreatestMap
                 found = Make(row, entry.Prefab, entry.Pos, entry.Radius);
                 return true;
             }
-            if ((_includeUnlisted != null && !_includeUnlisted.Value) || Excluded(entry.Prefab)) return false;
+            if (LeftOut(entry.Prefab)) return false;
             found = new Found
             {
                 Cat = Category.Structure,

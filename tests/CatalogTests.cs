@@ -129,7 +129,6 @@ namespace TheGreatestMap.Tests
             Assert.Equal(Category.Structure, camp.Cat);
             Assert.Equal("My Camp 01", camp.Name);
             Assert.Equal(20f, camp.Radius);
-            Assert.Null(Catalog.CategoryOf("MyCamp_01"));
             Assert.Null(Place("Cairn_big"));
             Assert.Null(Place("Temple3"));
             // Only places are swept in, never a loose object.
@@ -138,6 +137,21 @@ namespace TheGreatestMap.Tests
             Start("[Catalog]", "Structures Include Unlisted = false");
             Assert.Null(Place("MyCamp_01"));
             Assert.Equal("Surtling Geyser", Place("FireHole_2").Name);
+        }
+
+        // A marker of an unlisted place the world holds is a structure, not an orphan, until its
+        // prefix is excluded.
+        [Fact]
+        public void AWorldsUnlistedPlaceIsKnownUntilItsPrefixIsExcluded()
+        {
+            Boot.Game();
+            GameHost.SpawnLocation("MyCamp_01", new Vector3(50f, 0f, 50f));
+            Assert.Equal(Category.Structure, Catalog.CategoryOf("MyCamp_01"));
+            Assert.NotNull(Catalog.IconFor("MyCamp_01"));
+            Assert.Null(Catalog.CategoryOf("MyHut_01"));
+
+            Start("[Catalog]", "Structures Exclude Prefixes = MyCamp");
+            Assert.Null(Catalog.CategoryOf("MyCamp_01"));
         }
 
         [Fact]
