@@ -40,8 +40,6 @@ namespace TheGreatestMap
         private static float _nextAsk;
         private static bool? _own;
 
-        private static bool IsServer => ZNet.instance != null && ZNet.instance.IsServer();
-
         /// <summary>
         /// Forgets the world: at each game start, and when the server goes.
         /// </summary>
@@ -70,8 +68,8 @@ namespace TheGreatestMap
             {
                 return;
             }
-            Rpc.Register(routed, RpcCells, (long sender, ZPackage pkg) => RPC_Cells(sender, pkg));
-            Rpc.Register(routed, RpcWant, (long sender) => RPC_Want(sender));
+            Rpc.Register<ZPackage>(routed, RpcCells, RPC_Cells);
+            Rpc.Register(routed, RpcWant, RPC_Want);
         }
 
         /// <summary>
@@ -83,7 +81,7 @@ namespace TheGreatestMap
             {
                 return;
             }
-            if (IsServer)
+            if (PinStore.IsServer)
             {
                 Sweep();
             }
@@ -277,7 +275,7 @@ namespace TheGreatestMap
 
         private static void RPC_Want(long sender)
         {
-            if (IsServer)
+            if (PinStore.IsServer)
             {
                 Send(sender);
             }
@@ -286,7 +284,7 @@ namespace TheGreatestMap
         private static void RPC_Cells(long sender, ZPackage pkg)
         {
             // The server sent to everybody, itself included, and holds the cells already.
-            if (pkg == null || IsServer)
+            if (PinStore.IsServer)
             {
                 return;
             }

@@ -294,15 +294,10 @@ namespace TheGreatestMap
 
         // ---- Classifying ----
 
-        // Kinds the catalog records from what stands in the world, and from what a player built.
-        private static bool FromWorld(Category kind)
+        // Kinds the catalog records from what stands in the world, or (built) from what a player built.
+        private static bool Records(Category kind, bool built)
         {
-            return Categories.UsesPrefabList(kind) && Categories.GroupOf(kind) != Group.Yours;
-        }
-
-        private static bool FromBuilding(Category kind)
-        {
-            return Categories.UsesPrefabList(kind) && Categories.GroupOf(kind) == Group.Yours;
+            return Categories.UsesPrefabList(kind) && (Categories.GroupOf(kind) == Group.Yours) == built;
         }
 
         // A thing in the world, by its own prefab.
@@ -312,23 +307,19 @@ namespace TheGreatestMap
             return go != null && TryClassifyPrefab(go, PrefabName(go), go.transform.position, out found);
         }
 
-        internal static bool TryClassifyPrefab(GameObject prefab, string name, Vector3 pos, out Found found)
-        {
-            found = null;
-            string source = !string.IsNullOrEmpty(name) ? name : PrefabName(prefab);
-            LegendRow row = Match(source);
-            if (row == null || !FromWorld(row.Cat) || !Tiers.Recording(row.Group)) return false;
-            found = Make(row, source, pos, 0f);
-            return true;
-        }
+        internal static bool TryClassifyPrefab(GameObject prefab, string name, Vector3 pos, out Found found) =>
+            Classify(prefab, name, pos, false, out found);
 
         // A piece a player built, which only the kinds of a player's own making take.
-        internal static bool TryClassifyBuilt(GameObject prefab, string name, Vector3 pos, out Found found)
+        internal static bool TryClassifyBuilt(GameObject prefab, string name, Vector3 pos, out Found found) =>
+            Classify(prefab, name, pos, true, out found);
+
+        private static bool Classify(GameObject prefab, string name, Vector3 pos, bool built, out Found found)
         {
             found = null;
             string source = !string.IsNullOrEmpty(name) ? name : PrefabName(prefab);
             LegendRow row = Match(source);
-            if (row == null || !FromBuilding(row.Cat) || !Tiers.Recording(row.Group)) return false;
+            if (row == null || !Records(row.Cat, built) || !Tiers.Recording(row.Group)) return false;
             found = Make(row, source, pos, 0f);
             return true;
         }
@@ -342,7 +333,7 @@ namespace TheGreatestMap
             LegendRow row = Match(entry.Prefab);
             if (row != null)
             {
-                if (!FromWorld(row.Cat) || !Tiers.Recording(row.Group)) return false;
+                if (!Records(row.Cat, false) || !Tiers.Recording(row.Group)) return false;
                 found = Make(row, entry.Prefab, entry.Pos, entry.Radius);
                 return true;
             }
@@ -355,7 +346,7 @@ namespace TheGreatestMap
                 Source = entry.Prefab,
                 Pos = entry.Pos,
                 Radius = entry.Radius,
-                Key = KeyOf(entry.Prefab, entry.Pos),
+                Key = DiscoveryLedger.KeyOf(entry.Prefab, entry.Pos),
             };
             return true;
         }
@@ -381,14 +372,8 @@ namespace TheGreatestMap
                 Source = source,
                 Pos = pos,
                 Radius = radius,
-                Key = KeyOf(source, pos),
+                Key = DiscoveryLedger.KeyOf(source, pos),
             };
-        }
-
-        // The found ledger's key: the prefab and the whole metre it stands on.
-        private static string KeyOf(string source, Vector3 pos)
-        {
-            return source + "@" + Mathf.RoundToInt(pos.x) + "," + Mathf.RoundToInt(pos.z);
         }
 
         // The ore a deposit yields: the item its deposit row wears.

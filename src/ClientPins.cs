@@ -40,6 +40,7 @@ namespace TheGreatestMap
 
         internal static void Reset()
         {
+            PersonalMap.Unload();
             _keys.Clear();
             _pins.Clear();
             _drawnFor = null;
@@ -50,6 +51,8 @@ namespace TheGreatestMap
             Portals.Reset();
             Erasures.Reset();
             PlayerSpotlight.Reset();
+            // What the map was narrowed to belongs to one world.
+            Focus.Clear();
             LabelEditor.Forget();
             Minimap_GetMapData_Patch.Forget();
         }
@@ -94,11 +97,8 @@ namespace TheGreatestMap
             if (pin == null) return null;
             if (!string.IsNullOrEmpty(pin.Icon)) return pin.Icon;
             Category? kind = KindOf(pin);
-            return kind.HasValue ? KindIcon(kind.Value) : null;
+            return kind.HasValue ? Catalog.FallbackIcon(kind.Value) : null;
         }
-
-        private static string KindIcon(Category kind) =>
-            TgmConfig.CategoryIcon.TryGetValue(kind, out ConfigEntry<string> e) && !string.IsNullOrEmpty(e.Value) ? e.Value : Categories.DefaultIcon(kind);
 
         // The pin type drawn for a marker; the plain dot when its icon has none.
         private static int TypeOf(SharedPin pin)

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
@@ -81,12 +80,11 @@ namespace TheGreatestMap
             Settle(met);
         }
 
-        private static bool Settle(Met met)
+        private static void Settle(Met met)
         {
-            if (!Recorder.Write(met)) return false;
+            if (!Recorder.Write(met)) return;
             _pending.Remove(met.Key);
             _recorded.Add(met.Key);
-            return true;
         }
 
         // Offers what is still waiting to the recorder again; what was met before since is forgotten.

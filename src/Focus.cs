@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
-using UnityEngine;
 
 namespace TheGreatestMap
 {
@@ -101,13 +99,6 @@ namespace TheGreatestMap
             int markers = 0;
             foreach (TypeCount type in found) markers += type.Count;
             return $"Showing only \"{text}\": {markers} marker(s) of {found.Count} type(s).";
-        }
-
-        // What the map was narrowed to belongs to one world: a game start forgets it.
-        [HarmonyPatch(typeof(Game), nameof(Game.Start))]
-        private static class Game_Start_Patch
-        {
-            private static void Postfix() => Drop();
         }
 
         private static void Drop()

@@ -37,7 +37,7 @@ namespace TheGreatestMap
                 Radius = location != null ? location.m_exteriorRadius : 0f,
                 HasInterior = location != null && location.m_hasInterior,
             };
-            _entries[prefab + "@" + Mathf.RoundToInt(pos.x) + "," + Mathf.RoundToInt(pos.z)] = entry;
+            _entries[DiscoveryLedger.KeyOf(prefab, pos)] = entry;
             _interiors[prefab] = entry.HasInterior;
         }
 
@@ -46,7 +46,7 @@ namespace TheGreatestMap
         {
             List<Entry> near = new List<Entry>(_entries.Values);
             near.Sort((a, b) => Geo.FlatDistance(a.Pos, pos).CompareTo(Geo.FlatDistance(b.Pos, pos)));
-            if (near.Count > count) near.RemoveRange(Math.Max(count, 0), near.Count - Math.Max(count, 0));
+            if (near.Count > count) near.RemoveRange(count, near.Count - count);
             return near;
         }
 

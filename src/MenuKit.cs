@@ -201,8 +201,6 @@ namespace TheGreatestMap
 
             private void OnDisable() => Hide();
 
-            private void OnDestroy() => Hide();
-
             private void Hide()
             {
                 if (_shown != null) Destroy(_shown);

@@ -37,7 +37,8 @@ namespace TheGreatestMap
             return sb.Length == 0 ? "_" : sb.ToString();
         }
 
-        // A new world or character: nothing is loaded until that character's map is read.
+        // A new world or character (each game start, through ClientPins.Reset): nothing is loaded
+        // until that character's map is read.
         internal static void Unload()
         {
             _store = new MapStore();
@@ -113,12 +114,6 @@ namespace TheGreatestMap
                 TheGreatestMapMod.Log.LogWarning("[TheGreatestMap] Could not save your map " + path + ": " + e.Message);
             }
         }
-    }
-
-    [HarmonyPatch(typeof(Game), nameof(Game.Start))]
-    internal static class Game_Start_PersonalMap_Patch
-    {
-        private static void Postfix() => PersonalMap.Unload();
     }
 
     // A character with saved data loads here; a new one, which has none to load, when it spawns.

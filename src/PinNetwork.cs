@@ -98,10 +98,7 @@ namespace TheGreatestMap
             if (!result.Any) return;
             TheGreatestMapMod.Log.LogInfo("[TheGreatestMap] From player " + sender + ": " + result.Added + " new, "
                 + result.Updated + " changed, " + result.Deleted + " erased, " + result.Suppressed + " erased spot(s).");
-            ZPackage news = new ZPackage();
-            news.Write(PinStore.Mark.Session);
-            news.Write(PinStore.Mark.Seq);
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcNews, news);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcNews, new ZPackage());
         }
 
         // What the client lacks since the point it remembers, or everything when the watermark

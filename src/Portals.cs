@@ -74,9 +74,7 @@ namespace TheGreatestMap
             }
         }
 
-        private static string Icon =>
-            TgmConfig.CategoryIcon.TryGetValue(Category.Portal, out ConfigEntry<string> e) && !string.IsNullOrEmpty(e.Value)
-                ? e.Value : Categories.DefaultIcon(Category.Portal);
+        private static string Icon => Catalog.FallbackIcon(Category.Portal);
 
         private static bool Wanted()
         {
