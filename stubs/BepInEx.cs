@@ -82,7 +82,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) { Write("Warning", data); }
         public void LogError(object data) { Write("Error", data); }
         public void LogDebug(object data) { Write("Debug", data); }
-        public void LogMessage(object data) { Write("Message", data); }
 
         private void Write(string level, object data)
         {
@@ -106,7 +105,6 @@ namespace BepInEx.Configuration
 
         public bool Equals(ConfigDefinition other) =>
             other != null && string.Equals(Section, other.Section) && string.Equals(Key, other.Key);
-        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Section ?? "").GetHashCode() * 31 + (Key ?? "").GetHashCode();
         public override string ToString() => Section + "." + Key;
     }
@@ -382,11 +380,5 @@ namespace BepInEx.Configuration
     {
         public KeyCode MainKey { get; }
         public IEnumerable<KeyCode> Modifiers { get; }
-
-        public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
-        {
-            MainKey = mainKey;
-            Modifiers = modifiers ?? new KeyCode[0];
-        }
     }
 }

@@ -11,7 +11,6 @@ public partial class Game : MonoBehaviour
     public static Game instance;
 
     private PlayerProfile m_playerProfile;
-    private bool m_running;
 
     private void Awake() => instance = this;
 
@@ -23,12 +22,8 @@ public partial class Game : MonoBehaviour
     }
 
     /// <summary>Runs on the first frame of a session: from here on the game is running.</summary>
-    public void Start()
-    {
-        m_running = true;
-    }
+    public void Start() { }
 
-    public bool IsRunning() => m_running;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
     public static void Pause() => Time.timeScale = 0f;
@@ -107,12 +102,10 @@ public partial class Terminal : MonoBehaviour
     public partial class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }
@@ -123,15 +116,11 @@ public partial class Terminal : MonoBehaviour
 
     public partial class ConsoleCommand
     {
-        public string Command;
-        public string Description;
         private readonly ConsoleEvent m_action;
 
         /// <summary>Registers the command under its name; a later one of the same name replaces it.</summary>
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             m_action = action;
             commands[command] = this;
         }
@@ -221,8 +210,6 @@ public partial class Menu : MonoBehaviour
     }
 
     public static bool IsActive() => instance != null && instance.m_open;
-    public void Show() => m_open = true;
-    public void Hide() => m_open = false;
 }
 
 /// <summary>The inventory screen: Tab opens and closes it.</summary>
@@ -260,8 +247,6 @@ public partial class StoreGui : MonoBehaviour
     }
 
     public static bool IsVisible() => instance != null && instance.m_open;
-    public void Show() => m_open = true;
-    public void Hide() => m_open = false;
 }
 
 /// <summary>The game's text prompt (naming a sign or a portal), open while it waits for text.</summary>
@@ -278,8 +263,6 @@ public partial class TextInput : MonoBehaviour
     }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
 }
 
 /// <summary>The game's input layer over the engine's.</summary>
@@ -289,10 +272,7 @@ public static partial class ZInput
 
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
-    public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
     public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
-    public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
 
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
 }
@@ -304,8 +284,6 @@ public partial class Localization
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
     public static Localization instance => s_instance ??= new Localization();
-
-    public void AddWord(string key, string value) => m_translations[key] = value;
 
     public string Localize(string text)
     {

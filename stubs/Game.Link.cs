@@ -32,15 +32,6 @@ public static partial class GameHost
         ZNet.instance.m_link = link;
         link.Start(ZNet.instance.GetUID());
     }
-
-    /// <summary>Closes this end's connections; the session goes on alone.</summary>
-    public static void Disconnect()
-    {
-        ZNet net = ZNet.instance;
-        if (net == null || net.m_link == null) return;
-        net.m_link.Close();
-        net.m_link = null;
-    }
 }
 
 public partial class ZNet

@@ -45,7 +45,6 @@ public partial class Minimap : MonoBehaviour
         public PlatformUserID m_author;
         public bool m_checked;
         public bool m_doubleSize;
-        public bool m_animate;
         public RectTransform m_uiElement;
         public Image m_iconElement;
         public GameObject m_checkedElement;
@@ -272,7 +271,6 @@ public partial class Minimap : MonoBehaviour
 
     // ----- Modes, zoom and coordinates -----
 
-    public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
     public static bool InTextInput() => instance != null && instance.m_nameInput != null && instance.m_nameInput.gameObject.activeSelf;
 
     public void SetMapMode(MapMode mode)
@@ -359,14 +357,6 @@ public partial class Minimap : MonoBehaviour
             }
         }
         return changed;
-    }
-
-    public bool IsExplored(Vector3 worldPoint)
-    {
-        WorldToPixel(worldPoint, out int x, out int y);
-        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize) return false;
-        int i = y * m_textureSize + x;
-        return m_explored[i] || m_exploredOthers[i];
     }
 
     // ----- Pins -----

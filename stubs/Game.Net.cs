@@ -55,15 +55,6 @@ public static partial class Utils
         float dx = v1.x - v0.x, dz = v1.z - v0.z;
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
-
-    /// <summary>A spawned object's prefab name: its own name without the "(Clone)" the engine adds.</summary>
-    public static string GetPrefabName(string name)
-    {
-        int cut = (name ?? "").IndexOf("(Clone)", StringComparison.Ordinal);
-        return cut >= 0 ? name.Substring(0, cut) : name ?? "";
-    }
-
-    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject != null ? gameObject.name : "");
 }
 
 public partial struct Vector2i : IEquatable<Vector2i>
@@ -78,7 +69,6 @@ public partial struct Vector2i : IEquatable<Vector2i>
     public override int GetHashCode() => x * 73856093 ^ y * 19349663;
     public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
     public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
-    public override string ToString() => "(" + x + ", " + y + ")";
 }
 
 /// <summary>A growable byte package: what is written is read back in the same order.</summary>
@@ -95,11 +85,6 @@ public partial class ZPackage
     }
 
     public ZPackage(byte[] data) : this() { Load(data); }
-
-    public ZPackage(string base64) : this()
-    {
-        if (!string.IsNullOrEmpty(base64)) Load(Convert.FromBase64String(base64));
-    }
 
     public void Load(byte[] data)
     {
@@ -118,11 +103,8 @@ public partial class ZPackage
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
     public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
     public void Write(byte data) => m_writer.Write(data);
-    public void Write(sbyte data) => m_writer.Write(data);
     public void Write(char data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
-    public void Write(short data) => m_writer.Write(data);
-    public void Write(ushort data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
@@ -138,11 +120,8 @@ public partial class ZPackage
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
     public char ReadChar() => m_reader.ReadChar();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
@@ -161,8 +140,6 @@ public partial class ZPackage
         m_writer.Flush();
         return m_stream.ToArray();
     }
-
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public int Size()
     {
@@ -239,7 +216,6 @@ public partial struct ZDOID : IEquatable<ZDOID>
     public override int GetHashCode() => m_userID.GetHashCode() ^ (int)m_id;
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => m_userID + ":" + m_id;
 }
 
 /// <summary>The names of the values the world keeps on its objects, as hashes.</summary>
@@ -262,16 +238,12 @@ public partial class ZDO
     public ZDOID m_uid;
     private int m_prefab;
     private Vector3 m_position;
-    private Quaternion m_rotation = Quaternion.identity;
     private Vector2i m_sector;
-    private long m_owner;
 
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
 
     public ZDO(ZDOID id, Vector3 position)
     {
@@ -287,10 +259,6 @@ public partial class ZDO
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public Vector2i GetSector() => m_sector;
-    public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
-    public long GetOwner() => m_owner;
-    public void SetOwner(long uid) => m_owner = uid;
 
     public void SetPosition(Vector3 pos)
     {
@@ -306,27 +274,13 @@ public partial class ZDO
     public void Set(int hash, int value) => m_ints[hash] = value;
     public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
-    public void Set(int hash, string value) => m_strings[hash] = value ?? "";
-    public void Set(int hash, Vector3 value) => m_vecs[hash] = value;
-    public void Set(int hash, byte[] value) => m_bytes[hash] = value;
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
 }
 
@@ -352,8 +306,6 @@ public partial class ZDOMan
         m_objectsBySector = new List<ZDO>[width * width];
     }
 
-    public long GetSessionID() => m_sessionID;
-
     /// <summary>The sector's index in m_objectsBySector, -1 outside the grid.</summary>
     public int SectorToIndex(Vector2i s)
     {
@@ -366,7 +318,6 @@ public partial class ZDOMan
     {
         ZDO zdo = new ZDO(new ZDOID(m_sessionID, m_nextUid++), position);
         zdo.SetPrefab(prefabHash);
-        zdo.SetOwner(m_sessionID);
         m_objectsByID[zdo.m_uid] = zdo;
         AddToSector(zdo, zdo.GetSector());
         return zdo;
@@ -421,7 +372,6 @@ public partial class ZDOMan
 public partial class ZNetView : MonoBehaviour
 {
     private ZDO m_zdo;
-    private readonly Dictionary<int, Action<long>> m_functions = new Dictionary<int, Action<long>>();
 
     public ZDO GetZDO() => m_zdo;
     internal void SetZDO(ZDO zdo)
@@ -430,23 +380,6 @@ public partial class ZNetView : MonoBehaviour
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(zdo, this);
     }
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
-    public bool IsOwner() => IsValid() && ZDOMan.instance != null && m_zdo.GetOwner() == ZDOMan.instance.GetSessionID();
-    public void ClaimOwnership() { if (IsValid() && ZDOMan.instance != null) m_zdo.SetOwner(ZDOMan.instance.GetSessionID()); }
-
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
-
-    /// <summary>Runs the object's own handler for the call, as its owner receives it.</summary>
-    public void InvokeRPC(string method)
-    {
-        if (m_functions.TryGetValue(method.GetStableHashCode(), out Action<long> f))
-            f(ZNet.instance != null ? ZNet.instance.GetUID() : 0L);
-    }
-
-    public void Destroy()
-    {
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else Object.Destroy(gameObject);
-    }
 }
 
 /// <summary>The prefabs the world is built from, and the objects spawned from them.</summary>
@@ -509,9 +442,7 @@ public partial class ZNetScene : MonoBehaviour
         ZNetView view = go.GetComponent<ZNetView>() ?? go.AddComponent<ZNetView>();
         if (ZDOMan.instance != null)
         {
-            ZDO zdo = ZDOMan.instance.CreateNewZDO(position, prefab.name.GetStableHashCode());
-            zdo.SetRotation(rotation);
-            view.SetZDO(zdo);
+            view.SetZDO(ZDOMan.instance.CreateNewZDO(position, prefab.name.GetStableHashCode()));
         }
         return go;
     }
@@ -560,7 +491,6 @@ public partial class World
 
     public string GetRootPath() => Path.Combine(GameHost.SaveFolder, "worlds", m_name);
     public string GetMetaPath() => GetRootPath() + ".fwl";
-    public string GetDBPath() => GetRootPath() + ".db";
 
     /// <summary>The world of that name as saved before, or a new one.</summary>
     public static World LoadOrCreate(string name)
@@ -685,7 +615,6 @@ public partial class ZRoutedRpc
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
 
     private void Add(string name, Delegate f, params Type[] types)
     {

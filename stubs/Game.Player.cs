@@ -10,15 +10,6 @@ public partial class Character : MonoBehaviour
 
     /// <summary>Places' insides are built far above the world, so height alone tells them apart.</summary>
     public static bool InInterior(Vector3 position) => position.y > 3000f;
-    public bool InInterior() => InInterior(transform.position);
-
-    public virtual bool IsPlayer() => false;
-
-    public ZDOID GetZDOID()
-    {
-        ZNetView view = GetComponent<ZNetView>();
-        return view != null && view.GetZDO() != null ? view.GetZDO().m_uid : ZDOID.None;
-    }
 
     // The world's record of a character follows where it stands.
     protected virtual void LateUpdate()
@@ -37,31 +28,19 @@ public partial class Player : Humanoid
     private const int SaveVersion = 1;
 
     public static Player m_localPlayer;
-    private static readonly List<Player> s_players = new List<Player>();
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     private long m_playerID;
     private string m_playerName = "";
-    private bool m_spawned;
-
-    private void Awake() => s_players.Add(this);
 
     private void OnDestroy()
     {
-        s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    public static List<Player> GetAllPlayers()
-    {
-        s_players.RemoveAll(p => p == null);
-        return s_players;
-    }
-    public override bool IsPlayer() => true;
     public void SetLocalPlayer() => m_localPlayer = this;
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
-    public bool IsSpawned() => m_spawned;
 
     public void SetPlayerID(long playerID, string name)
     {
@@ -75,10 +54,7 @@ public partial class Player : Humanoid
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
-    public void OnSpawned(bool spawnValkyrie)
-    {
-        m_spawned = true;
-    }
+    public void OnSpawned(bool spawnValkyrie) { }
 
     /// <summary>The ship whose helm this player holds.</summary>
     public Ship GetControlledShip()
@@ -139,10 +115,6 @@ public partial class PlayerProfile
         m_filename = Path.Combine(GameHost.SaveFolder, "characters", name + ".fch");
         if (!Load()) m_playerID = new System.Random().NextInt64(1L, long.MaxValue);
     }
-
-    public string GetName() => m_playerName;
-    public long GetPlayerID() => m_playerID;
-    public string GetPath() => m_filename;
 
     public void SavePlayerData(Player player)
     {

@@ -69,7 +69,6 @@ public partial class ZoneSystem : MonoBehaviour
         public string m_prefabName = "";
         public GameObject m_prefab;
         public float m_exteriorRadius = 20f;
-        public float m_interiorRadius;
         public bool m_iconAlways;
         public bool m_iconPlaced;
         public int Hash => m_prefabName.GetStableHashCode();
@@ -82,10 +81,9 @@ public partial class ZoneSystem : MonoBehaviour
         public bool m_placed;
     }
 
-    /// <summary>A point's zone, and that zone's index in ZDOMan's sector list (uint.MaxValue off the grid).</summary>
+    /// <summary>A point's zone's index in ZDOMan's sector list (uint.MaxValue off the grid).</summary>
     public partial struct SectorIndex
     {
-        public Vector2i Zone;
         public uint Sector;
     }
 
@@ -101,9 +99,8 @@ public partial class ZoneSystem : MonoBehaviour
 
     public static SectorIndex GetSectorIndex(Vector3 point)
     {
-        Vector2i zone = GetZone(point);
-        int index = ZDOMan.instance != null ? ZDOMan.instance.SectorToIndex(zone) : -1;
-        return new SectorIndex { Zone = zone, Sector = unchecked((uint)index) };
+        int index = ZDOMan.instance != null ? ZDOMan.instance.SectorToIndex(GetZone(point)) : -1;
+        return new SectorIndex { Sector = unchecked((uint)index) };
     }
 
     public ZoneLocation GetLocation(string name) => GetLocation((name ?? "").GetStableHashCode());
@@ -142,7 +139,6 @@ public partial class Location : MonoBehaviour
 {
     public float m_exteriorRadius = 20f;
     public bool m_hasInterior;
-    public float m_interiorRadius;
 }
 
 /// <summary>Stands in the world for a location and spawns it from the location its ZDO names.</summary>
@@ -177,7 +173,6 @@ public partial class ObjectDB : MonoBehaviour
     }
 
     public GameObject GetItemPrefab(string name) => m_items.Find(i => i != null && i.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(i => i != null && i.name.GetStableHashCode() == hash);
 }
 
 public partial class ItemDrop : MonoBehaviour
@@ -186,46 +181,24 @@ public partial class ItemDrop : MonoBehaviour
 
     public partial class ItemData
     {
-        public enum ItemType { None, Material, Consumable, Trophy, Fish, Misc, Tool }
+        public enum ItemType { Material = 1, Fish = 4 }
 
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
-        public GameObject m_dropPrefab;
 
         public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
 
         public partial class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public Sprite[] m_icons = new Sprite[0];
-            public int m_maxStackSize = 1;
         }
-    }
-}
-
-/// <summary>What something drops: item prefabs with their stack sizes.</summary>
-public partial class DropTable
-{
-    public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-
-    public partial struct DropData
-    {
-        public GameObject m_item;
-        public int m_stackMin;
-        public int m_stackMax;
-        public float m_weight;
     }
 }
 
 public partial class HitData
 {
     public DamageTypes m_damage;
-    public Vector3 m_point;
-    public Vector3 m_dir;
     public int m_toolTier;
     public ZDOID m_attacker = ZDOID.None;
 
@@ -255,7 +228,6 @@ public partial class HitData
 public partial class Pickable : MonoBehaviour
 {
     public GameObject m_itemPrefab;
-    public int m_amount = 1;
     public float m_respawnTimeMinutes;
     private bool m_picked;
 
@@ -278,8 +250,6 @@ public partial class Pickable : MonoBehaviour
         return true;
     }
 
-    public bool GetPicked() => m_picked;
-
     private void Update()
     {
         ZNetView view = GetComponent<ZNetView>();
@@ -293,18 +263,15 @@ public partial class Pickable : MonoBehaviour
 /// <summary>A sapling: what it grows into.</summary>
 public partial class Plant : MonoBehaviour
 {
-    public string m_name = "";
     public GameObject[] m_grownPrefabs = new GameObject[0];
 }
 
 /// <summary>A rock of several parts, each with its own health; it is gone when every part is.</summary>
 public partial class MineRock5 : MonoBehaviour
 {
-    public string m_name = "";
     public float m_health = 100f;
     public int m_areaCount = 4;
     public int m_minToolTier;
-    public DropTable m_dropItems = new DropTable();
     private float[] m_areaHealth;
 
     /// <summary>The ZDO value that holds part i's health; the rock's health is what is left of all its parts.</summary>
@@ -360,11 +327,9 @@ public partial class MineRock5 : MonoBehaviour
 /// <summary>A rock of a few hit areas, each taking its share of the rock's health.</summary>
 public partial class MineRock : MonoBehaviour
 {
-    public string m_name = "";
     public float m_health = 100f;
     public int m_areaCount = 2;
     public int m_minToolTier;
-    public DropTable m_dropItems = new DropTable();
     private float[] m_areaHealth;
 
     public void Damage(HitData hit)
@@ -429,14 +394,11 @@ public partial class Piece : MonoBehaviour
         ZNetView view = GetComponent<ZNetView>();
         return view != null && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_creator) : 0L;
     }
-
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 }
 
 /// <summary>A stone that tells of a place and puts that place on the reader's map.</summary>
 public partial class RuneStone : MonoBehaviour
 {
-    public string m_name = "";
     public string m_text = "";
     public string m_locationName = "";
     public string m_pinName = "";
@@ -456,7 +418,6 @@ public partial class RuneStone : MonoBehaviour
 /// <summary>A guide stone that shows the way to one or more places.</summary>
 public partial class Vegvisir : MonoBehaviour
 {
-    public string m_name = "";
     public List<VegvisrLocation> m_locations = new List<VegvisrLocation>();
 
     public partial class VegvisrLocation
@@ -499,12 +460,6 @@ public partial class TeleportWorld : MonoBehaviour
         return view != null && view.IsValid() ? view.GetZDO().GetString(ZDOVars.s_tag) : "";
     }
 
-    public void SetText(string text)
-    {
-        ZNetView view = GetComponent<ZNetView>();
-        if (view != null && view.IsValid()) view.GetZDO().Set(ZDOVars.s_tag, text ?? "");
-    }
-
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
         if (hold) return false;
@@ -516,8 +471,6 @@ public partial class TeleportWorld : MonoBehaviour
 /// <summary>A chest: opening it marks it in use by the opener.</summary>
 public partial class Container : MonoBehaviour
 {
-    public string m_name = "";
-
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         ZNetView view = GetComponent<ZNetView>();
@@ -530,9 +483,6 @@ public partial class Container : MonoBehaviour
 /// <summary>A beehive: interacting takes the honey it holds.</summary>
 public partial class Beehive : MonoBehaviour
 {
-    public string m_name = "";
-    public GameObject m_honeyItem;
-
     public int GetHoneyLevel()
     {
         ZNetView view = GetComponent<ZNetView>();
@@ -551,8 +501,6 @@ public partial class Beehive : MonoBehaviour
 /// <summary>A door: interacting opens it when shut and shuts it when open.</summary>
 public partial class Door : MonoBehaviour
 {
-    public string m_name = "";
-
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         ZNetView view = GetComponent<ZNetView>();
@@ -583,31 +531,11 @@ public partial class Vagon : MonoBehaviour
 {
 }
 
-/// <summary>The sea serpent: hit enough, it leaves, which its own network call announces.</summary>
+/// <summary>The sea serpent: its own network call announces that it has left.</summary>
 public partial class Leviathan : MonoBehaviour
 {
-    public int m_hitsToLeave = 3;
-    private int m_hits;
-    private bool m_left;
-
-    private void Awake()
-    {
-        ZNetView view = GetComponent<ZNetView>();
-        if (view != null) view.Register("RPC_Left", RPC_Left);
-    }
-
-    public void OnHit()
-    {
-        if (m_left || ++m_hits < m_hitsToLeave) return;
-        ZNetView view = GetComponent<ZNetView>();
-        if (view != null) view.InvokeRPC("RPC_Left");
-    }
-
-    public bool HasLeft() => m_left;
-
     private void RPC_Left(long sender)
     {
-        m_left = true;
         ZNetView view = GetComponent<ZNetView>();
         if (view != null && view.IsValid()) view.GetZDO().Set("left", true);
     }

@@ -13,7 +13,7 @@ public partial class Piece
 /// <summary>A placed object that reshapes the ground around it; with m_paintCleared it paints it too.</summary>
 public partial class TerrainModifier : MonoBehaviour
 {
-    public enum PaintType { Dirt, Cultivate, Paved, Reset }
+    public enum PaintType { Dirt, Cultivate, Paved }
 
     public bool m_paintCleared = true;
     public PaintType m_paintType;

@@ -1,18 +1,14 @@
-// Stand-in for TextMesh Pro (TMPro): text components that keep their text and settings and measure it plainly,
-// and an input field whose events run their listeners. EngineHost.Type/Submit drive the field as a player would.
-using System;
+// Stand-in for TextMesh Pro (TMPro): text components that keep their text and settings, and an input field
+// whose events run their listeners. EngineHost.Type/Submit drive the field as a player would.
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions
-    {
-        TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, MidlineLeft, Midline, MidlineRight,
-    }
+    public enum TextAlignmentOptions { TopLeft, Center, MidlineLeft }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextOverflowModes { Ellipsis }
 
     public abstract partial class TMP_Text : MaskableGraphic
     {
@@ -22,17 +18,6 @@ namespace TMPro
         public float fontSize { get; set; } = 36f;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
-
-        /// <summary>Each character is taken as 0.6 of the font size wide; the widest line counts.</summary>
-        public float preferredWidth
-        {
-            get
-            {
-                int widest = 0;
-                foreach (string line in m_text.Split('\n')) widest = Math.Max(widest, line.Length);
-                return widest * fontSize * 0.6f;
-            }
-        }
     }
 
     public partial class TextMeshProUGUI : TMP_Text
@@ -41,7 +26,7 @@ namespace TMPro
 
     public partial class TMP_InputField : Selectable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine }
 
         public partial class OnChangeEvent : UnityEvent<string> { }
         public partial class SubmitEvent : UnityEvent<string> { }

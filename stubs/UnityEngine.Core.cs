@@ -18,7 +18,6 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
         public override int GetHashCode() => m_id;
         public override bool Equals(object other) => other is Object o && this == o;
-        public override string ToString() => $"{name} ({GetType().Name})";
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
         public static bool operator ==(Object a, Object b)
@@ -27,16 +26,13 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
 
         /// <summary>Destroys at the end of the current frame (or of the next one when called between frames).</summary>
         public static void Destroy(Object obj) { if (!IsNull(obj)) EngineHost.PendingDestroy.Add(obj); }
-        public static void DestroyImmediate(Object obj) => EngineHost.DestroyNow(obj);
     }
 
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public sealed partial class GameObject : Object
     {
@@ -44,7 +40,6 @@ namespace UnityEngine
         private bool m_active = true;
         private Transform m_transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] components)
         {
@@ -58,7 +53,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => m_active;
         public bool activeInHierarchy =>
@@ -101,7 +95,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_transform.GetComponent<T>();
-        public Component GetComponent(Type type) => m_transform.GetComponent(type);
         public T[] GetComponents<T>() => m_transform.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_transform.GetComponentsInChildren<T>(includeInactive);
@@ -280,8 +273,6 @@ namespace UnityEngine
     public static partial class Debug
     {
         public static void Log(object message) => System.Console.WriteLine(message);
-        public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => System.Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => System.Console.WriteLine("Exception: " + exception);
     }
 
@@ -290,7 +281,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float unscaledDeltaTime { get; internal set; } = 0.02f;
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
@@ -306,7 +296,6 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
         internal static Vector2 Scroll;
 
         public static Vector3 mousePosition { get; internal set; }
@@ -314,26 +303,12 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => Held.Contains(key) || Down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? Scroll.y : 0f;
     }
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Quote = 39, Comma = 44, Minus = 45, Period = 46, Slash = 47,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Semicolon = 59, Equals = 61, LeftBracket = 91, Backslash = 92, RightBracket = 93, BackQuote = 96,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadPeriod, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-        Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        None = 0, Tab = 9, Return = 13, Escape = 27, M = 109, F5 = 286,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, Mouse0 = 323,
     }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
         /// behaviour, then the objects destroyed during it are removed; Time advances by seconds.</summary>
         public static void Frame(float seconds = 0.02f)
         {
-            Time.unscaledDeltaTime = seconds;
             Time.deltaTime = seconds * Time.timeScale;
             Time.unscaledTime += seconds;
             Time.realtimeSinceStartup += seconds;
@@ -30,7 +29,6 @@ namespace UnityEngine
 
             FlushDestroyed();
             Input.Down.Clear();
-            Input.Up.Clear();
             Input.Scroll = Vector2.zero;
         }
 
@@ -42,26 +40,23 @@ namespace UnityEngine
             Objects.Clear();
             PendingDestroy.Clear();
             Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
-            Time.deltaTime = Time.unscaledDeltaTime = 0.02f;
+            Time.deltaTime = 0.02f;
             Time.timeScale = 1f;
             Input.Held.Clear();
             Input.Down.Clear();
-            Input.Up.Clear();
             Input.Scroll = Vector2.zero;
             Input.mousePosition = Vector3.zero;
             RenderTexture.active = null;
         }
 
-        /// <summary>A tap: GetKeyDown, GetKey and then GetKeyUp are true until the end of the next frame.</summary>
-        public static void PressKey(KeyCode key) { Input.Down.Add(key); Input.Up.Add(key); }
+        /// <summary>A tap: GetKeyDown and GetKey are true until the end of the next frame.</summary>
+        public static void PressKey(KeyCode key) => Input.Down.Add(key);
         public static void HoldKey(KeyCode key, bool held)
         {
             if (held && Input.Held.Add(key)) Input.Down.Add(key);
-            else if (!held && Input.Held.Remove(key)) Input.Up.Add(key);
+            else if (!held) Input.Held.Remove(key);
         }
         public static void SetMouse(Vector3 position) => Input.mousePosition = position;
-        public static void ClickMouse(int button) => PressKey(KeyCode.Mouse0 + button);
-        public static void HoldMouse(int button, bool held) => HoldKey(KeyCode.Mouse0 + button, held);
         public static void Scroll(float amount) => Input.Scroll = new Vector2(0f, amount);
 
         private static List<MonoBehaviour> Running()

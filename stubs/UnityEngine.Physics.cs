@@ -1,7 +1,6 @@
 // Stand-in for Unity's physics (UnityEngine): box colliders on named layers and ray casts against them, plus a
 // Rigidbody that keeps its velocity. No simulation runs.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -9,7 +8,6 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
     }
@@ -17,9 +15,6 @@ namespace UnityEngine
     public partial struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public float distance { get; set; }
-        public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public abstract partial class Collider : Component
@@ -43,16 +38,13 @@ namespace UnityEngine
 
     public partial struct LayerMask
     {
-        // Layers 0-5 are the engine's own; a host names its layers with EngineHost.NameLayer.
+        // Layers 0-5 are the engine's own.
         internal static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        internal static readonly Dictionary<int, string> Extra = new Dictionary<int, string>();
 
         public static int NameToLayer(string layerName)
         {
             int i = Array.IndexOf(Names, layerName);
-            if (i >= 0 && layerName != "") return i;
-            foreach (KeyValuePair<int, string> kv in Extra) if (kv.Value == layerName) return kv.Key;
-            return -1;
+            return i >= 0 && layerName != "" ? i : -1;
         }
 
         public static int GetMask(params string[] layerNames)
@@ -80,7 +72,7 @@ namespace UnityEngine
                 if (Enters(c.bounds, origin, direction, out float d) && d <= maxDistance && d < best)
                 {
                     best = d;
-                    hitInfo = new RaycastHit { point = origin + direction * d, distance = d, collider = c };
+                    hitInfo = new RaycastHit { point = origin + direction * d };
                 }
             }
             return best <= maxDistance;
@@ -105,11 +97,5 @@ namespace UnityEngine
             distance = near;
             return near <= far;
         }
-    }
-
-    public static partial class EngineHost
-    {
-        /// <summary>Names a layer (6-31) as the host game's project settings would.</summary>
-        public static void NameLayer(int layer, string name) => LayerMask.Extra[layer] = name;
     }
 }

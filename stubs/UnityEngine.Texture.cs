@@ -10,10 +10,10 @@ namespace UnityEngine
         public UnityException(string message) : base(message) { }
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { RGBA32 = 4, RFloat = 18 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RFloat = 14 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public partial class Texture : Object
     {
@@ -30,13 +30,11 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             this.width = width;
             this.height = height;
             m_pixels = new Color[width * height];
         }
 
-        public TextureFormat format { get; }
         /// <summary>False for a texture whose pixels the engine keeps on the GPU only: reads and writes then throw.</summary>
         public bool isReadable { get; set; } = true;
 
@@ -72,21 +70,12 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = color;
         }
 
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            return (Color[])m_pixels.Clone();
-        }
-
         public void SetPixels(Color[] colors)
         {
             CheckReadable();
             if (colors.Length != m_pixels.Length) throw new UnityException("SetPixels: array size does not match the texture.");
             Array.Copy(colors, m_pixels, colors.Length);
         }
-
-        public Color32[] GetPixels32() => Array.ConvertAll(GetPixels(), c => (Color32)c);
-        public void SetPixels32(Color32[] colors) => SetPixels(Array.ConvertAll(colors, c => (Color)c));
 
         /// <summary>Uploads the pixels to the GPU: nothing to do without one.</summary>
         public void Apply() { }
@@ -98,13 +87,9 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
-        public int depth { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public RenderTextureFormat format { get; set; }
         public static RenderTexture active { get; set; }
         public bool IsCreated() => true;
         public bool Create() => true;
@@ -113,12 +98,7 @@ namespace UnityEngine
 
     public partial class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height) };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
     public partial class Shader : Object
@@ -135,9 +115,8 @@ namespace UnityEngine
 
     public partial class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
 
-        public Shader shader { get; set; }
         /// <summary>Readies the GPU to draw with this material: nothing to do without one.</summary>
         public bool SetPass(int pass) => true;
         public void SetInt(string name, int value) { }
@@ -167,6 +146,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CullMode { Off, Front, Back }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off }
 }

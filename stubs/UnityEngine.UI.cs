@@ -14,8 +14,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> m_listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_listeners.Remove(call);
-        public void RemoveAllListeners() => m_listeners.Clear();
         public void Invoke() { foreach (UnityAction call in m_listeners.ToArray()) call(); }
     }
 
@@ -23,8 +21,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> m_listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => m_listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_listeners.Remove(call);
-        public void RemoveAllListeners() => m_listeners.Clear();
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in m_listeners.ToArray()) call(arg0); }
     }
 }
@@ -37,12 +33,11 @@ namespace UnityEngine.EventSystems
 
     public partial class PointerEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0, Right = 1 }
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public GameObject pointerDrag { get; set; }
     }
 
     public interface IEventSystemHandler { }
@@ -54,31 +49,6 @@ namespace UnityEngine.EventSystems
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-
-    public partial class EventSystem : UIBehaviour
-    {
-        private static EventSystem s_current;
-        private GameObject m_selected;
-
-        public static EventSystem current
-        {
-            get => s_current != null ? s_current : s_current = EngineHost.FindAll<EventSystem>(false).Find(e => e.enabled);
-            set => s_current = value;
-        }
-
-        public GameObject currentSelectedGameObject => m_selected;
-        public void SetSelectedGameObject(GameObject selected) => m_selected = selected;
-
-        /// <summary>True while the mouse is over an active UI graphic that takes raycasts.</summary>
-        public bool IsPointerOverGameObject()
-        {
-            foreach (UI.Graphic g in EngineHost.FindAll<UI.Graphic>(false))
-                if (g.raycastTarget && g.enabled &&
-                    RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, Input.mousePosition, null))
-                    return true;
-            return false;
-        }
-    }
 }
 
 namespace UnityEngine.UI
@@ -88,7 +58,6 @@ namespace UnityEngine.UI
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
         public void SetVerticesDirty() { }
     }
 
@@ -98,11 +67,7 @@ namespace UnityEngine.UI
 
     public partial class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public float fillAmount { get; set; } = 1f;
         public bool preserveAspect { get; set; }
     }
 
@@ -122,7 +87,7 @@ namespace UnityEngine.UI
 
     public partial class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
 
         public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
@@ -173,7 +138,6 @@ namespace UnityEngine
         public static void Drag(GameObject target, Vector2 delta)
         {
             PointerEventData data = Pointer(target, 0);
-            data.pointerDrag = target;
             foreach (IBeginDragHandler h in target.GetComponents<IBeginDragHandler>()) h.OnBeginDrag(data);
             data.delta = delta;
             data.position += delta;
