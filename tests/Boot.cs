@@ -16,7 +16,7 @@ namespace TheGreatestMap.Tests
         internal static string ConfigRoot;
         internal static StringWriter Output;
 
-        internal static Player Game(string configRoot = null, string cfgText = null)
+        internal static Player Game(string configRoot = null, string cfgText = null, bool server = true)
         {
             // Each boot applies the patches afresh, so the previous boot's are taken off first.
             new Harmony(TheGreatestMapMod.Guid).UnpatchAll(TheGreatestMapMod.Guid);
@@ -29,7 +29,7 @@ namespace TheGreatestMap.Tests
             if (cfgText != null) File.WriteAllText(Path.Combine(ConfigRoot, TheGreatestMapMod.Guid + ".cfg"), cfgText);
             BepInEx.Bootstrap.Chainloader.LoadPlugins(ConfigRoot, typeof(TheGreatestMapMod).Assembly);
 
-            GameHost.StartGame("World", true);
+            GameHost.StartGame("World", server);
             EngineHost.Frame();
             Player player = GameHost.SpawnPlayer("Tester", Vector3.zero);
             Frames(5);

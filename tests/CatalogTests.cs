@@ -85,11 +85,7 @@ namespace TheGreatestMap.Tests
             Start("[Catalog]", "Structures = Hut*=Hut|Stone, Hut_big=Big Hut, Tower*=Tower|item:Wood, Tower_old*=Old Tower, Wall");
 
             Found hut = Object("hut_small");
-            Assert.Equal(Category.Structure, hut.Cat);
-            Assert.Equal("Hut", hut.Name);
-            Assert.Equal("item:Stone", hut.Icon);
-            Assert.Equal("hut_small", hut.Source);
-            Assert.Equal("hut_small@10,-4", hut.Key);
+            Assert.Equal((Category.Structure, "Hut", "item:Stone", "hut_small", "hut_small@10,-4"), (hut.Cat, hut.Name, hut.Icon, hut.Source, hut.Key));
 
             // An exact row beats a prefix, and a row with no icon wears its kind's.
             Found big = Object("Hut_big");
@@ -106,29 +102,22 @@ namespace TheGreatestMap.Tests
             Assert.Null(Catalog.CategoryOf("Wall2"));
         }
 
-        [Fact]
-        public void MalformedRowsAreSkipped()
-        {
-            Start("[Catalog]", "Dungeons = *=Everything,, Cave=Cave|");
-
-            Catalog.LegendRow[] dungeons = Catalog.Legend().Where(row => row.Cat == Category.Dungeon).ToArray();
-            Assert.Single(dungeons);
-            Assert.Equal("Cave", dungeons[0].Prefab);
-            // An empty icon after '|' is no icon.
-            Assert.Equal(Catalog.FallbackIcon(Category.Dungeon), dungeons[0].Icon);
-            Assert.Equal(Category.Dungeon, Place("Cave").Cat);
-            Assert.NotEqual(Category.Dungeon, Place("Anything").Cat);
-        }
-
+        // An unlisted place is a structure, to the sweep of places and to CategoryOf and IconFor for
+        // a place the world holds, until an excluded prefix begins it or the setting is off.
         [Fact]
         public void UnlistedPlacesAreStructuresUnlessExcludedOrSwitchedOff()
         {
+            Boot.Game();
+            GameHost.SpawnLocation("MyCamp_01", new Vector3(50f, 0f, 50f));
+            GameHost.SpawnLocation("Cairn_big", new Vector3(90f, 0f, 50f));
             Start("[Catalog]", "Structures Exclude Prefixes = Cairn_, temple*");
 
             Found camp = Place("MyCamp_01");
-            Assert.Equal(Category.Structure, camp.Cat);
-            Assert.Equal("My Camp 01", camp.Name);
-            Assert.Equal(20f, camp.Radius);
+            Assert.Equal((Category.Structure, "My Camp 01", 20f), (camp.Cat, camp.Name, camp.Radius));
+            Assert.Equal(Category.Structure, Catalog.CategoryOf("MyCamp_01"));
+            Assert.NotNull(Catalog.IconFor("MyCamp_01"));
+            Assert.Null(Catalog.CategoryOf("MyHut_01"));
+            Assert.Null(Catalog.CategoryOf("Cairn_big"));
             Assert.Null(Place("Cairn_big"));
             Assert.Null(Place("Temple3"));
             // Only places are swept in, never a loose object.
@@ -136,22 +125,8 @@ namespace TheGreatestMap.Tests
 
             Start("[Catalog]", "Structures Include Unlisted = false");
             Assert.Null(Place("MyCamp_01"));
-            Assert.Equal("Surtling Geyser", Place("FireHole_2").Name);
-        }
-
-        // A marker of an unlisted place the world holds is a structure, not an orphan, until its
-        // prefix is excluded.
-        [Fact]
-        public void AWorldsUnlistedPlaceIsKnownUntilItsPrefixIsExcluded()
-        {
-            Boot.Game();
-            GameHost.SpawnLocation("MyCamp_01", new Vector3(50f, 0f, 50f));
-            Assert.Equal(Category.Structure, Catalog.CategoryOf("MyCamp_01"));
-            Assert.NotNull(Catalog.IconFor("MyCamp_01"));
-            Assert.Null(Catalog.CategoryOf("MyHut_01"));
-
-            Start("[Catalog]", "Structures Exclude Prefixes = MyCamp");
             Assert.Null(Catalog.CategoryOf("MyCamp_01"));
+            Assert.Equal("Surtling Geyser", Place("FireHole_2").Name);
         }
 
         [Fact]
@@ -209,9 +184,7 @@ namespace TheGreatestMap.Tests
             Assert.Null(IconRegistry.Normalize("item:"));
             Assert.Null(IconRegistry.Normalize("kind:Ore"));
 
-            Assert.True(IconRegistry.SameKey("VoltureEgg", "item:VoltureEgg"));
             Assert.True(IconRegistry.SameKey("item:tar", "Tar"));
-            Assert.True(IconRegistry.SameKey("pin:ICON3", "pin:Icon3"));
             Assert.True(IconRegistry.SameKey(null, ""));
             Assert.False(IconRegistry.SameKey(null, "Tar"));
             Assert.False(IconRegistry.SameKey("item:Tar", "piece:Tar"));

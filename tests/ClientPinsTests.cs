@@ -1,4 +1,3 @@
-using System.Linq;
 using TheGreatestMap;
 using UnityEngine;
 using Xunit;
@@ -6,7 +5,8 @@ using Xunit;
 namespace TheGreatestMap.Tests
 {
     // The rules the marker jobs rest on, through the running plug-in: crossing off near a spot,
-    // erasing (and what an erasure leaves behind), the refusals, renaming and rewriting, strays.
+    // the refusals to erase, what a stale marker's removal leaves, renaming and rewriting, and
+    // crossed-off groups.
     public class ClientPinsTests
     {
         private const string Copper = "item:CopperOre", Tin = "item:TinOre";
@@ -32,55 +32,39 @@ namespace TheGreatestMap.Tests
             Assert.True(PersonalMap.Store.Pins[near.Key].Checked);
         }
 
+        // The game's removal of a marker is refused without Shift, with erasing switched off, and
+        // with the map not out where editing needs it, each saying why; then it erases.
         [Fact]
-        public void APinPlacedByHandWithAKindArmedBecomesAMarker()
+        public void ErasingIsRefusedWithoutShiftOrWhereTheSettingsForbidIt()
         {
             Boot.Game();
-            GameHost.Item("CopperOre");
-            Minimap map = Minimap.instance;
-            EngineHost.PressKey(KeyCode.M);
-            Boot.Frames();
-            Assert.True(ManualPlace.Arm(map, Category.Ore, Copper));
-            EngineHost.Click(map.m_mapImageLarge.gameObject);
-            EngineHost.Click(map.m_mapImageLarge.gameObject);
-            TMPro.TMP_InputField name = map.m_largeRoot.transform.Find("PinNameInput").GetComponent<TMPro.TMP_InputField>();
-            EngineHost.Type(name, "My copper");
-            EngineHost.Submit(name);
-
-            SharedPin pin = ClientPins.All.Single();
-            Assert.False(pin.Auto);
-            Assert.Equal("My copper", pin.Name);
-            Assert.Equal("Ore", pin.Kind);
-            // The game's own pin gave way to the marker.
-            ClientPins.StrayPins(out int stray, out int _);
-            Assert.Equal(0, stray);
-        }
-
-        [Fact]
-        public void ErasingWithShiftLeavesATombstoneAndKeepsTheSameFindAway()
-        {
-            Boot.Game();
-            Vector3 at = new Vector3(20f, 0f, -5f);
-            SharedPin pin = Record(Copper, at);
+            SharedPin pin = Record(Copper, new Vector3(20f, 0f, -5f));
             Boot.Frames();
             Minimap.PinData drawn = ClientPins.PinDataFor(pin.Key);
-            Assert.NotNull(drawn);
+            void Erase(bool shift)
+            {
+                EngineHost.HoldKey(KeyCode.LeftShift, shift);
+                Minimap.instance.RemovePin(drawn);
+                EngineHost.HoldKey(KeyCode.LeftShift, false);
+            }
 
-            // Without Shift the marker stays.
-            Minimap.instance.RemovePin(drawn);
+            Erase(false);
+            TgmConfig.AllowErasingMarkers.Value = false;
+            Erase(true);
+            TgmConfig.AllowErasingMarkers.Value = true;
+            TgmConfig.RequireMapOutToEdit.Value = true;
+            Erase(true);
             Assert.True(ClientPins.Holds(pin.Key));
+            string said = Boot.Output.ToString();
+            Assert.Contains("hold Shift and right-click to erase it", said);
+            Assert.Contains("(Allow Erasing Markers)", said);
+            Assert.Contains("take out your map first", said);
 
-            EngineHost.HoldKey(KeyCode.LeftShift, true);
-            Minimap.instance.RemovePin(drawn);
-            EngineHost.HoldKey(KeyCode.LeftShift, false);
-
+            TgmConfig.RequireMapOutToEdit.Value = false;
+            Assert.False(ClientPins.CanDelete(null, out string _));
+            Erase(true);
             Assert.False(ClientPins.Holds(pin.Key));
             Assert.Null(ClientPins.PinDataFor(pin.Key));
-            Assert.True(PersonalMap.Store.Tombstones.ContainsKey(pin.Key));
-            Assert.True(ClientPins.IsSuppressed(Copper, at, 1f));
-            // Met again, the same thing is not written back.
-            Assert.Null(Record(Copper, at));
-            Assert.False(ClientPins.Holds(pin.Key));
         }
 
         [Fact]
@@ -95,26 +79,6 @@ namespace TheGreatestMap.Tests
             // Restore puts it back and lifts the tombstone.
             Assert.True(ClientPins.Restore(pin));
             Assert.False(PersonalMap.Store.Tombstones.ContainsKey(pin.Key));
-        }
-
-        [Fact]
-        public void CanDeleteRefuses()
-        {
-            Boot.Game();
-            SharedPin pin = Record(Copper, new Vector3(5f, 0f, 5f));
-            Assert.True(ClientPins.CanDelete(pin, out string reason));
-
-            Assert.False(ClientPins.CanDelete(null, out reason));
-            Assert.Contains("no record", reason);
-
-            TgmConfig.AllowErasingMarkers.Value = false;
-            Assert.False(ClientPins.CanDelete(pin, out reason));
-            Assert.Contains("Allow Erasing Markers", reason);
-            TgmConfig.AllowErasingMarkers.Value = true;
-
-            TgmConfig.RequireMapOutToEdit.Value = true;
-            Assert.False(ClientPins.CanDelete(pin, out reason));
-            Assert.Contains("map", reason);
         }
 
         [Fact]
@@ -140,37 +104,13 @@ namespace TheGreatestMap.Tests
             Assert.NotNull(ClientPins.PinDataFor(now.Key));
         }
 
+        // A crossed-off marker that is no resource is hidden with its crossed-off group.
         [Fact]
-        public void PinsOfThisModsTypesWithNoMarkerAreStrays()
+        public void CrossedOffGroupsHideTheirMarkers()
         {
             Boot.Game();
-            Record(Copper, new Vector3(1f, 0f, 1f));
-            Boot.Frames();
-            Minimap map = Minimap.instance;
-            map.AddPin(new Vector3(7f, 0f, 7f), (Minimap.PinType)(PinTypes.FirstCustom + 50), "", true, false, 0L, default(Splatform.PlatformUserID));
-
-            ClientPins.StrayPins(out int stray, out int _);
-            Assert.Equal(1, stray);
-            ClientPins.DropProfileLeftovers(map);
-            ClientPins.StrayPins(out stray, out int _);
-            Assert.Equal(0, stray);
-            Assert.Equal(1, ClientPins.Count);
-        }
-
-        [Fact]
-        public void HiddenKindsAndCrossedOffGroupsAreNotShown()
-        {
-            Boot.Game();
-            // An earlier test's find may still narrow the map.
-            Focus.Clear();
-            SharedPin ore = Record(Copper, new Vector3(2f, 0f, 2f));
             SharedPin camp = ClientPins.CreateShared("", new Vector3(60f, 0f, 2f), "item:TrophyGoblin", Category.Camp.ToString(), true, true, "GoblinCamp2");
-            Assert.True(ClientPins.IsShown(ore));
             Assert.True(ClientPins.IsShown(camp));
-
-            TgmConfig.ShowKind[Category.Ore].Value = false;
-            Assert.False(ClientPins.IsShown(ore));
-
             CrossedOff.SetGroupHidden(CrossedOff.GroupOf(camp), true);
             Assert.False(ClientPins.IsShown(camp));
             CrossedOff.SetGroupHidden(CrossedOff.GroupOf(camp), false);

@@ -116,7 +116,10 @@ namespace TheGreatestMap.Tests
             EngineHost.Submit(NameInput);
             Boot.Frames(2);
             Assert.Equal(7, ClientPins.Count);
-            Assert.Contains(ClientPins.All, p => p.Name == "Big tin" && ClientPins.KindOf(p) == Category.Ore);
+            Assert.Contains(ClientPins.All, p => p.Name == "Big tin" && !p.Auto && ClientPins.KindOf(p) == Category.Ore);
+            // The game's own pin gave way to the marker.
+            ClientPins.StrayPins(out int stray, out int _);
+            Assert.Equal(0, stray);
         }
 
         [Fact]

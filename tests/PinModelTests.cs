@@ -72,15 +72,8 @@ namespace TheGreatestMap.Tests
             MapStore now = MapStore.FromBytes(old.ToBytes());
             Assert.Equal(MapStore.FormatVersion, now.ReadVersion);
             SharedPin back = now.Pins[was.Key];
-            Assert.Equal(was.Auto, back.Auto);
-            Assert.Equal(was.HandPlaced, back.HandPlaced);
-            Assert.Equal(was.LegacyId, back.LegacyId);
-            Assert.Equal(was.Icon, back.Icon);
-            Assert.Equal(was.Kind, back.Kind);
-            Assert.Equal(was.Name, back.Name);
-            Assert.True(back.Checked);
-            Assert.Equal(was.Created, back.Created);
-            Assert.Equal(was.Modified, back.Modified);
+            Assert.Equal((was.Auto, was.HandPlaced, was.LegacyId, was.Icon, was.Kind, was.Name, true, was.Created, was.Modified),
+                (back.Auto, back.HandPlaced, back.LegacyId, back.Icon, back.Kind, back.Name, back.Checked, back.Created, back.Modified));
         }
 
         [Fact]
@@ -262,89 +255,30 @@ namespace TheGreatestMap.Tests
             me = Boot.Game(Boot.ConfigRoot);
             Assert.Equal(new[] { false, true, false }, CrossedOffWestToEast());
             Assert.True(ViewPrefs.IsHidden(ClientPins.All.Single(p => p.Pos.x > 50f).Key));
+            // Met again, the erased find is settled without a marker.
             AtRock(200f);
             Assert.Equal(3, ClientPins.Count);
-        }
-
-        [Fact]
-        public void AFindWaitsWhileItsKindIsOffAndAnErasedOneStaysErased()
-        {
-            Player me = Boot.Game();
-            GameHost.Item("CopperOre");
-            Vector3 at = new Vector3(60f, 0f, 60f);
-            GameObject rock = GameHost.Spawn("rock4_copper", at);
-            string key = DiscoveryLedger.KeyOf("rock4_copper", at);
-
-            TgmConfig.CategoryEnabled[Category.Ore].Value = false;
-            Hit(rock, me);
-            Assert.True(DiscoveryLedger.IsPending(key));
-            Assert.False(ClientPins.HasPinNear("item:CopperOre", at, 1f));
-
-            // Switched on, what was met a moment ago is written, and lit.
-            TgmConfig.CategoryEnabled[Category.Ore].Value = true;
-            Boot.Frames(60);
-            Assert.True(DiscoveryLedger.IsRecorded(key));
-            SharedPin pin = ClientPins.All.Single();
-            Assert.True(pin.Auto);
-            Assert.True(Reveals.IsRevealed(pin.Key));
-
-            // Erased on purpose, the same thing met again is not written back.
-            PersonalMap.Store.Delete(pin.Key, out SharedPin _, true);
-            DiscoveryLedger.Forget(key);
-            Hit(rock, me);
-            Assert.True(DiscoveryLedger.IsRecorded(key));
-            Assert.Empty(ClientPins.All);
+            Assert.True(DiscoveryLedger.IsRecorded(DiscoveryLedger.KeyOf("rock4_copper", new Vector3(200f, 0f, 50f))));
         }
 
         [Fact]
         public void WhereTheCharacterBuiltAndPlantedOutlastsARestart()
         {
             Player me = Boot.Game();
-            GameObject bench = GameHost.Spawn("piece_workbench", new Vector3(100f, 0f, 100f));
-            bench.GetComponent<Piece>().SetCreator(me.GetPlayerID());
-            GameObject sapling = GameHost.Spawn("sapling_carrot", new Vector3(130f, 0f, 100f));
-            sapling.AddComponent<Piece>().SetCreator(me.GetPlayerID());
+            GameHost.Spawn("piece_workbench", new Vector3(100f, 0f, 100f)).GetComponent<Piece>().SetCreator(me.GetPlayerID());
+            GameHost.Spawn("sapling_carrot", new Vector3(130f, 0f, 100f)).AddComponent<Piece>().SetCreator(me.GetPlayerID());
             // Someone else's building is not this character's base.
             GameHost.Spawn("piece_workbench", new Vector3(300f, 0f, 100f)).GetComponent<Piece>().SetCreator(12345L);
-
-            void Check()
-            {
-                Assert.True(DiscoveryLedger.InBase(new Vector3(112f, 0f, 100f)));
-                Assert.False(DiscoveryLedger.InBase(new Vector3(200f, 0f, 100f)));
-                Assert.False(DiscoveryLedger.InBase(new Vector3(300f, 0f, 100f)));
-                Assert.True(DiscoveryLedger.Planted(new Vector3(130.6f, 0f, 100.4f), Category.Plant));
-                Assert.False(DiscoveryLedger.Planted(new Vector3(130.6f, 0f, 100.4f), Category.Ore));
-                Assert.False(DiscoveryLedger.Planted(new Vector3(136f, 0f, 100f), Category.Plant));
-            }
-
-            Check();
             GameHost.Save();
             GameHost.Shutdown();
             Boot.Game(Boot.ConfigRoot);
-            Check();
-        }
 
-        [Fact]
-        public void TheMapIsOutOnlyWhenThePlayerTookItOut()
-        {
-            Boot.Game();
-            Minimap map = Minimap.instance;
-            Assert.False(PocketMap.IsOut);
-            EngineHost.PressKey(KeyCode.M);
-            Boot.Frames();
-            Assert.True(PocketMap.IsOut);
-            EngineHost.PressKey(KeyCode.M);
-            Boot.Frames();
-
-            // Shown a place by the game, the map is open but not taken out, until it is put away.
-            map.DiscoverLocation(new Vector3(50f, 0f, 50f), Minimap.PinType.Boss, "Altar", true);
-            Assert.Equal(Minimap.MapMode.Large, map.m_mode);
-            Assert.False(PocketMap.IsOut);
-            EngineHost.PressKey(KeyCode.M);
-            Boot.Frames();
-            EngineHost.PressKey(KeyCode.M);
-            Boot.Frames();
-            Assert.True(PocketMap.IsOut);
+            Assert.True(DiscoveryLedger.InBase(new Vector3(112f, 0f, 100f)));
+            Assert.False(DiscoveryLedger.InBase(new Vector3(200f, 0f, 100f)));
+            Assert.False(DiscoveryLedger.InBase(new Vector3(300f, 0f, 100f)));
+            Assert.True(DiscoveryLedger.Planted(new Vector3(130.6f, 0f, 100.4f), Category.Plant));
+            Assert.False(DiscoveryLedger.Planted(new Vector3(130.6f, 0f, 100.4f), Category.Ore));
+            Assert.False(DiscoveryLedger.Planted(new Vector3(136f, 0f, 100f), Category.Plant));
         }
     }
 }

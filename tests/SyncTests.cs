@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -68,9 +67,11 @@ namespace TheGreatestMap.Tests
             Assert.Null(ClientPins.PinDataFor(theirs.Key));
             Assert.Null(ClientPins.CreateShared("", at, Copper, Category.Ore.ToString(), true, false, "rock4_copper"));
 
-            // The server saves, restarts and still has what it was given.
+            // The server saves, restarts and still has what it was given, though this player's own
+            // map, which could hand it back, is gone.
             GameHost.Save();
             GameHost.Shutdown();
+            File.Delete(Path.Combine(Progress.Folder, PersonalMap.Label));
             Boot.Game(Boot.ConfigRoot);
             Assert.True(PinStore.Store.Tombstones.ContainsKey(theirs.Key));
             Assert.Single(PinStore.Store.Suppressions);
@@ -176,16 +177,7 @@ namespace TheGreatestMap.Tests
         public void AClientWhoseServerLacksThePluginKeepsItsMarkersOnItsOwnMapAndTheTable()
         {
             // Started as a client: nobody answers the plug-in's question.
-            new Harmony(TheGreatestMapMod.Guid).UnpatchAll(TheGreatestMapMod.Guid);
-            EngineHost.Reset();
-            Boot.Output = new StringWriter();
-            System.Console.SetOut(Boot.Output);
-            Boot.ConfigRoot = Path.Combine(Path.GetTempPath(), "tgm-tests", Guid.NewGuid().ToString("N"));
-            BepInEx.Bootstrap.Chainloader.LoadPlugins(Boot.ConfigRoot, typeof(TheGreatestMapMod).Assembly);
-            GameHost.StartGame("World", false);
-            Boot.Frames();
-            GameHost.SpawnPlayer("Tester", Vector3.zero);
-            Boot.Frames(5);
+            Boot.Game(server: false);
 
             Assert.False(TheGreatestMapMod.ServerHasThisMod);
             Assert.False(SyncEngine.Instant);
