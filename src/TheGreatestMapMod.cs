@@ -24,7 +24,7 @@ namespace TheGreatestMap
             if (MessageHud.instance != null)
                 MessageHud.instance.ShowMessage(flag ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft, text);
             else if (Log != null)
-                Log.LogInfo(text);
+                Log.LogInfo("[TheGreatestMap] " + text);
         }
 
         private void Awake()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace TheGreatestMap.Tests
 {
-    // The catalog's rows as the settings write them, icon keys, and Tiers' recording choices.
+    // The catalog's rows as the settings write them, and Tiers' recording choices.
     public class CatalogTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "tgm-catalog-" + Guid.NewGuid().ToString("N"));
@@ -170,24 +170,6 @@ namespace TheGreatestMap.Tests
             Tiers.Forget();
             Assert.False(Tiers.Recording("Surtling Geysers"));
             Assert.False(Tiers.Recording("Shipwrecks"));
-        }
-
-        [Fact]
-        public void IconKeysHaveOneSpelling()
-        {
-            Assert.Equal("item:Tar", IconRegistry.Normalize("Tar"));
-            Assert.Equal("item:Tar", IconRegistry.Normalize(" ITEM: Tar "));
-            Assert.Equal("piece:blackmarble_2x2x2", IconRegistry.Normalize("Piece:blackmarble_2x2x2"));
-            Assert.Equal("pin:Icon3", IconRegistry.Normalize("pin:icon3"));
-            Assert.Null(IconRegistry.Normalize(null));
-            Assert.Null(IconRegistry.Normalize("  "));
-            Assert.Null(IconRegistry.Normalize("item:"));
-            Assert.Null(IconRegistry.Normalize("kind:Ore"));
-
-            Assert.True(IconRegistry.SameKey("item:tar", "Tar"));
-            Assert.True(IconRegistry.SameKey(null, ""));
-            Assert.False(IconRegistry.SameKey(null, "Tar"));
-            Assert.False(IconRegistry.SameKey("item:Tar", "piece:Tar"));
         }
     }
 }

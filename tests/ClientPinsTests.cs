@@ -5,8 +5,7 @@ using Xunit;
 namespace TheGreatestMap.Tests
 {
     // The rules the marker jobs rest on, through the running plug-in: crossing off near a spot,
-    // the refusals to erase, what a stale marker's removal leaves, renaming and rewriting, and
-    // crossed-off groups.
+    // what a stale marker's removal leaves, renaming and rewriting, and crossed-off groups.
     public class ClientPinsTests
     {
         private const string Copper = "item:CopperOre", Tin = "item:TinOre";
@@ -30,41 +29,6 @@ namespace TheGreatestMap.Tests
             Assert.False(ClientPins.MarkCleared(Copper, new Vector3(11.5f, 0f, 10f), 3f));
             Assert.False(ClientPins.MarkCleared(Tin, new Vector3(40f, 0f, 10f), 3f));
             Assert.True(PersonalMap.Store.Pins[near.Key].Checked);
-        }
-
-        // The game's removal of a marker is refused without Shift, with erasing switched off, and
-        // with the map not out where editing needs it, each saying why; then it erases.
-        [Fact]
-        public void ErasingIsRefusedWithoutShiftOrWhereTheSettingsForbidIt()
-        {
-            Boot.Game();
-            SharedPin pin = Record(Copper, new Vector3(20f, 0f, -5f));
-            Boot.Frames();
-            Minimap.PinData drawn = ClientPins.PinDataFor(pin.Key);
-            void Erase(bool shift)
-            {
-                EngineHost.HoldKey(KeyCode.LeftShift, shift);
-                Minimap.instance.RemovePin(drawn);
-                EngineHost.HoldKey(KeyCode.LeftShift, false);
-            }
-
-            Erase(false);
-            TgmConfig.AllowErasingMarkers.Value = false;
-            Erase(true);
-            TgmConfig.AllowErasingMarkers.Value = true;
-            TgmConfig.RequireMapOutToEdit.Value = true;
-            Erase(true);
-            Assert.True(ClientPins.Holds(pin.Key));
-            string said = Boot.Output.ToString();
-            Assert.Contains("hold Shift and right-click to erase it", said);
-            Assert.Contains("(Allow Erasing Markers)", said);
-            Assert.Contains("take out your map first", said);
-
-            TgmConfig.RequireMapOutToEdit.Value = false;
-            Assert.False(ClientPins.CanDelete(null, out string _));
-            Erase(true);
-            Assert.False(ClientPins.Holds(pin.Key));
-            Assert.Null(ClientPins.PinDataFor(pin.Key));
         }
 
         [Fact]

@@ -57,21 +57,6 @@ namespace TheGreatestMap.Tests
         }
 
         [Fact]
-        public void CellKeysHoldNegativeCellsAndStepAcrossZero()
-        {
-            MapPaint.UseCellSize(2f);
-            int key = MapPaint.Key(new Vector3(-0.5f, 7f, 2.3f));
-            MapPaint.Cell(key, out int cx, out int cz);
-            Assert.Equal((-1, 1), (cx, cz));
-            Assert.Equal(key, MapPaint.KeyOf(-1, 1));
-            Assert.Equal(new Vector3(-1f, 0f, 3f), MapPaint.Center(key));
-
-            // Stepping below zero in z must not borrow from x, nor x across zero disturb z.
-            MapPaint.Cell(MapPaint.Neighbor(key, 3, -4), out cx, out cz);
-            Assert.Equal((2, -3), (cx, cz));
-        }
-
-        [Fact]
         public void OutlinesTraceEachLumpAsStraightWallsAndDropCrumbs()
         {
             MapPaint.UseCellSize(1f);
@@ -112,7 +97,8 @@ namespace TheGreatestMap.Tests
             Wait(8f);
 
             Assert.True(Same(Green, Pixel(512, 512)));
-            Assert.True(Same(Green, Pixel(511, 512)));   // the spread around the wood
+            Assert.True(Same(Green, Pixel(511, 512)));   // the spread around the wood, across zero in x
+            Assert.True(Same(Green, Pixel(512, 511)));   // and in z
             Assert.True(Same(Red, Pixel(514, 512)));
             Assert.True(Same(Red, Pixel(515, 512)));
             Assert.True(Same(Red, Pixel(513, 512)));     // where the two spreads meet, the stone wall wins

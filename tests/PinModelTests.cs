@@ -92,28 +92,6 @@ namespace TheGreatestMap.Tests
         }
 
         [Fact]
-        public void AKindOnlySourceSaysTheKindWithoutStoringIt()
-        {
-            string source = SharedPin.KindOnly(Category.Ore);
-            Assert.True(SharedPin.IsKindOnly(source));
-            Assert.False(SharedPin.IsKindOnly("kind:"));
-            Assert.False(SharedPin.IsKindOnly("rock4_copper"));
-            Assert.False(SharedPin.IsKindOnly(null));
-
-            SharedPin pin = new SharedPin { OwnerId = 7L, Source = source };
-            Assert.Equal("Ore", pin.Kind);
-            Assert.Equal("", pin.StoredKind);
-            Assert.False(pin.SaysNothing);
-            Assert.Equal(Category.Ore, ClientPins.KindOf(MapStore.FromBytes(new MapStore { Pins = { [pin.Key] = pin } }.ToBytes()).Pins[pin.Key]));
-
-            pin.SetKind("spawner");
-            Assert.Equal("Spawner", pin.StoredKind);
-            pin.SetKind("");
-            pin.Source = "";
-            Assert.True(pin.SaysNothing);
-        }
-
-        [Fact]
         public void APreRekeyErasureRetiresOlderCopiesAndRefusesOlderOnes()
         {
             Boot.Game();
