@@ -2,6 +2,8 @@
 // file of what stands where, as the stand-in for the game's own generated world. One a line:
 //   <prefab> <x> <z>            an object standing there (on the ground)
 //   location <prefab> <x> <z>   a place the world generator put down there
+//   item <name>                 an item the game has (in ObjectDB, with a blank icon)
+//   piece <name>                a building piece the game has (a prefab with its blank icon), not placed
 // A rune stone's line may end with the location its stone tells of: "RuneStone_Boars 40 40 Crypt2".
 // Blank lines and lines starting with '#' are skipped.
 using System;
@@ -24,6 +26,8 @@ public static partial class GameHost
         {
             string[] w = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (w.Length == 0 || w[0].StartsWith("#", StringComparison.Ordinal)) continue;
+            if (w[0] == "item" && w.Length == 2) { Item(w[1]); continue; }
+            if (w[0] == "piece" && w.Length == 2) { Prefab(w[1]); continue; }
             int at = w[0] == "location" ? 1 : 0;
             if (w.Length < at + 3 || !float.TryParse(w[at + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
                 || !float.TryParse(w[at + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
