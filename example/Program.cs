@@ -5,7 +5,8 @@
 //   dotnet run --project example -- [config folder] [--host PORT | --connect 127.0.0.1:PORT | --dedicated PORT]
 //                                   [--world FILE]
 //
-// --world reads what stands where from a small text file into the world (GameHost.LoadWorld).
+// --world reads what stands where from a small text file into the world (GameHost.LoadWorld); a
+// client takes only the prefabs and items it names, as the server's world is the server's.
 // --host serves the world to other processes on 127.0.0.1:PORT with a local player; --dedicated
 // does the same with none; --connect joins such a server as a client with a local player. With
 // any of them the frames go on while input waits, so the other end's calls are answered.
@@ -33,9 +34,9 @@ internal static class Program
         else
         {
             GameHost.StartGame("World", true);
-            if (world >= 0) GameHost.LoadWorld(args[world + 1]);
             if (mode == "--host" || mode == "--dedicated") GameHost.Host(int.Parse(where), mode == "--dedicated");
         }
+        if (world >= 0) GameHost.LoadWorld(args[world + 1]);
         EngineHost.Frame();
         if (mode != "--dedicated") GameHost.SpawnPlayer("Player", Vector3.zero);
         for (int i = 0; i < 10; i++) EngineHost.Frame();

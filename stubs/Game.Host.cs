@@ -107,7 +107,8 @@ public static partial class GameHost
         else if (n.StartsWith("minerock")) yield return typeof(MineRock);
         else if (n.StartsWith("rock")) yield return typeof(Destructible);
         if (n.StartsWith("piece_") || n.StartsWith("wood_") || n.StartsWith("stone_") || n.StartsWith("iron")
-            || n.StartsWith("blackmarble") || n.StartsWith("darkwood_") || n.StartsWith("portal"))
+            || n.StartsWith("blackmarble") || n.StartsWith("darkwood_") || n.StartsWith("portal")
+            || n == "karve" || n == "raft" || n.EndsWith("ship") || n == "cart")
             yield return typeof(Piece);
         if (n.StartsWith("portal")) yield return typeof(TeleportWorld);
         if (n.StartsWith("sapling_")) yield return typeof(Plant);

@@ -5,7 +5,8 @@
 //   item <name>                 an item the game has (in ObjectDB, with a blank icon)
 //   piece <name>                a building piece the game has (a prefab with its blank icon), not placed
 // A rune stone's line may end with the location its stone tells of: "RuneStone_Boars 40 40 Crypt2".
-// Blank lines and lines starting with '#' are skipped.
+// Blank lines and lines starting with '#' are skipped. A client makes the prefabs and items the file names, and
+// places nothing: what stands where is the server's.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -43,7 +44,8 @@ public static partial class GameHost
             if (stone != null && w.Length > 3) stone.m_locationName = stone.m_pinName = w[3];
             place.Add(() => Spawn(name, pos));
         }
-        Root("World file", typeof(WorldFile)).GetComponent<WorldFile>().m_place = place;
+        // A client's game has the prefabs and items too, but what stands where is the server's.
+        if (ZNet.instance.IsServer()) Root("World file", typeof(WorldFile)).GetComponent<WorldFile>().m_place = place;
     }
 }
 
