@@ -516,11 +516,13 @@ public partial class Ship : MonoBehaviour
 {
     private static readonly List<Ship> s_ships = new List<Ship>();
 
-    public List<Player> m_players = new List<Player>();
+    // Each ship's own, as the game's is: not copied from the prefab when one is spawned.
+    public readonly List<Player> m_players = new List<Player>();
     public Player m_controller;
 
-    private void Awake() => s_ships.Add(this);
-    private void OnDestroy() => s_ships.Remove(this);
+    // Only a ship in the world counts, not its inactive prefab.
+    private void OnEnable() => s_ships.Add(this);
+    private void OnDisable() => s_ships.Remove(this);
 
     public static List<Ship> GetAllShips() => s_ships;
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
