@@ -201,21 +201,20 @@ namespace TheGreatestMap
         }
 
         // The kind the catalog lists the prefab under, recorded or not; null when it lists it nowhere.
-        // A place no list names is a structure while Structures Include Unlisted takes it in.
         internal static Category? CategoryOf(string prefab)
         {
             LegendRow row = Match(prefab);
-            return row != null ? row.Cat : UnlistedPlace(prefab) ? Category.Structure : (Category?)null;
+            return row != null ? row.Cat : (Category?)null;
         }
 
         internal static string IconFor(string prefab)
         {
             LegendRow row = Match(prefab);
-            if (row == null && UnlistedPlace(prefab)) return IconRegistry.Normalize(FallbackIcon(Category.Structure));
             return row != null ? IconRegistry.Normalize(row.Icon) : null;
         }
 
-        private static bool UnlistedPlace(string prefab)
+        // A place the world holds that no list names, while Structures Include Unlisted takes it in.
+        internal static bool UnlistedPlace(string prefab)
         {
             return !string.IsNullOrEmpty(prefab) && !LeftOut(prefab) && ZoneSystem.instance != null
                 && ZoneSystem.instance.GetLocation(prefab) != null;

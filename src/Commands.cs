@@ -134,7 +134,7 @@ namespace TheGreatestMap
             bool confirm = Confirmed(words);
             string source = string.Join(" ", words);
             if (source.Length == 0) return Say("Name the source: tgm_scrub <source> confirm. tgm_identify orphans lists them.");
-            if (Catalog.CategoryOf(source) != null || source == "Manual" || source.StartsWith("kind:", StringComparison.OrdinalIgnoreCase))
+            if (Catalog.CategoryOf(source) != null || Catalog.UnlistedPlace(source) || source == "Manual" || source.StartsWith("kind:", StringComparison.OrdinalIgnoreCase))
             {
                 return Say("The catalog still names " + source + ", so its markers are not orphans; nothing was erased.");
             }

@@ -161,7 +161,8 @@ namespace TheGreatestMap
 
         /// <summary>
         /// Orphans are auto pins whose source is neither empty, "Manual" nor "kind:", and which
-        /// Catalog.CategoryOf no longer knows. When both flags are set, strip wins over erase.
+        /// Catalog.CategoryOf no longer knows nor is an unlisted place the world holds. When both
+        /// flags are set, strip wins over erase.
         /// </summary>
         internal static List<string> Orphans(bool erase, bool strip = false)
         {
@@ -180,7 +181,7 @@ namespace TheGreatestMap
                 {
                     continue;
                 }
-                if (Catalog.CategoryOf(source) != null)
+                if (Catalog.CategoryOf(source) != null || Catalog.UnlistedPlace(source))
                 {
                     continue;
                 }

@@ -102,8 +102,8 @@ namespace TheGreatestMap.Tests
             Assert.Null(Catalog.CategoryOf("Wall2"));
         }
 
-        // An unlisted place is a structure, to the sweep of places and to CategoryOf and IconFor for
-        // a place the world holds, until an excluded prefix begins it or the setting is off.
+        // An unlisted place the world holds is a structure to the sweep of places, though no list
+        // gives it a kind, until an excluded prefix begins it or the setting is off.
         [Fact]
         public void UnlistedPlacesAreStructuresUnlessExcludedOrSwitchedOff()
         {
@@ -114,10 +114,10 @@ namespace TheGreatestMap.Tests
 
             Found camp = Place("MyCamp_01");
             Assert.Equal((Category.Structure, "My Camp 01", 20f), (camp.Cat, camp.Name, camp.Radius));
-            Assert.Equal(Category.Structure, Catalog.CategoryOf("MyCamp_01"));
-            Assert.NotNull(Catalog.IconFor("MyCamp_01"));
-            Assert.Null(Catalog.CategoryOf("MyHut_01"));
-            Assert.Null(Catalog.CategoryOf("Cairn_big"));
+            Assert.Null(Catalog.CategoryOf("MyCamp_01"));
+            Assert.True(Catalog.UnlistedPlace("MyCamp_01"));
+            Assert.False(Catalog.UnlistedPlace("MyHut_01"));
+            Assert.False(Catalog.UnlistedPlace("Cairn_big"));
             Assert.Null(Place("Cairn_big"));
             Assert.Null(Place("Temple3"));
             // Only places are swept in, never a loose object.
@@ -125,7 +125,7 @@ namespace TheGreatestMap.Tests
 
             Start("[Catalog]", "Structures Include Unlisted = false");
             Assert.Null(Place("MyCamp_01"));
-            Assert.Null(Catalog.CategoryOf("MyCamp_01"));
+            Assert.False(Catalog.UnlistedPlace("MyCamp_01"));
             Assert.Equal("Surtling Geyser", Place("FireHole_2").Name);
         }
 

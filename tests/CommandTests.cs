@@ -1,3 +1,4 @@
+using System.Linq;
 using TheGreatestMap;
 using UnityEngine;
 using Xunit;
@@ -49,6 +50,21 @@ namespace TheGreatestMap.Tests
             Assert.Contains("3 marker(s) lifted", Type("tgm_undo confirm"));
             Assert.Equal(0, ClientPins.Count);
             Assert.Contains("Nothing to undo", Type("tgm_undo"));
+        }
+
+        // The altar is a place no list names: the sweep flags it, its marker is no orphan, and the
+        // game's boss pin there is drawn with the boss altars' icon, not the structures'.
+        [Fact]
+        public void AnUnlistedPlaceIsSweptInIsNoOrphanAndItsBossMarkWearsTheBossIcon()
+        {
+            World();
+            Minimap.instance.DiscoverLocation(new Vector3(300f, 0f, -200f), Minimap.PinType.Boss, "Eikthyr", true);
+            EngineHost.Frame(3f);
+            Assert.Equal("item:TrophyEikthyr", Assert.Single(OwnMarks.Marks).Icon);
+
+            Assert.Contains("Eikthyrnir", Type("tgm_survey places").Split('\n').Single(l => l.Contains("<- UNLISTED, swept in")));
+            Type("tgm_survey all apply");
+            Assert.Contains("Every recorded marker", Type("tgm_identify orphans"));
         }
 
         [Fact]
