@@ -89,6 +89,8 @@ namespace TheGreatestMap
             }
             _wantAll = _wantCompare = false;
             Watch();
+            // Asked for before this map goes, so the answer is the server's own record alone.
+            Pull(everything);
             if (everything || !_synced)
             {
                 _synced = true;
@@ -97,7 +99,6 @@ namespace TheGreatestMap
                 PinNetwork.Push(PersonalMap.Store, true);
             }
             else PushChanges();
-            Pull(everything);
             if (compare) Compare();
         }
 

@@ -14,7 +14,7 @@ namespace TheGreatestMap.Tests
         private static readonly Vector3 Spot = new Vector3(10.004f, 31.5f, -7.996f);
 
         // One pin as formats 1 to 7 wrote it, dx metres east of Spot.
-        private static void OldPin(ZPackage pkg, int version, bool auto, float dx = 0f)
+        private static void OldPin(ZPackage pkg, int version, bool auto, float dx = 0f, string source = "rock4_copper")
         {
             pkg.Write(42L);
             pkg.Write((int)Minimap.PinType.Icon3);
@@ -24,22 +24,22 @@ namespace TheGreatestMap.Tests
             pkg.Write(true);
             pkg.Write(auto);
             pkg.Write(Modified);
-            if (version >= 3) { pkg.Write("rock4_copper"); pkg.Write("Ann"); }
+            if (version >= 3) { pkg.Write(source); pkg.Write("Ann"); }
             if (version >= 4) pkg.Write(Created);
             if (version >= 7) pkg.Write("Ore");
         }
 
         // A whole store of pins a metre apart in an older format, with its pre-rekey erasures (4 and 5).
-        private static byte[] OldStore(int version, bool auto, string erased = null, long erasedAt = 0, int pins = 1)
+        private static byte[] OldStore(int version, bool auto, string erased = null, long erasedAt = 0, int pins = 1, string source = "rock4_copper", float dx = 0f)
         {
             ZPackage pkg = new ZPackage();
             pkg.Write(version);
             pkg.Write(pins);
             for (int i = 0; i < pins; i++)
             {
-                if (version < 5) { OldPin(pkg, version, auto, i); continue; }
+                if (version < 5) { OldPin(pkg, version, auto, i + dx, source); continue; }
                 ZPackage one = new ZPackage();
-                OldPin(one, version, auto, i);
+                OldPin(one, version, auto, i + dx, source);
                 pkg.Write(one.GetArray());
             }
             if (version >= 4)
@@ -136,6 +136,23 @@ namespace TheGreatestMap.Tests
             Assert.Single(PersonalMap.Store.Tombstones);
             Assert.True(File.Exists(Path.Combine(root, "TheGreatestMap", "backups", "Tester.World.format7.pins.bin")));
             Assert.Equal(MapStore.FormatVersion, MapStore.FromBytes(File.ReadAllBytes(file)).ReadVersion);
+        }
+
+        // A world's map of format 6 records a player's hand-placed pin without its source (a hair
+        // west of where the player's copy snaps, so that copy, were it in the answer, would come
+        // last); at the player's first start their copy is written as the record says, once.
+        [Fact]
+        public void AnOldWorldMapsRecordRewritesTheHandPlacedPinItVouchesFor()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "tgm-tests", System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "saves", "worlds"));
+            File.WriteAllBytes(Path.Combine(root, "saves", "worlds", "World.pins.bin"), OldStore(6, false, source: "", dx: -0.008f));
+            Directory.CreateDirectory(Path.Combine(root, "TheGreatestMap"));
+            File.WriteAllBytes(Path.Combine(root, "TheGreatestMap", "Tester.World.pins"), MapStore.FromBytes(OldStore(7, false)).ToBytes());
+
+            Boot.Game(root);
+            Assert.Contains("Wrote 1 hand-placed marker(s)", Boot.Output.ToString());
+            Assert.Equal(new PinKey(42L, Spot, ""), ClientPins.All.Single().Key);
         }
 
         private static void Hit(GameObject target, Player by, float damage = 1f)
