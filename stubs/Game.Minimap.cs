@@ -504,7 +504,12 @@ public partial class Minimap : MonoBehaviour
     private void Update()
     {
         if (ZInput.GetKeyDown(KeyCode.M) && !InTextInput()) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
-        else if (ZInput.GetKeyDown(KeyCode.Escape) && InTextInput()) HidePinTextInput();
+        else if (ZInput.GetKeyDown(KeyCode.Escape) && InTextInput())
+        {
+            // Escape lets go of the pin being named; the prompt still ends through OnPinTextEntered, with no pin.
+            HidePinTextInput();
+            OnPinTextEntered("");
+        }
         else if (ZInput.GetKeyDown(KeyCode.Escape) && m_mode == MapMode.Large) SetMapMode(MapMode.Small);
 
         // The wheel zooms the large map in and out.

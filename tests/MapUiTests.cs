@@ -250,16 +250,18 @@ namespace TheGreatestMap.Tests
             Assert.NotEqual(zoom, Minimap.instance.m_mapImageLarge.uvRect);
         }
 
+        private static void RightClick(SharedPin pin)
+        {
+            EngineHost.SetMouse(RectTransformUtility.WorldToScreenPoint(null, ClientPins.PinDataFor(pin.Key).m_uiElement.position));
+            Press(MapImage, 1);
+        }
+
+        private static Transform Menu() => Large.Find("TGM_MarkerMenu");
+
         [Fact]
         public void RightClickOnAMarkerOpensItsMenuAndShiftErasesOnlyWhereAllowed()
         {
             List<SharedPin> pins = World();
-            void RightClick(SharedPin pin)
-            {
-                EngineHost.SetMouse(RectTransformUtility.WorldToScreenPoint(null, ClientPins.PinDataFor(pin.Key).m_uiElement.position));
-                Press(MapImage, 1);
-            }
-            Transform Menu() => Large.Find("TGM_MarkerMenu");
 
             RightClick(pins[0]);
             Press(Row("Rename", Menu()));
@@ -300,6 +302,31 @@ namespace TheGreatestMap.Tests
             EngineHost.HoldKey(KeyCode.LeftShift, false);
             Assert.Equal(5, ClientPins.Count);
             Assert.False(ClientPins.Holds(pins[1].Key));
+        }
+
+        // A rename given up with Escape leaves the marker as it was, and the next pin placed by
+        // hand becomes a marker of its own with the name typed for it.
+        [Fact]
+        public void AnEscapedRenameLeavesTheMarkerAndTheNextPinPlacedIsItsOwn()
+        {
+            List<SharedPin> pins = World();
+            RightClick(pins[0]);
+            Press(Row("Rename", Menu()));
+            EngineHost.Type(NameInput, "Not this");
+            EngineHost.PressKey(KeyCode.Escape);
+            Boot.Frames();
+
+            OpenList();
+            Press(On("Deposits", "+"));
+            EngineHost.SetMouse(new Vector3(1200f, 300f, 0f));
+            EngineHost.Click(MapImage);
+            Boot.Frames();
+            EngineHost.Click(MapImage);
+            EngineHost.Type(NameInput, "Big tin");
+            EngineHost.Submit(NameInput);
+            Boot.Frames(2);
+            Assert.Equal("", ClientPins.All.Single(p => p.Key.Equals(pins[0].Key)).Name);
+            Assert.Single(ClientPins.All, p => p.Name == "Big tin" && !p.Auto);
         }
 
         [Fact]
