@@ -214,7 +214,9 @@ namespace TheGreatestMap
                 return Say((name.Length == 0 ? "No copy of this map has been taken" : "No copy called \"" + name + "\"")
                     + ", so nothing was put back. tgm_backups lists them.");
             }
-            MapStore back = MapStore.FromBytes(File.ReadAllBytes(found));
+            MapStore back;
+            try { back = MapStore.FromBytes(File.ReadAllBytes(found)); }
+            catch (Exception e) { return Say(Path.GetFileName(found) + " could not be read (" + e.Message + "), so nothing was put back."); }
             string saved = MapBackup.Snapshot(PersonalMap.Label, "tgm_restore", PersonalMap.Store.ToBytes());
             // Made as edits, erasures and markers written now, so they go to the server as any edit does
             // and the world's map does not hand the old ones back at the next sync.

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using TheGreatestMap;
 using UnityEngine;
@@ -117,6 +118,21 @@ namespace TheGreatestMap.Tests
             // And the map as it was before the restore was copied aside in its turn.
             Type("tgm_restore");
             Assert.Equal(3, ClientPins.Count);
+        }
+
+        // A map that could not be read at the start was kept aside; put back, it is refused.
+        [Fact]
+        public void RestoreOfACopyThatCannotBeReadPutsNothingBack()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "tgm-tests", System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "TheGreatestMap"));
+            File.WriteAllBytes(Path.Combine(root, "TheGreatestMap", "Tester.World.pins"), new byte[] { 8, 0, 0, 0, 5 });
+            Boot.Game(root);
+            SharedPin kept = Marker("SunkenCrypt4", 150f);
+
+            Assert.Contains(".unreadable.", Type("tgm_backups"));
+            Assert.Contains("could not be read", Type("tgm_restore"));
+            Assert.Equal(kept.Key, Assert.Single(ClientPins.All).Key);
         }
 
         [Fact]
