@@ -73,6 +73,19 @@ namespace TheGreatestMap.Tests
 
         private static TMP_InputField NameInput => Large.GetComponentsInChildren<TMP_InputField>().First(f => f.name == "PinNameInput");
 
+        // "+" on the deposits in the open list, then a double-click on the map and a name for the pin.
+        private static void PlaceDeposit(string name)
+        {
+            Press(On("Deposits", "+"));
+            EngineHost.SetMouse(new Vector3(1200f, 300f, 0f));
+            EngineHost.Click(MapImage);
+            Boot.Frames();
+            EngineHost.Click(MapImage);
+            EngineHost.Type(NameInput, name);
+            EngineHost.Submit(NameInput);
+            Boot.Frames(2);
+        }
+
         [Fact]
         public void TheListsSwitchesOnlyPingDoneFoldAndPlaceByHand()
         {
@@ -106,15 +119,8 @@ namespace TheGreatestMap.Tests
             Press(Row("Resources").transform.Find("Twisty").gameObject);
 
             // "+" arms the deposit and puts the list away; the next double-click places one, named.
-            Press(On("Deposits", "+"));
+            PlaceDeposit("Big tin");
             Assert.False(KindMenu.IsOpen);
-            EngineHost.SetMouse(new Vector3(1200f, 300f, 0f));
-            EngineHost.Click(MapImage);
-            Boot.Frames();
-            EngineHost.Click(MapImage);
-            EngineHost.Type(NameInput, "Big tin");
-            EngineHost.Submit(NameInput);
-            Boot.Frames(2);
             Assert.Equal(7, ClientPins.Count);
             Assert.Contains(ClientPins.All, p => p.Name == "Big tin" && !p.Auto && ClientPins.KindOf(p) == Category.Ore);
             // The game's own pin gave way to the marker.
@@ -317,14 +323,7 @@ namespace TheGreatestMap.Tests
             Boot.Frames();
 
             OpenList();
-            Press(On("Deposits", "+"));
-            EngineHost.SetMouse(new Vector3(1200f, 300f, 0f));
-            EngineHost.Click(MapImage);
-            Boot.Frames();
-            EngineHost.Click(MapImage);
-            EngineHost.Type(NameInput, "Big tin");
-            EngineHost.Submit(NameInput);
-            Boot.Frames(2);
+            PlaceDeposit("Big tin");
             Assert.Equal("", ClientPins.All.Single(p => p.Key.Equals(pins[0].Key)).Name);
             Assert.Single(ClientPins.All, p => p.Name == "Big tin" && !p.Auto);
         }
