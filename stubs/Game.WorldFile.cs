@@ -44,7 +44,6 @@ public static partial class GameHost
             if (stone != null && w.Length > 3) stone.m_locationName = stone.m_pinName = w[3];
             place.Add(() => Spawn(name, pos));
         }
-        // A client's game has the prefabs and items too, but what stands where is the server's.
         if (ZNet.instance.IsServer()) Root("World file", typeof(WorldFile)).GetComponent<WorldFile>().m_place = place;
     }
 }
