@@ -408,9 +408,7 @@ namespace TheGreatestMap
                 return;
             }
 
-            // Recount has to run before AddPlaceTypes. AddPlaceTypes adds the lit hand-placed
-            // marks into _shownByIcon after Recount has emptied it; in the other order those
-            // counts would be wiped.
+            // Recount fills the shown counts, the lit hand-placed marks' among them.
             Recount();
 
             _types = new Dictionary<Category, List<Focus.TypeCount>>();
@@ -815,14 +813,6 @@ namespace TheGreatestMap
                     list.Add(type);
                 }
                 type.Count++;
-
-                // Lit marks are added into the per-type shown counts that Recount has just filled.
-                if (OwnMarks.Lit(mark))
-                {
-                    string key = Focus.TypeKey(kind, mark.Icon);
-                    _shownByIcon.TryGetValue(key, out int shown);
-                    _shownByIcon[key] = shown + 1;
-                }
             }
 
             foreach (KeyValuePair<Category, List<Focus.TypeCount>> pair in placed)
@@ -1017,8 +1007,8 @@ namespace TheGreatestMap
             foreach (Focus.TypeCount type in PlantTypes(half))
             {
                 total += type.Count;
-                // Shown counts are keyed by kind and icon together, the same key that Recount and
-                // AddPlaceTypes write.
+                // Shown counts are keyed by kind and icon together, the same key that Recount
+                // writes.
                 _shownByIcon.TryGetValue(Focus.TypeKey(type.Kind, type.Icon), out int lit);
                 shown += lit;
             }
@@ -2267,6 +2257,16 @@ namespace TheGreatestMap
                     _doneByIcon.TryGetValue(icon, out int doneByIcon);
                     _doneByIcon[icon] = doneByIcon + 1;
                 }
+            }
+
+            // Lit hand-placed marks count as shown under their kind and icon, as AddPlaceTypes
+            // lists them.
+            foreach (OwnMarks.Mark mark in OwnMarks.Marks)
+            {
+                if (string.IsNullOrEmpty(mark.Icon) || !OwnMarks.Lit(mark)) continue;
+                string key = Focus.TypeKey(mark.Cat, mark.Icon);
+                _shownByIcon.TryGetValue(key, out int shown);
+                _shownByIcon[key] = shown + 1;
             }
         }
 

@@ -90,6 +90,8 @@ namespace TheGreatestMap.Tests
         public void TheListsSwitchesOnlyPingDoneFoldAndPlaceByHand()
         {
             List<SharedPin> pins = World();
+            Minimap.instance.DiscoverLocation(new Vector3(300f, 0f, -200f), Minimap.PinType.Boss, "Eikthyr", true);
+            EngineHost.Frame(3f);
             OpenList();
             Assert.True(KindMenu.IsOpen);
 
@@ -117,6 +119,9 @@ namespace TheGreatestMap.Tests
             Press(Row("Resources").transform.Find("Twisty").gameObject);
             Assert.DoesNotContain(Labels(), l => l.StartsWith("Deposits"));
             Press(Row("Resources").transform.Find("Twisty").gameObject);
+            // The boss altar the game marks is lit, and its row counts it so after the list repaints.
+            Press(Row("Boss Altars").transform.Find("Twisty").gameObject);
+            Assert.Equal("Eikthyr (1)", Label(Row("Eikthyr")));
 
             // "+" arms the deposit and puts the list away; the next double-click places one, named.
             PlaceDeposit("Big tin");
