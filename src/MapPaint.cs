@@ -151,9 +151,10 @@ namespace TheGreatestMap
 
             CellSize = meters;
             // Keys are grid indices in CellSize steps, so every stored key means a different place
-            // once the size changes. The cells are dropped, not converted.
+            // once the size changes. The cells are dropped, not converted; the painted pixels stay
+            // on record, so the next paint puts the game's own back.
             _cells.Clear();
-            Forget();
+            MapHighRes.Forget();
             _dirty = true;
         }
 
@@ -831,10 +832,14 @@ namespace TheGreatestMap
                 {
                     Color32 fill = color32ByKind[(byte)pair.Value];
                     Color32 shown;
-                    // A pixel already showing this RGB is skipped, with no write and no forest or
-                    // height change.
+                    // A pixel already showing this RGB is not written again. Its land is lifted
+                    // again only where Paint Over Water has put it back.
                     if (_shown.TryGetValue(pair.Key, out shown) && Same(shown, fill))
                     {
+                        if (overWater && LiftAboveWater(height, pair.Key, pair.Key % size, pair.Key / size, waterLine))
+                        {
+                            heightChanged = true;
+                        }
                         continue;
                     }
                     int x = pair.Key % size;

@@ -90,6 +90,9 @@ namespace TheGreatestMap.Tests
             Color32[] before = { Pixel(511, 512), Pixel(512, 512), Pixel(513, 512), Pixel(514, 512), Pixel(515, 512), Pixel(516, 512) };
             Build(player, "wood_floor", Piece.MaterialType.Wood, new Vector3(0.2f, 0f, 0.2f));
             Build(player, "stone_wall", Piece.MaterialType.Stone, new Vector3(24.2f, 0f, 0.2f));
+            // A dock out at sea, 5500 m east: its ground is lifted above the water while Paint Over Water is on.
+            Build(player, "wood_dock", Piece.MaterialType.Wood, new Vector3(5500.2f, 0f, 0.2f));
+            Texture2D heights = (Texture2D)HarmonyLib.AccessTools.Field(typeof(Minimap), "m_heightTexture").GetValue(Minimap.instance);
             // A paved road paints the ground within its radius, 120 m west.
             GameHost.Prefab("paved_road").AddComponent<TerrainModifier>().m_paintType = TerrainModifier.PaintType.Paved;
             GameHost.Prefab("paved_road").AddComponent<Piece>();
@@ -104,11 +107,24 @@ namespace TheGreatestMap.Tests
             Assert.True(Same(Red, Pixel(513, 512)));     // where the two spreads meet, the stone wall wins
             Assert.True(Same(before[5], Pixel(516, 512)));  // two pixels out is past the spread
             Assert.True(Same(MapPaint.ColorFor(BuiltKind.Paved), Pixel(502, 512)));
+            Assert.Equal(31f, heights.GetPixel(970, 512).r);
+            TgmConfig.PaintOverWater.Value = false;
+            Wait(2f);
+            Assert.Equal(10f, heights.GetPixel(970, 512).r);
+            TgmConfig.PaintOverWater.Value = true;
+            Wait(2f);
+            Assert.Equal(31f, heights.GetPixel(970, 512).r);
 
             // A colour changed in the settings repaints.
             TgmConfig.StoneColor.Value = new Color(0f, 0f, 1f, 1f);
             Wait(2f);
             Assert.True(Same(new Color32(0, 0, 255, 255), Pixel(514, 512)));
+
+            // Another cell size paints afresh and still knows the game's own pixels.
+            TgmConfig.PaintDetailMeters.Value = 4f;
+            Wait(8f);
+            Assert.Equal(4f, MapPaint.CellSize);
+            Assert.True(Same(Green, Pixel(512, 512)));
 
             // Show Player Developments off puts the game's own pixels back.
             TgmConfig.ShowMapPaint.Value = false;
