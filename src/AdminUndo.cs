@@ -70,8 +70,12 @@ namespace TheGreatestMap
             {
                 Directory.CreateDirectory(Folder);
                 // Tool name made file-safe, then the local time to the second in invariant digits,
-                // e.g. a tool named "a/b" gives "a_b." followed by the stamp and ".undo".
-                string path = Path.Combine(Folder, Clean(entry.Tool) + "." + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".undo");
+                // e.g. a tool named "a/b" gives "a_b." followed by the stamp and ".undo". A second
+                // run within the same second, or one beside an undone record's erased markers,
+                // takes "-2" after the stamp, and so on.
+                string stamp = Clean(entry.Tool) + "." + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
+                string path = Path.Combine(Folder, stamp + ".undo");
+                for (int n = 2; File.Exists(path) || File.Exists(Beside(path)); n++) path = Path.Combine(Folder, stamp + "-" + n + ".undo");
                 using (StreamWriter w = new StreamWriter(path, false))
                 {
                     w.WriteLine("tool\t" + entry.Tool);

@@ -118,7 +118,10 @@ namespace TheGreatestMap
             try
             {
                 Directory.CreateDirectory(Folder);
-                string path = Path.Combine(Folder, $"{Clean(label)}.{Clean(why)}.{DateTime.Now:yyyyMMdd-HHmmss}.pins.bin");
+                string stamp = $"{Clean(label)}.{Clean(why)}.{DateTime.Now:yyyyMMdd-HHmmss}";
+                string path = Path.Combine(Folder, stamp + ".pins.bin");
+                // A second copy within the same second takes "-2" after the stamp, and so on.
+                for (int n = 2; File.Exists(path); n++) path = Path.Combine(Folder, $"{stamp}-{n}.pins.bin");
                 File.WriteAllBytes(path, bytes);
                 TheGreatestMapMod.Log.LogInfo($"[TheGreatestMap] Copied this map aside before {why}: {path} ({bytes.Length:n0} bytes).");
                 return path;

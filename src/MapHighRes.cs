@@ -209,7 +209,7 @@ namespace TheGreatestMap
             // again here, and _drawnFor is reset so it gets redrawn.
             if (_rt == null || !_rt.IsCreated())
             {
-                if (_rt != null) { _rt.Release(); }
+                if (_rt != null) { _rt.Release(); UnityEngine.Object.Destroy(_rt); }
                 _rt = new RenderTexture(Size, Size, 0, RenderTextureFormat.ARGB32);
                 _rt.name = "TGM sharp map";
                 // Point filtering keeps each cell a hard-edged block when the layer is stretched.

@@ -349,7 +349,7 @@ namespace TheGreatestMap
             foreach (KeyValuePair<Category, bool> kind in stash.Kinds) if (!kind.Value) kinds++;
             if (kinds > 0) bits.Add(kinds == 1 ? "1 kind" : kinds + " kinds");
 
-            int icons = Items(stash.Icons) + Items(stash.OwnIcons);
+            int icons = Items(stash.Icons) + Items(stash.OwnIcons) + Items(stash.Places) + Items(stash.Biomes);
             if (icons > 0) bits.Add(icons == 1 ? "1 type" : icons + " types");
 
             if (stash.Markers.Count > 0)
@@ -361,6 +361,7 @@ namespace TheGreatestMap
             int landmarks = Items(stash.Landmarks);
             if (landmarks > 0) bits.Add(landmarks == 1 ? "1 landmark" : landmarks + " landmarks");
 
+            if (!stash.AllMarkers) bits.Add("all markers");
             if (!stash.ClearedDeposits) bits.Add("cleared deposits");
 
             return string.Join(", ", bits.ToArray());

@@ -443,8 +443,13 @@ namespace TheGreatestMap
             var speaking = new List<SharedPin>();
             foreach (SharedPin pin in ClientPins.All)
             {
-                // Pins already in a group stay out of both lists, so no pin is folded twice.
-                if (grouped.Contains(pin.Key)) { continue; }
+                // Pins already in a group stay out of both lists, so no pin is folded twice. A kept
+                // pin that speaks still takes silent pins into its group.
+                if (grouped.Contains(pin.Key))
+                {
+                    if (!(pin.SaysNothing && string.IsNullOrEmpty(pin.Source)) && groups.Exists(g => ReferenceEquals(g.Keep, pin))) { speaking.Add(pin); }
+                    continue;
+                }
 
                 if (pin.SaysNothing && string.IsNullOrEmpty(pin.Source)) { silent.Add(pin); }
                 else { speaking.Add(pin); }
