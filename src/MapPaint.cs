@@ -832,18 +832,18 @@ namespace TheGreatestMap
                 {
                     Color32 fill = color32ByKind[(byte)pair.Value];
                     Color32 shown;
+                    int x = pair.Key % size;
+                    int z = pair.Key / size;
                     // A pixel already showing this RGB is not written again. Its land is lifted
                     // again only where Paint Over Water has put it back.
                     if (_shown.TryGetValue(pair.Key, out shown) && Same(shown, fill))
                     {
-                        if (overWater && LiftAboveWater(height, pair.Key, pair.Key % size, pair.Key / size, waterLine))
+                        if (overWater && LiftAboveWater(height, pair.Key, x, z, waterLine))
                         {
                             heightChanged = true;
                         }
                         continue;
                     }
-                    int x = pair.Key % size;
-                    int z = pair.Key / size;
                     // The original is saved only on the first paint. A pixel that changes kind
                     // still restores to the game's colour, not to an earlier fill.
                     if (!_under.ContainsKey(pair.Key))

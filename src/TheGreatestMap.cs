@@ -430,9 +430,11 @@ namespace TheGreatestMap
             }
 
             var grouped = new HashSet<PinKey>();
+            var byKeep = new Dictionary<PinKey, Group>();
             foreach (Group group in groups)
             {
                 grouped.Add(group.Keep.Key);
+                byKeep[group.Keep.Key] = group;
                 foreach (SharedPin dropped in group.Drop)
                 {
                     grouped.Add(dropped.Key);
@@ -447,7 +449,7 @@ namespace TheGreatestMap
                 // pin that speaks still takes silent pins into its group.
                 if (grouped.Contains(pin.Key))
                 {
-                    if (!(pin.SaysNothing && string.IsNullOrEmpty(pin.Source)) && groups.Exists(g => ReferenceEquals(g.Keep, pin))) { speaking.Add(pin); }
+                    if (!(pin.SaysNothing && string.IsNullOrEmpty(pin.Source)) && byKeep.ContainsKey(pin.Key)) { speaking.Add(pin); }
                     continue;
                 }
 
@@ -466,12 +468,6 @@ namespace TheGreatestMap
                 foreach (SharedPin pin in speaking)
                 {
                     grid.Add(pin);
-                }
-
-                var byKeep = new Dictionary<PinKey, Group>();
-                foreach (Group group in groups)
-                {
-                    byKeep[group.Keep.Key] = group;
                 }
 
                 foreach (SharedPin pin in silent)
