@@ -25,7 +25,7 @@ namespace TheGreatestMap
         private const float HeaderHeight = 26f;
         private const float Pad = 4f;
         private const float IconSize = 20f;
-        private const float Indent = 16f;
+        private const float GlyphSize = 16f;
         private const float Twist = 14f;
 
         private const float GroupIndent = Twist;
@@ -144,7 +144,7 @@ namespace TheGreatestMap
             // large view and at least one pin, because Open refuses an empty map with a message.
             if (!Pinned || _root != null || map == null || map.m_largeRoot == null) return;
             if (ClientPins.Count == 0) return;
-            if (!(map.m_largeRoot.transform is RectTransform largeRoot)) return;
+            if (!(map.m_largeRoot.transform is RectTransform)) return;
 
             // Clears the closing stamp, so a close earlier in this same frame does not block the
             // reopen.
@@ -162,8 +162,7 @@ namespace TheGreatestMap
 
             RectTransform rect = (RectTransform)button.transform;
             rect.pivot = new Vector2(1f, 1f);
-            RectTransform anchor = rect;
-            anchor.anchorMin = anchor.anchorMax = new Vector2(1f, 1f);
+            rect.anchorMin = rect.anchorMax = new Vector2(1f, 1f);
             // 30 from the right, one slot left of the pin at 6. The fold-all button sits at 54, so
             // the three 22-wide buttons are 24 apart.
             rect.anchoredPosition = new Vector2(-Pad - RowHeight, -6f);
@@ -177,10 +176,9 @@ namespace TheGreatestMap
             cog.transform.SetParent(button.transform, false);
             RectTransform face = (RectTransform)cog.transform;
             face.pivot = new Vector2(0.5f, 0.5f);
-            RectTransform faceAt = face;
-            faceAt.anchorMin = faceAt.anchorMax = new Vector2(0.5f, 0.5f);
+            face.anchorMin = face.anchorMax = new Vector2(0.5f, 0.5f);
             face.anchoredPosition = Vector2.zero;
-            face.sizeDelta = new Vector2(Indent, Indent);
+            face.sizeDelta = new Vector2(GlyphSize, GlyphSize);
 
             _gearImage = cog.GetComponent<Image>();
             _gearImage.sprite = MenuKit.Gear();
@@ -219,8 +217,7 @@ namespace TheGreatestMap
 
             RectTransform rect = (RectTransform)button.transform;
             rect.pivot = new Vector2(1f, 1f);
-            RectTransform anchor = rect;
-            anchor.anchorMin = anchor.anchorMax = new Vector2(1f, 1f);
+            rect.anchorMin = rect.anchorMax = new Vector2(1f, 1f);
             // One slot left of the gear, against the top-right corner.
             rect.anchoredPosition = new Vector2(-54f, -6f);
             rect.sizeDelta = new Vector2(RowHeight - 4f, RowHeight - 4f);
@@ -233,8 +230,7 @@ namespace TheGreatestMap
             arrow.transform.SetParent(button.transform, false);
             RectTransform face = (RectTransform)arrow.transform;
             face.pivot = new Vector2(0.5f, 0.5f);
-            RectTransform faceAt = face;
-            faceAt.anchorMin = faceAt.anchorMax = new Vector2(0.5f, 0.5f);
+            face.anchorMin = face.anchorMax = new Vector2(0.5f, 0.5f);
             face.anchoredPosition = Vector2.zero;
             face.sizeDelta = new Vector2(12f, 12f);
 
@@ -266,12 +262,12 @@ namespace TheGreatestMap
         {
             if (_foldImage == null) return;
             // Lit and pointing down while everything is open; a press then shuts them all.
-            bool opens = !AnythingFolded();
+            bool allOpen = !AnythingFolded();
             bool hovered = _foldGlow != null && _foldGlow.Over;
             _foldImage.color = hovered ? MenuKit.HoverColor
-                : opens ? new Color(1f, 0.85f, 0.45f, 1f)
+                : allOpen ? new Color(1f, 0.85f, 0.45f, 1f)
                 : new Color(0.75f, 0.73f, 0.7f, 0.55f);
-            if (_foldRect != null) _foldRect.localRotation = Quaternion.Euler(0f, 0f, opens ? -90f : 0f);
+            if (_foldRect != null) _foldRect.localRotation = Quaternion.Euler(0f, 0f, allOpen ? -90f : 0f);
         }
 
         private static bool AnythingFolded()
@@ -302,8 +298,7 @@ namespace TheGreatestMap
 
             RectTransform rect = (RectTransform)button.transform;
             rect.pivot = new Vector2(1f, 1f);
-            RectTransform anchor = rect;
-            anchor.anchorMin = anchor.anchorMax = new Vector2(1f, 1f);
+            rect.anchorMin = rect.anchorMax = new Vector2(1f, 1f);
             rect.anchoredPosition = new Vector2(-6f, -6f);
             rect.sizeDelta = new Vector2(RowHeight - 4f, RowHeight - 4f);
 
@@ -315,10 +310,9 @@ namespace TheGreatestMap
             pin.transform.SetParent(button.transform, false);
             RectTransform face = (RectTransform)pin.transform;
             face.pivot = new Vector2(0.5f, 0.5f);
-            RectTransform faceAt = face;
-            faceAt.anchorMin = faceAt.anchorMax = new Vector2(0.5f, 0.5f);
+            face.anchorMin = face.anchorMax = new Vector2(0.5f, 0.5f);
             face.anchoredPosition = Vector2.zero;
-            face.sizeDelta = new Vector2(Indent, Indent);
+            face.sizeDelta = new Vector2(GlyphSize, GlyphSize);
 
             _pinImage = pin.GetComponent<Image>();
             _pinImage.sprite = MenuKit.Tack();
@@ -350,7 +344,7 @@ namespace TheGreatestMap
             _pinImage.color = hovered ? MenuKit.HoverColor
                 : pinned ? new Color(1f, 0.85f, 0.45f, 1f)
                 : new Color(0.75f, 0.73f, 0.7f, 0.55f);
-            ((RectTransform)_pinImage.transform).localRotation = Quaternion.Euler(0f, 0f, pinned ? 0f : -90f);
+            _pinImage.transform.localRotation = Quaternion.Euler(0f, 0f, pinned ? 0f : -90f);
         }
 
         // Where the list has been put, as a fraction of the screen - so it comes
@@ -433,8 +427,7 @@ namespace TheGreatestMap
             Image panel = MenuKit.Panel(frame, "TGM_KindMenu");
             _root = panel.gameObject;
             _rect = panel.rectTransform;
-            RectTransform rect = _rect;
-            rect.anchorMax = rect.anchorMin = new Vector2(0f, 1f);
+            _rect.anchorMax = _rect.anchorMin = new Vector2(0f, 1f);
             _rect.pivot = new Vector2(0f, 1f);
 
             _entries.Clear();
@@ -634,9 +627,8 @@ namespace TheGreatestMap
                     y -= RowHeight;
                 }
 
-                foreach (Focus.TypeCount result in _results)
+                foreach (Focus.TypeCount match in _results)
                 {
-                    Focus.TypeCount match = result;
                     // A match's count is given as both shown and total, so its label reads "Name
                     // (n)".
                     SwitchRow(map, _content, 0f, y, 0f, match.Icon, Named(match.Label, match.Count, match.Count),
@@ -648,9 +640,8 @@ namespace TheGreatestMap
                 return y;
             }
 
-            foreach (Group each in Categories.AllGroups)
+            foreach (Group group in Categories.AllGroups)
             {
-                Group group = each;
                 // Every row built below files its counter under this group through Counts, so the
                 // heading can add them up.
                 _counting = group;
@@ -870,8 +861,7 @@ namespace TheGreatestMap
         {
             // The counter is registered before the draw check, so a folded kind still counts
             // toward its heading.
-            Category counted = kind;
-            Counts(() => KindCounts(counted));
+            Counts(() => KindCounts(kind));
             if (!draw) return y;
 
             RectTransform row = SwitchRow(map, _content, 0f, y, KindIndent, IconKeyFor(kind), KindLabel(kind),
@@ -1207,13 +1197,11 @@ namespace TheGreatestMap
         // Crossed-off markers that belong to no kind, each with its own button.
         private static float LooseEnds(float y)
         {
-            foreach (string name in new[] { "Placed Markers" })
+            foreach (string group in new[] { "Placed Markers" })
             {
                 // A group gets a row only while it has crossed-off markers.
-                if (!_doneOther.TryGetValue(name, out int done) || done == 0) continue;
+                if (!_doneOther.TryGetValue(group, out int done) || done == 0) continue;
 
-                // Copied so the closure keeps this group's name.
-                string group = name;
                 Func<int> count = () =>
                 {
                     _doneOther.TryGetValue(group, out int n);
@@ -1523,16 +1511,15 @@ namespace TheGreatestMap
         // the same icon, counted and switched together.
         private static float VanillaRow(Minimap map, Minimap.PinType type, float y, bool draw = true)
         {
-            Minimap.PinType paint = type;
-            string key = VanillaPins.IconKey(paint);
-            Func<int> counting = () => VanillaPins.CountOf(paint);
-            Func<int> own = () => VanillaPins.OursWearing(paint);
+            string key = VanillaPins.IconKey(type);
+            Func<int> counting = () => VanillaPins.CountOf(type);
+            Func<int> own = () => VanillaPins.OursWearing(type);
 
-            Func<bool> lit = () => VanillaPins.Drawn(map, paint);
-            Func<bool> ownLit = () => VanillaPins.OursLit(paint);
+            Func<bool> lit = () => VanillaPins.Drawn(map, type);
+            Func<bool> ownLit = () => VanillaPins.OursLit(type);
             // Game pins count as shown while drawn, and this mod's marks while lit. Three drawn
             // game pins and two hidden own marks read "(3 of 5)".
-            Func<string> countedAs = () => Named(VanillaPins.Label(paint),
+            Func<string> countedAs = () => Named(VanillaPins.Label(type),
                 (lit() ? counting() : 0) + (ownLit() ? own() : 0), counting() + own());
             Counts(() => new[] { (lit() ? counting() : 0) + (ownLit() ? own() : 0), counting() + own() });
             if (!draw) return y;
@@ -1543,21 +1530,21 @@ namespace TheGreatestMap
                     // One press turns both on unless both are on already. The row is lit only
                     // while the game's pins and this mod's marks with the icon are both drawn.
                     bool show = !lit() || !ownLit();
-                    VanillaPins.SetDrawn(map, paint, show);
-                    VanillaPins.SetOursDrawn(paint, show);
+                    VanillaPins.SetDrawn(map, type, show);
+                    VanillaPins.SetOursDrawn(type, show);
                 }, () => AllShown && lit() && ownLit(),
-                VanillaPins.Placeable(paint)
-                    ? (Action)delegate { VanillaPins.Place(map, paint); } : null,
+                VanillaPins.Placeable(type)
+                    ? (Action)delegate { VanillaPins.Place(map, type); } : null,
                 onLocate: delegate
                 {
                     // Pings this mod's marks when there are any, otherwise the game's pins.
-                    if (own() > 0) Locate.Icon(key, VanillaPins.Label(paint));
-                    else Locate.Vanilla(map, paint, VanillaPins.Label(paint));
+                    if (own() > 0) Locate.Icon(key, VanillaPins.Label(type));
+                    else Locate.Vanilla(map, type, VanillaPins.Label(type));
                 },
                 caption: countedAs,
-                pingLit: () => own() > 0 ? Locate.PointingAt(key) : Locate.Pointing(paint),
-                placeLit: () => VanillaPins.Armed(map, paint),
-                tip: VanillaPins.Tip(paint));
+                pingLit: () => own() > 0 ? Locate.PointingAt(key) : Locate.Pointing(type),
+                placeLit: () => VanillaPins.Armed(map, type),
+                tip: VanillaPins.Tip(type));
             return y - RowHeight;
         }
 
@@ -1792,11 +1779,10 @@ namespace TheGreatestMap
                     if (done != null)
                     {
                         group.Add(done);
-                        Func<bool> drawn = doneShown;
                         // The done count stays lit, and so in view without hovering, while labels
                         // carry no counts and some crossed-off markers are not drawn.
                         lit.Add(() => TgmConfig.ShowCounts != null && !TgmConfig.ShowCounts.Value
-                            && doneCount() > 0 && !drawn());
+                            && doneCount() > 0 && !doneShown());
                     }
                 }
                 right += 52f;
@@ -2363,19 +2349,18 @@ namespace TheGreatestMap
 
         // --- One row ---------------------------------------------------------------------
 
-        private static void Twisty(RectTransform row, float indent, bool open, System.Action toggle)
+        private static void Twisty(RectTransform row, float indent, bool open, Action toggle)
         {
             GameObject twisty = new GameObject("Twisty", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
             twisty.transform.SetParent(row, false);
-            RectTransform recent = (RectTransform)twisty.transform;
+            RectTransform rect = (RectTransform)twisty.transform;
 
-            recent.pivot = new Vector2(0f, 0.5f);
-            RectTransform anchor = recent;
-            anchor.anchorMin = anchor.anchorMax = new Vector2(0f, 0.5f);
+            rect.pivot = new Vector2(0f, 0.5f);
+            rect.anchorMin = rect.anchorMax = new Vector2(0f, 0.5f);
             // Sits just left of the indent: at KindIndent 30 the 14-wide button starts at 18. A
             // click takes effect through a rebuild, since the rows below it move.
-            recent.anchoredPosition = new Vector2(indent - Twist + 2f, 0f);
-            recent.sizeDelta = new Vector2(Twist, IconSize);
+            rect.anchoredPosition = new Vector2(indent - Twist + 2f, 0f);
+            rect.sizeDelta = new Vector2(Twist, IconSize);
 
             Image plate = twisty.GetComponent<Image>();
             plate.color = new Color(1f, 1f, 1f, 0f);
@@ -2394,8 +2379,7 @@ namespace TheGreatestMap
             face.transform.SetParent(twisty.transform, false);
             RectTransform glyph = (RectTransform)face.transform;
             glyph.pivot = new Vector2(0.5f, 0.5f);
-            RectTransform anchored = glyph;
-            anchored.anchorMin = anchored.anchorMax = new Vector2(0.5f, 0.5f);
+            glyph.anchorMin = glyph.anchorMax = new Vector2(0.5f, 0.5f);
             glyph.anchoredPosition = Vector2.zero;
             glyph.sizeDelta = new Vector2(9f, 9f);
             // Points down (-90) when open, the same rotation the fold-all and heading fold buttons
@@ -2412,8 +2396,7 @@ namespace TheGreatestMap
         // A type's own row: told apart by its icon, or by its biome where it has one.
         private static void TypeRow(Minimap map, float y, Category kind, Focus.TypeCount type)
         {
-            Focus.TypeCount mark = type;
-            string group = CrossedOff.GroupFor(kind, mark.Icon);
+            string group = CrossedOff.GroupFor(kind, type.Icon);
             bool gone = Categories.IsResource(kind);
 
             bool byBiome = type.Biome != null;
@@ -2433,20 +2416,20 @@ namespace TheGreatestMap
                 Categories.PlaceableByHand(kind)
                     ? (Action)delegate
                     {
-                        if (ManualPlace.IsArmed(kind, mark.Icon)) { ManualPlace.Cancel(); Refresh(); return; }
-                        if (!ManualPlace.Arm(map, kind, mark.Icon)) return;
+                        if (ManualPlace.IsArmed(kind, type.Icon)) { ManualPlace.Cancel(); Refresh(); return; }
+                        if (!ManualPlace.Arm(map, kind, type.Icon)) return;
                         if (Pinned) { Refresh(); return; }
                         Close();
                     }
                     : null,
                 delegate
                 {
-                    if (byBiome) Focus.SetBiome(kind, where); else Focus.SetIcon(mark.Icon);
+                    if (byBiome) Focus.SetBiome(kind, where); else Focus.SetIcon(type.Icon);
                 },
                 delegate
                 {
                     if (byBiome) Locate.Biome(kind, where, type.Label);
-                    else Locate.Icon(mark.Icon, type.Label);
+                    else Locate.Icon(type.Icon, type.Label);
                 },
                 delegate { return TypeLabel(type); },
                 onlyLit: delegate
@@ -2454,20 +2437,20 @@ namespace TheGreatestMap
                     // What a biome row compares is the biome, whatever its icon.
                     return byBiome
                         ? Focus.BiomeKind == kind && Focus.BiomeShown == where
-                        : Focus.Icon != null && IconRegistry.SameKey(Focus.Icon, mark.Icon);
+                        : Focus.Icon != null && IconRegistry.SameKey(Focus.Icon, type.Icon);
                 },
-                pingLit: delegate { return byBiome ? Locate.PointingAt(kind, where) : Locate.PointingAt(mark.Icon); },
-                placeLit: delegate { return ManualPlace.IsArmed(kind, mark.Icon); },
-                doneCount: delegate { int n; _doneByIcon.TryGetValue(mark.Icon, out n); return n; },
+                pingLit: delegate { return byBiome ? Locate.PointingAt(kind, where) : Locate.PointingAt(type.Icon); },
+                placeLit: delegate { return ManualPlace.IsArmed(kind, type.Icon); },
+                doneCount: delegate { int n; _doneByIcon.TryGetValue(type.Icon, out n); return n; },
                 doneShown: delegate
                 {
                     // Resources track their used-up icons. Everything else shares the crossed-off
                     // group CrossedOff gives for this kind and icon.
-                    return gone ? CrossedOff.ClearedDrawn(mark.Icon) : !CrossedOff.IsGroupHidden(group);
+                    return gone ? CrossedOff.ClearedDrawn(type.Icon) : !CrossedOff.IsGroupHidden(group);
                 },
                 doneToggle: delegate
                 {
-                    if (gone) CrossedOff.SetClearedDrawn(new[] { mark.Icon }, !CrossedOff.ClearedDrawn(mark.Icon));
+                    if (gone) CrossedOff.SetClearedDrawn(new[] { type.Icon }, !CrossedOff.ClearedDrawn(type.Icon));
                     else CrossedOff.SetGroupHidden(group, !CrossedOff.IsGroupHidden(group));
                 },
                 gone: gone);
