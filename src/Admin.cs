@@ -132,12 +132,12 @@ namespace TheGreatestMap
             var byWord = new SortedDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             var byType = new SortedDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             var kindsOff = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
-            var foreign = new List<string>();
-            var wearing = new List<string>();
+            var unmatched = new List<string>();
+            var hintKept = new List<string>();
             var bare = new List<string>();
             var grown = new List<string>();
             var renamed = new List<string>();
-            int convert = 0, other = 0, gone = 0, off = 0, refused = 0, crossed = 0, alreadyDone = 0;
+            int convert = 0, marked = 0, erased = 0, off = 0, refused = 0, crossed = 0, alreadyDone = 0;
 
             foreach (Minimap.PinData pin in hand)
             {
@@ -151,17 +151,17 @@ namespace TheGreatestMap
                 // `byType` above.
                 if (IsNever(hint))
                 {
-                    wearing.Add("  " + Where(pin));
+                    hintKept.Add("  " + Where(pin));
                     continue;
                 }
 
                 Sort[] order = Order[meant];
-                // `descree` is the nearest thing the catalog knows, whatever its name. It is kept
-                // only to explain a rejection when the typed name matched nothing. `descreet` is
-                // the pick.
-                Found descreet = null, descree = null; string descreeFrom = null;
-                Found other2 = null;
-                float bestFine = 0f, bestDescree = 0f, bestOther = 0f;
+                // `nearest` is the nearest thing the catalog knows, whatever its name. It is kept
+                // only to explain a rejection when the typed name matched nothing. `pick` is
+                // the find chosen.
+                Found pick = null, nearest = null; string nearestPrefab = null;
+                Found plant = null;
+                float pickMetres = 0f, nearestMetres = 0f, plantMetres = 0f;
                 int bestRank = int.MaxValue;
 
                 foreach (LocationNames.Standing standing in LocationNames.WhatStandsAt(pin.m_pos, reach, places))
@@ -174,9 +174,9 @@ namespace TheGreatestMap
 
                     // The one nearest the pin is the error to show when its name was read as
                     // something the pin does not point at.
-                    if (descree == null || metres < bestDescree)
+                    if (nearest == null || metres < nearestMetres)
                     {
-                        descree = f; descreeFrom = standing.Prefab; bestDescree = metres;
+                        nearest = f; nearestPrefab = standing.Prefab; nearestMetres = metres;
                     }
 
                     if (hint != null)
@@ -191,7 +191,7 @@ namespace TheGreatestMap
                         continue;
                     }
 
-                    // This is reached only after the hint or typed name has agreed. `other2`
+                    // This is reached only after the hint or typed name has agreed. `plant`
                     // therefore holds only plants that would have matched.
                     Sort cls = ClassOf(f.Cat);
 
@@ -199,9 +199,9 @@ namespace TheGreatestMap
                     // unless the run asked otherwise.
                     if (cls == Sort.Plant && !plants)
                     {
-                        if (other2 == null || metres < bestOther)
+                        if (plant == null || metres < plantMetres)
                         {
-                            other2 = f; bestOther = metres;
+                            plant = f; plantMetres = metres;
                         }
                         continue;
                     }
@@ -213,37 +213,37 @@ namespace TheGreatestMap
 
                     // Closer wins inside a class. Across classes, a nearer thing of a poorer
                     // kind does not beat a farther one of the right kind.
-                    if (descreet == null || rank < bestRank || (rank == bestRank && metres < bestFine))
+                    if (pick == null || rank < bestRank || (rank == bestRank && metres < pickMetres))
                     {
-                        descreet = f;
+                        pick = f;
                         bestRank = rank;
-                        bestFine = metres;
+                        pickMetres = metres;
                     }
                 }
 
                 // The reason reported is the first that applies: only plants, then a hint with no
                 // match, then a name the nearest thing contradicts, then a name with nothing near,
                 // and last a bare pin with nothing near.
-                if (descreet == null)
+                if (pick == null)
                 {
-                    if (other2 != null)
+                    if (plant != null)
                     {
                         grown.Add(string.Format("  {0} -- nothing but {1} within {2:0} m",
-                            Where(pin), other2.Name, reach));
+                            Where(pin), plant.Name, reach));
                     }
                     else if (hint != null)
                     {
-                        foreign.Add(string.Format("  {0} -- nothing matching \"{1}\" within {2:0} m",
+                        unmatched.Add(string.Format("  {0} -- nothing matching \"{1}\" within {2:0} m",
                             Where(pin), hint, reach));
                     }
-                    else if (typed.Length > 0 && descree != null)
+                    else if (typed.Length > 0 && nearest != null)
                     {
-                        foreign.Add("  " + Where(pin) + " -- nearest is " + descree.Name + " (" + descreeFrom
-                            + ") " + string.Format("at {0:0} m, which does not match the name", bestDescree));
+                        unmatched.Add("  " + Where(pin) + " -- nearest is " + nearest.Name + " (" + nearestPrefab
+                            + ") " + string.Format("at {0:0} m, which does not match the name", nearestMetres));
                     }
                     else if (typed.Length > 0)
                     {
-                        foreign.Add(string.Format("  {0} -- nothing at all within {1:0} m",
+                        unmatched.Add(string.Format("  {0} -- nothing at all within {1:0} m",
                             Where(pin), reach));
                     }
                     else
@@ -253,9 +253,9 @@ namespace TheGreatestMap
                     continue;
                 }
 
-                Count(byWord, Catalog.Prettify(descreet.Source) + " (" + descreet.Source + ")");
+                Count(byWord, Catalog.Prettify(pick.Source) + " (" + pick.Source + ")");
                 int crossedBefore = journal.Crossed.Count;
-                Verdict verdict = Consider(descreet, apply, written, out PinKey wrote, out bool hadMarker, pin.m_checked, journal.Crossed);
+                Verdict verdict = Consider(pick, apply, written, out PinKey wrote, out bool hadMarker, pin.m_checked, journal.Crossed);
                 // `wrote` is only set when apply is true, so a dry run adds nothing to the
                 // journal.
                 if (verdict == Verdict.Written && apply)
@@ -266,7 +266,7 @@ namespace TheGreatestMap
                 // A pin the player had crossed off, or a deposit the world reports mined out:
                 // a new marker is written crossed off, and one that was already there is
                 // crossed off too.
-                if (pin.m_checked || descreet.Cleared)
+                if (pin.m_checked || pick.Cleared)
                 {
                     // Only a newly written marker counts as written crossed off. A Marked one is
                     // counted under alreadyDone, and the other verdicts write nothing.
@@ -285,9 +285,9 @@ namespace TheGreatestMap
                 switch (verdict)
                 {
                     case Verdict.Written: convert++; break;
-                    case Verdict.Marked: other++; break;
-                    case Verdict.Erased: gone++; break;
-                    case Verdict.KindOff: off++; kindsOff.Add(Categories.Label(descreet.Cat)); break;
+                    case Verdict.Marked: marked++; break;
+                    case Verdict.Erased: erased++; break;
+                    case Verdict.KindOff: off++; kindsOff.Add(Categories.Label(pick.Cat)); break;
                     case Verdict.Refused: refused++; break;
                 }
 
@@ -297,9 +297,9 @@ namespace TheGreatestMap
                 {
                     if (typed.Length > 0)
                     {
-                        // `bestFine` is the distance of the find that was chosen, not of the
+                        // `pickMetres` is the distance of the find that was chosen, not of the
                         // nearest one.
-                        renamed.Add(string.Format("  \"{0}\" -> {1} ({2}) at {3:0} m", pin.m_name, descreet.Name, descreet.Source, bestFine));
+                        renamed.Add(string.Format("  \"{0}\" -> {1} ({2}) at {3:0} m", pin.m_name, pick.Name, pick.Source, pickMetres));
                     }
                     if (apply)
                     {
@@ -330,13 +330,13 @@ namespace TheGreatestMap
                 }
             }
             lines.Add($"  {convert} became recorded markers" + (apply ? ", and their hand-placed pins are gone." : "."));
-            if (other > 0)
+            if (marked > 0)
             {
-                lines.Add($"  {other} stood for something already marked" + (apply ? ", so the pin went and nothing was written." : "."));
+                lines.Add($"  {marked} stood for something already marked" + (apply ? ", so the pin went and nothing was written." : "."));
             }
-            if (gone > 0)
+            if (erased > 0)
             {
-                lines.Add($"  {gone} stand where a marker was erased, so none was written and the pin stays.");
+                lines.Add($"  {erased} stand where a marker was erased, so none was written and the pin stays.");
             }
             if (refused > 0)
             {
@@ -344,7 +344,7 @@ namespace TheGreatestMap
             }
             if (off > 0)
             {
-                lines.Add($"  {off} are of a kind that is switched off ({string.Join(", ", New(kindsOff))}), so the pin stays.");
+                lines.Add($"  {off} are of a kind that is switched off ({string.Join(", ", kindsOff)}), so the pin stays.");
             }
             if (crossed > 0)
             {
@@ -358,8 +358,8 @@ namespace TheGreatestMap
                     : $"  {alreadyDone} you had crossed off are already marked; those markers will be crossed off too, "
                         + "bar any that are crossed off already.");
             }
-            Section(lines, wearing, "your own hints say never to convert these, so nothing happens to them:", "the ones your hints keep");
-            Section(lines, foreign, $"these carry a name that nothing within {reach:0} m matches, so they stay as they are:", "the ones whose name disagreed");
+            Section(lines, hintKept, "your own hints say never to convert these, so nothing happens to them:", "the ones your hints keep");
+            Section(lines, unmatched, $"these carry a name that nothing within {reach:0} m matches, so they stay as they are:", "the ones whose name disagreed");
             Section(lines, grown, "these have nothing but plants near them. Nobody marks plants, so they stay; "
                 + "tgm_adopt plants takes them anyway:", "the ones with only plants nearby");
             Section(lines, bare, $"these have nothing the catalog knows within {reach:0} m, so they stay exactly as they are:", "the ones with nothing nearby");
@@ -873,7 +873,7 @@ namespace TheGreatestMap
             }
             if (off > 0)
             {
-                lines.Add($"  {off} are of a kind that is switched off ({string.Join(", ", New(kindsOff))}).");
+                lines.Add($"  {off} are of a kind that is switched off ({string.Join(", ", kindsOff)}).");
             }
             if (refused > 0)
             {
@@ -1496,11 +1496,6 @@ namespace TheGreatestMap
             }
             kinds = asked;
             return true;
-        }
-
-        private static List<string> New(SortedSet<string> set)
-        {
-            return new List<string>(set);
         }
 
         /// <summary>

@@ -203,10 +203,9 @@ namespace TheGreatestMap
                         }
                         break;
                     case "crossed":
-                        PinKey j;
-                        if (PinKey.TryDecode(parts[1], out j))
+                        if (PinKey.TryDecode(parts[1], out k))
                         {
-                            entry.Crossed.Add(j);
+                            entry.Crossed.Add(k);
                         }
                         break;
                     case "gone":

@@ -74,7 +74,7 @@ namespace TheGreatestMap
                 if (eq <= 0 || !string.Equals(entry.Substring(0, eq).Trim(), map, StringComparison.Ordinal))
                     kept.Add(entry);
             }
-            kept.Add(map + "=4.18.2");
+            kept.Add(map + "=" + TheGreatestMapMod.Version);
             Progress.MapsTidied = string.Join(";", kept.ToArray());
         }
 

@@ -19,10 +19,10 @@ namespace TheGreatestMap
 
         // Shows the player a message: in the middle of the screen for a direct action, in the
         // corner for a background find.
-        internal static void Message(string text, bool flag = false)
+        internal static void Message(string text, bool center = false)
         {
             if (MessageHud.instance != null)
-                MessageHud.instance.ShowMessage(flag ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft, text);
+                MessageHud.instance.ShowMessage(center ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft, text);
             else if (Log != null)
                 Log.LogInfo("[TheGreatestMap] " + text);
         }

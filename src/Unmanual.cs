@@ -57,8 +57,8 @@ internal static class Unmanual
 
             // This y == 0 test decides three things: whether game-placed icons are guarded, what
             // the record must agree with, and whether the pin is only counted.
-            bool atSea = known.Pos.y == 0f;
-            if (!atSea && PlacedByTheGameNotAPlayer(known.Icon))
+            bool noHeight = known.Pos.y == 0f;
+            if (!noHeight && PlacedByTheGameNotAPlayer(known.Icon))
             {
                 plan.Guarded++; // A death or bed pin: placed by the game, not a player.
                 continue;
@@ -68,7 +68,7 @@ internal static class Unmanual
             {
                 // The record agrees when a non-empty source goes with y == 0, or an empty source
                 // with any other y.
-                if ((atHand != "") != atSea)
+                if ((atHand != "") != noHeight)
                 {
                     plan.Disputed.Add(known); // The record's word against this client's.
                     continue;
@@ -79,7 +79,7 @@ internal static class Unmanual
 
             // Pins at y == 0 are counted only, after the record check, and never go into the
             // offer.
-            if (atSea)
+            if (noHeight)
             {
                 plan.Placed++;
                 continue;
