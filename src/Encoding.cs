@@ -6,7 +6,7 @@ using UnityEngine;
 namespace TheGreatestMap
 {
     /// <summary>
-    /// Colors in the shape a .ini gives them: <c>#RRGGBBAA</c>.
+    /// Colors in the shape a .cfg gives them: <c>#RRGGBBAA</c>.
     /// </summary>
     static class Colors
     {

@@ -438,10 +438,10 @@ namespace TheGreatestMap
         {
             int cx, cz;
             MapPaint.Cell(key, out cx, out cz);
-            float half = MapPaint.CellSize;
+            float cellSize = MapPaint.CellSize;
             // Flooring puts negative positions in negative blocks. With 2 m cells, cx -5 is -10 m,
             // which is block -1 rather than 0.
-            return BlockKey(Mathf.FloorToInt(cx * half / BlockMeters), Mathf.FloorToInt(cz * half / BlockMeters));
+            return BlockKey(Mathf.FloorToInt(cx * cellSize / BlockMeters), Mathf.FloorToInt(cz * cellSize / BlockMeters));
         }
 
         // Groups the cells by kind, and per 32 m block, once per change of the cell set or of

@@ -42,7 +42,7 @@ namespace TheGreatestMap
         /// Offset that lets negative block coordinates pack into two 16-bit fields. bz round-trips
         /// from -16384 to 49151 and bx from -49152 to 16383. Example: bx = -3 packs as 16381.
         /// </summary>
-        private const int CellBias = 1 << 14;
+        private const int BlockBias = 1 << 14;
 
         /// <summary>
         /// The width of a coarse block, in meters: see Block.
@@ -213,13 +213,13 @@ namespace TheGreatestMap
 
         internal static void BlockCell(int key, out int bx, out int bz)
         {
-            bx = (key >> Sentinels) - CellBias;
-            bz = (key & 0xFFFF) - CellBias;
+            bx = (key >> Sentinels) - BlockBias;
+            bz = (key & 0xFFFF) - BlockBias;
         }
 
         private static int BlockOf(int bx, int bz)
         {
-            return ((bx + CellBias) << Sentinels) | ((bz + CellBias) & 0xFFFF);
+            return ((bx + BlockBias) << Sentinels) | ((bz + BlockBias) & 0xFFFF);
         }
 
         internal static int Neighbor(int key, int dx, int dz)
@@ -318,7 +318,7 @@ namespace TheGreatestMap
         }
 
         /// <summary>
-        /// Keeps the array the server sent, without copying it.
+        /// Keeps the dictionary the server sent, without copying it.
         /// </summary>
         internal static bool Adopt(Dictionary<int, BuiltKind> cells)
         {
@@ -341,7 +341,7 @@ namespace TheGreatestMap
 
         /// <summary>
         /// One number for everything that can change the picture, so the
-        /// press loop's own recompute does not repaint a map already right.
+        /// sweep's own recompute does not repaint a map already right.
         /// </summary>
         private static int Fingerprint(Dictionary<int, BuiltKind> cells)
         {

@@ -441,8 +441,8 @@ namespace TheGreatestMap
 
             if (version >= 4)
             {
-                int count3 = pkg.ReadInt();
-                for (int i = 0; i < count3; i++)
+                int tombstoneCount = pkg.ReadInt();
+                for (int i = 0; i < tombstoneCount; i++)
                 {
                     if (version >= 6)
                     {
@@ -459,16 +459,16 @@ namespace TheGreatestMap
                 }
             }
 
-            int count2 = pkg.ReadInt();
-            for (int i = 0; i < count2; i++)
+            int suppressionCount = pkg.ReadInt();
+            for (int i = 0; i < suppressionCount; i++)
                 store.Suppressions.Add(version >= 5
                     ? Suppression.Read(new ZPackage(pkg.ReadByteArray()), version)
                     : Suppression.Read(pkg, version));
 
             if (version >= 6 && pkg.GetPos() < pkg.Size())
             {
-                int count4 = pkg.ReadInt();
-                for (int i = 0; i < count4; i++)
+                int legacyCount = pkg.ReadInt();
+                for (int i = 0; i < legacyCount; i++)
                 {
                     string legacy = pkg.ReadString();
                     long deletedAt = pkg.ReadLong();

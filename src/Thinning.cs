@@ -74,11 +74,11 @@ namespace TheGreatestMap
             // Start from the configured cell and double it until the drawn
             // markers are under the most. A kind that must be shown is left
             // out of this choice.
-            int dropped = Sweep(shown, width);
+            int unthinned = Sweep(shown, width);
             int step = 0;
             // Each step merges two by two cells into one. MostWidening bounds the steps, so a
             // limit that cannot be reached stops after 24 doublings and leaves the rest to Cap.
-            while (most > 0 && dropped + _living.Count > most && step < MostWidening)
+            while (most > 0 && unthinned + _living.Count > most && step < MostWidening)
             {
                 step++;
                 Merge(shown, step);
@@ -90,7 +90,7 @@ namespace TheGreatestMap
             // Example: limit 200, last level 3, and 170 drawn at level 1. 170 is above 160, so
             // levels 2 and 3 are merged again. The level drops only when the count falls well
             // below the limit, which keeps it from flipping between frames.
-            if (most > 0 && step < was && dropped + _living.Count > most * NarrowAt)
+            if (most > 0 && step < was && unthinned + _living.Count > most * NarrowAt)
             {
                 while (step < was)
                 {
@@ -105,9 +105,9 @@ namespace TheGreatestMap
             // This is the full-size cell only. A kind drawn smaller starts from a smaller base.
             // Example: a 16 m base at step 2 gives 64 m.
             LastCell = CellFor(width, 1f) * (1 << step);
-            int drawn = dropped + _living.Count;
+            int drawn = unthinned + _living.Count;
             // Counts only markers lost to a shared cell. Markers that bypass the grid are in
-            // dropped and are never counted here.
+            // unthinned and are never counted here.
             LastHeld = shown.Count - drawn;
             // Cap skips held markers, so LastHeld and LastCapped never count the same marker.
             LastCapped = Cap(shown, drawn);
@@ -148,7 +148,7 @@ namespace TheGreatestMap
             _taken.Clear();
             _cellByKind.Clear();
             _living.Clear();
-            int dropped = 0;
+            int unthinned = 0;
             for (int i = 0; i < shown.Count; i++)
             {
                 Drawn one = shown[i];
@@ -161,7 +161,7 @@ namespace TheGreatestMap
                 // thinned.
                 float cell = one.Always ? 0f : CellOf(kind, width);
                 // Counted as drawn and never entered in the grid. Cap also skips the Always ones.
-                if (cell <= 0f) { dropped++; continue; }
+                if (cell <= 0f) { unthinned++; continue; }
                 // FloorToInt rather than a cast, because a cast truncates toward zero and would
                 // make cell 0 span both sides of the axis. Example with an 8 m cell: x = -3 gives
                 // cell -1, and x = 3 gives cell 0.
@@ -179,11 +179,11 @@ namespace TheGreatestMap
                 // The loser is held. Compare is 0 only for equal keys, and then the marker already
                 // in the cell stays.
                 bool mine = Compare(one, shown[a.At]) < 0;
-                Keep(shown, mine ? a.At : i);
+                HoldBack(shown, mine ? a.At : i);
                 // Placed is a struct, so the changed copy has to be written back.
                 if (mine) { a.At = i; _living[found] = a; }
             }
-            return dropped;
+            return unthinned;
         }
 
         // Merges the cells that are left into cells 2^level times as large,
@@ -208,7 +208,7 @@ namespace TheGreatestMap
                 }
                 Placed held = _next[found];
                 bool mine = Compare(shown[old.At], shown[held.At]) < 0;
-                Keep(shown, mine ? held.At : old.At);
+                HoldBack(shown, mine ? held.At : old.At);
                 if (mine) _next[found] = old;
             }
 
@@ -310,15 +310,15 @@ namespace TheGreatestMap
             // Best first, so the worst marker of each kind sits at the end and comes off cheaply.
             foreach (var pair in _byKind) pair.Value.Sort(_bestFirst);
             // Example: 230 drawn with a limit of 200 holds back 30.
-            int keep = drawn - most;
+            int over = drawn - most;
             int capped = 0;
-            for (; capped < keep; capped++)
+            for (; capped < over; capped++)
             {
                 List<int> fattest = null;
                 foreach (var pair in _byKind)
                     if (pair.Value.Count > 0 && (fattest == null || pair.Value.Count > fattest.Count)) fattest = pair.Value;
                 if (fattest == null) break;
-                Keep(shown, fattest[fattest.Count - 1]);
+                HoldBack(shown, fattest[fattest.Count - 1]);
                 fattest.RemoveAt(fattest.Count - 1);
             }
 
@@ -326,7 +326,7 @@ namespace TheGreatestMap
             return capped;
         }
 
-        private static void Keep(List<Drawn> shown, int at)
+        private static void HoldBack(List<Drawn> shown, int at)
         {
             Drawn one = shown[at];
             one.Held = true;
