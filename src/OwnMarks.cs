@@ -260,14 +260,14 @@ internal static class OwnMarks
         // Gather runs on every pass, even when nothing changed, because Census relies on being
         // called repeatedly to log once the settle time has passed.
         List<Mark> found = Gather(map);
-        string was = Signature(found);
+        string signature = Signature(found);
         // Skipping on an equal signature keeps the game's pins from being removed and re-added
         // every two seconds.
-        if (was == _was)
+        if (signature == _was)
         {
             return;
         }
-        _was = was;
+        _was = signature;
         Redraw(map, found);
     }
 
@@ -354,15 +354,14 @@ internal static class OwnMarks
                 where = said;
             }
 
-            Mark mark2 = new Mark
+            found.Add(new Mark
             {
                 Pos = pin.m_pos,
                 Kind = kind.Value,
                 Location = where,
                 Icon = IconRegistry.Normalize(IconFor(where, kind.Value)),
                 Name = NameFor(pin, where),
-            };
-            found.Add(mark2);
+            });
         }
         Census(found);
         return found;
@@ -509,7 +508,7 @@ internal static class OwnMarks
                 Read(prefab.GetComponent<RuneStone>(), found, shared);
             }
             // Loaded instances are read as well as the scene's prefabs. An instance repeating a
-            // prefab's claim matches it once Itself has stripped "(Clone)".
+            // prefab's claim matches it once WithoutClone has stripped "(Clone)".
             foreach (Vegvisir stone in Resources.FindObjectsOfTypeAll<Vegvisir>())
             {
                 Read(stone, found, shared);
@@ -581,7 +580,7 @@ internal static class OwnMarks
         {
             return;
         }
-        string source = Itself(stone) + "/" + location;
+        string source = WithoutClone(stone) + "/" + location;
         if (_from.TryGetValue(type, out string were))
         {
             // Example: a type first noted from "Stone/A" and later from "Stone(Clone)/a" is the
@@ -597,7 +596,7 @@ internal static class OwnMarks
         found[type] = location;
     }
 
-    private static string Itself(string stone)
+    private static string WithoutClone(string stone)
     {
         string name = stone ?? "";
         int cut;
@@ -675,7 +674,7 @@ internal static class OwnMarks
             }
             // The registry number for the icon is used directly as the game's pin type.
             int type = IconRegistry.TypeFor(mark.Icon);
-            Minimap.PinData pin = map.AddPin(mark.Pos, (Minimap.PinType)type, mark.Name, false, false, 0L, default(global::Splatform.PlatformUserID));
+            Minimap.PinData pin = map.AddPin(mark.Pos, (Minimap.PinType)type, mark.Name, false, false, 0L, default(Splatform.PlatformUserID));
             if (pin == null)
             {
                 continue;

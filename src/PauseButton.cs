@@ -7,12 +7,12 @@ namespace TheGreatestMap
     /// </summary>
     internal static class PauseButton
     {
-        private static PauseToggle _map;
+        private static PauseToggle _toggle;
 
         internal static void Reset()
         {
-            // _map is kept. Update rebuilds it once it is no longer Alive.
-            _map?.Destroy();
+            // _toggle is kept. Update rebuilds it once it is no longer Alive.
+            _toggle?.Destroy();
         }
 
         /// <summary>
@@ -27,23 +27,23 @@ namespace TheGreatestMap
             {
                 // The toggle is removed when the option goes off or the map goes away, and it
                 // returns on the first call where both hold again.
-                _map?.Destroy();
+                _toggle?.Destroy();
                 return;
             }
-            if (_map == null || !_map.Alive)
+            if (_toggle == null || !_toggle.Alive)
             {
-                _map = PauseToggle.Build(map.m_largeRoot.transform as RectTransform,
+                _toggle = PauseToggle.Build(map.m_largeRoot.transform as RectTransform,
                     new Vector2(-16f, -16f));
             }
-            if (_map == null)
+            if (_toggle == null)
             {
                 // If Build produced nothing, the next call tries again.
                 return;
             }
             // The position and Paint are reapplied every call, so the toggle needs no events of
             // its own.
-            Position(_map);
-            _map.Paint();
+            Position(_toggle);
+            _toggle.Paint();
         }
 
         /// <summary>
@@ -57,12 +57,12 @@ namespace TheGreatestMap
             {
                 return;
             }
-            Vector2 corner = new Vector2(0.5f, 0.5f);
+            Vector2 center = new Vector2(0.5f, 0.5f);
             // Each property is written only when it differs, so a call where nothing moved leaves
             // the transform untouched.
-            if (rect.pivot != corner)
+            if (rect.pivot != center)
             {
-                rect.pivot = corner;
+                rect.pivot = center;
             }
             Vector2 at = MapFrame.Slot(2);
             if (rect.anchoredPosition != at)

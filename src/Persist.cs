@@ -146,7 +146,7 @@ namespace TheGreatestMap
         {
             try
             {
-                if ((object)config == null || !File.Exists(config.ConfigFilePath)) return false;
+                if (config == null || !File.Exists(config.ConfigFilePath)) return false;
                 foreach (string raw in File.ReadAllLines(config.ConfigFilePath))
                     if (raw.Trim() == "[Internal]") return true;
                 return false;
@@ -367,11 +367,11 @@ namespace TheGreatestMap
             return string.Join(", ", bits.ToArray());
         }
 
-        private static string Text(ConfigEntry<string> entry) { return (object)entry == null ? "" : entry.Value ?? ""; }
+        private static string Text(ConfigEntry<string> entry) { return entry == null ? "" : entry.Value ?? ""; }
 
         private static void Put(ConfigEntry<string> entry, string was)
         {
-            if ((object)entry == null || string.IsNullOrEmpty(was)) return;
+            if (entry == null || string.IsNullOrEmpty(was)) return;
             string now = Both(entry.Value, was);
             // Assigns only when the merged text differs, so an unchanged list is never written
             // back to the config.
@@ -384,17 +384,17 @@ namespace TheGreatestMap
         private static string Both(string now, string was)
         {
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            List<string> out_ = new List<string>();
+            List<string> merged = new List<string>();
             foreach (string list in new string[] { now, was })
             {
                 foreach (string raw in (list ?? "").Split(','))
                 {
                     string item = raw.Trim();
                     if (item.Length == 0) continue;
-                    if (seen.Add(item)) out_.Add(item);
+                    if (seen.Add(item)) merged.Add(item);
                 }
             }
-            return string.Join(",", out_.ToArray());
+            return string.Join(",", merged.ToArray());
         }
 
         private static int Items(string line)
@@ -442,21 +442,21 @@ namespace TheGreatestMap
             // Location names are matched case-insensitively everywhere this table is used.
             Dictionary<string, Mark> found = new Dictionary<string, Mark>(StringComparer.OrdinalIgnoreCase);
             ZNetScene scene = ZNetScene.instance;
-            if ((UnityEngine.Object)scene == (UnityEngine.Object)null) return found;
+            if (scene == null) return found;
 
             try
             {
                 foreach (GameObject prefab in scene.m_prefabs)
                 {
-                    if ((UnityEngine.Object)prefab == (UnityEngine.Object)null) continue;
+                    if (prefab == null) continue;
 
                     Vegvisir guide = prefab.GetComponent<Vegvisir>();
-                    if ((UnityEngine.Object)guide != (UnityEngine.Object)null && guide.m_locations != null)
+                    if (guide != null && guide.m_locations != null)
                         foreach (Vegvisir.VegvisrLocation location in guide.m_locations)
-                            if ((object)location != null) Note(found, location.m_locationName, location.m_pinType, location.m_pinName);
+                            if (location != null) Note(found, location.m_locationName, location.m_pinType, location.m_pinName);
 
                     RuneStone stone = prefab.GetComponent<RuneStone>();
-                    if ((UnityEngine.Object)stone != (UnityEngine.Object)null)
+                    if (stone != null)
                         Note(found, stone.m_locationName, stone.m_pinType, stone.m_pinName);
                 }
             }
@@ -492,7 +492,7 @@ namespace TheGreatestMap
             Minimap map = Minimap.instance;
             Dictionary<string, Mark> stones = Stones();
             // An empty stone table reads the same as a world not yet loaded.
-            if ((UnityEngine.Object)map == (UnityEngine.Object)null || stones.Count == 0)
+            if (map == null || stones.Count == 0)
             {
                 lines.Add("Nothing to say yet: the world is not loaded.");
                 return lines;
@@ -541,7 +541,7 @@ namespace TheGreatestMap
         internal static string Put(Vector3 asked, string named)
         {
             Minimap map = Minimap.instance;
-            if ((UnityEngine.Object)map == (UnityEngine.Object)null) return "No map.";
+            if (map == null) return "No map.";
 
             Dictionary<string, Mark> stones = Stones();
 
@@ -752,8 +752,8 @@ namespace TheGreatestMap
                     settled++;
                     if (nothing) named++;
 
-                    int had2; byIcon.TryGetValue(prefab, out had2);
-                    byIcon[prefab] = had2 + 1;
+                    int sofar; byIcon.TryGetValue(prefab, out sofar);
+                    byIcon[prefab] = sofar + 1;
                 }
 
                 // A run that only erased markers does not restyle.

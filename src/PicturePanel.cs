@@ -54,7 +54,7 @@ namespace TheGreatestMap
             rootRect.sizeDelta = new Vector2(Width, Height);
 
             TextMeshProUGUI title = MenuKit.Text(_root.transform, "Title", string.Format("{0} picture(s) matching \"{1}\"", keys.Count, word),
-                HintHeight, MenuKit.Header);
+                16f, MenuKit.Header);
             title.alignment = TMPro.TextAlignmentOptions.MidlineLeft;
             Place(title.rectTransform, Pad, -Pad, Width - Pad * 2f, TitleHeight);
 
@@ -112,7 +112,7 @@ namespace TheGreatestMap
             string hint;
             if (resolved == keys.Count) hint = "wheel to scroll · Esc to close · the name is what a catalog line or Hidden Icons wants";
             else hint = string.Format("{0} of these have no sprite in this game · wheel to scroll · Esc to close", keys.Count - resolved);
-            TextMeshProUGUI hintText = MenuKit.Text(_root.transform, "Hint", hint, Pad, MenuKit.Dim);
+            TextMeshProUGUI hintText = MenuKit.Text(_root.transform, "Hint", hint, 12f, MenuKit.Dim);
             hintText.alignment = TMPro.TextAlignmentOptions.MidlineLeft;
             Place(hintText.rectTransform, Pad, -542f, Width - Pad * 2f, HintHeight);
             return keys.Count;

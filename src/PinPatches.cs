@@ -129,14 +129,14 @@ namespace TheGreatestMap
         {
             // True when editing is allowed, either because the setting is off or because the map
             // is out.
-            bool outside = !TgmConfig.RequireMapOutToEdit.Value || PocketMap.IsOut;
+            bool mayEdit = !TgmConfig.RequireMapOutToEdit.Value || PocketMap.IsOut;
             SharedPin hit = ClientPins.SharedFor(
                 ClientPins.ClosestPin(__instance, Access.ScreenToWorldPoint(__instance, ZInput.pointerPosition), Access.PinInteractRadius(__instance)));
             // A marker of this mod's under the pointer opens its menu instead, unless Shift is
             // held, editing is allowed and erasing is switched on.
             if (hit != null)
             {
-                bool erase = (ZInput.GetKey(KeyCode.LeftShift) || ZInput.GetKey(KeyCode.RightShift)) && outside;
+                bool erase = (ZInput.GetKey(KeyCode.LeftShift) || ZInput.GetKey(KeyCode.RightShift)) && mayEdit;
                 if (erase && TgmConfig.AllowErasingMarkers.Value) return true;
 
                 Access.HidePinTextInput(__instance);
@@ -148,7 +148,7 @@ namespace TheGreatestMap
             }
 
             // With no marker of ours hit, removal goes ahead only when editing is allowed.
-            if (outside) return true;
+            if (mayEdit) return true;
 
             TheGreatestMapMod.Message("Take out your map to erase a marker.");
             return false;

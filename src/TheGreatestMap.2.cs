@@ -108,8 +108,8 @@ namespace TheGreatestMap
             List<Offer> made = new List<Offer>();
             foreach (Quarry one in BigGame)
             {
-                string coat = IconRegistry.PickItem(new string[] { one.Trophy });
-                if (coat != null) made.Add(new Offer { Icon = coat, Label = Named(one) });
+                string icon = IconRegistry.PickItem(new string[] { one.Trophy });
+                if (icon != null) made.Add(new Offer { Icon = icon, Label = Named(one) });
             }
             Alphabetically(made);
             return made;
@@ -129,9 +129,9 @@ namespace TheGreatestMap
                 try { drop = item.GetComponent<ItemDrop>(); } catch (Exception) { continue; }
                 if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null) continue;
                 if (drop.m_itemData.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Fish) continue;
-                string coat = "item:" + item.name;
-                string label = IconRegistry.DisplayName(coat) ?? item.name;
-                made.Add(new Offer { Icon = coat, Label = label });
+                string icon = "item:" + item.name;
+                string label = IconRegistry.DisplayName(icon) ?? item.name;
+                made.Add(new Offer { Icon = icon, Label = label });
             }
             Alphabetically(made);
             return made;
