@@ -46,28 +46,28 @@ namespace TheGreatestMap
             AccessTools.FieldRefAccess<Minimap, BitArray>("m_exploredOthers");
 
         private static readonly Action<Minimap, Minimap.PinType> _selectIcon =
-            Call<Action<Minimap, Minimap.PinType>>(typeof(Minimap), "SelectIcon");
+            MethodDelegate<Action<Minimap, Minimap.PinType>>(typeof(Minimap), "SelectIcon");
 
         private static readonly Action<Minimap, string, Vector2> _showPinNameInput =
-            Call<Action<Minimap, string, Vector2>>(typeof(Minimap), "ShowPinNameInput");
+            MethodDelegate<Action<Minimap, string, Vector2>>(typeof(Minimap), "ShowPinNameInput");
 
         private static readonly Action<Minimap> _hidePinTextInput =
-            Call<Action<Minimap>>(typeof(Minimap), "HidePinTextInput");
+            MethodDelegate<Action<Minimap>>(typeof(Minimap), "HidePinTextInput");
 
         private static readonly Func<Minimap, Vector3, Vector3> _screenToWorldPoint =
-            Call<Func<Minimap, Vector3, Vector3>>(typeof(Minimap), "ScreenToWorldPoint");
+            MethodDelegate<Func<Minimap, Vector3, Vector3>>(typeof(Minimap), "ScreenToWorldPoint");
 
         private static readonly Func<Minimap, float> _pinClickRadius =
-            Call<Func<Minimap, float>>(typeof(Minimap), "PinClickRadius");
+            MethodDelegate<Func<Minimap, float>>(typeof(Minimap), "PinClickRadius");
 
         private static readonly Func<MineRock5, bool> _rockAllDestroyed =
-            Call<Func<MineRock5, bool>>(typeof(MineRock5), "AllDestroyed");
+            MethodDelegate<Func<MineRock5, bool>>(typeof(MineRock5), "AllDestroyed");
 
         private static readonly Func<MineRock, bool> _mineRockAllDestroyed =
-            Call<Func<MineRock, bool>>(typeof(MineRock), "AllDestroyed");
+            MethodDelegate<Func<MineRock, bool>>(typeof(MineRock), "AllDestroyed");
 
         // An instance method as a delegate taking the instance first.
-        private static T Call<T>(Type type, string name) where T : Delegate
+        private static T MethodDelegate<T>(Type type, string name) where T : Delegate
         {
             return AccessTools.MethodDelegate<T>(AccessTools.Method(type, name));
         }

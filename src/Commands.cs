@@ -163,7 +163,7 @@ namespace TheGreatestMap
             {
                 if (all.Count == 0) return Say("Nothing to undo: no admin tool has written anything down.");
                 List<string> lines = Say(all.Count + " run(s) can be taken back, newest first:");
-                foreach (string path in all) lines.Add("  " + Path.GetFileName(path) + " -- " + Told(AdminUndo.Read(path)));
+                foreach (string path in all) lines.Add("  " + Path.GetFileName(path) + " -- " + Summary(AdminUndo.Read(path)));
                 lines.Add("Take one back with: tgm_undo <file> confirm   (or tgm_undo confirm for the most recent)");
                 return lines;
             }
@@ -175,14 +175,14 @@ namespace TheGreatestMap
                     : "No undo record called \"" + name + "\", so nothing was taken back. tgm_undo lists them.");
             }
             AdminUndo.Entry entry = AdminUndo.Read(found);
-            if (!confirm) return Say(Path.GetFileName(found) + " -- " + Told(entry), "Take it back with: tgm_undo " + Path.GetFileName(found) + " confirm");
+            if (!confirm) return Say(Path.GetFileName(found) + " -- " + Summary(entry), "Take it back with: tgm_undo " + Path.GetFileName(found) + " confirm");
             AdminUndo.Apply(entry, out int removed, out int restored, out int uncrossed, out int unerased);
             AdminUndo.Done(found);
             return Say("Took back " + entry.Tool + " of " + entry.When + ": " + removed + " marker(s) lifted, " + restored
                 + " pin(s) put back, " + uncrossed + " uncrossed, " + unerased + " erased marker(s) restored.");
         }
 
-        private static string Told(AdminUndo.Entry e) =>
+        private static string Summary(AdminUndo.Entry e) =>
             e.Tool + " at " + e.When + ": " + e.Wrote.Count + " marker(s) written, " + e.Removed.Count + " pin(s) removed, "
             + e.Crossed.Count + " crossed off, " + e.Erased.Count + " erased";
 

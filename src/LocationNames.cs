@@ -110,13 +110,13 @@ namespace TheGreatestMap
             {
                 object zl = e.Value; if (zl == null) continue;
                 object data = Traverse.Create(zl).Field("m_location").GetValue(); if (data == null) continue;
-                float d2 = Geo.FlatDistance(Traverse.Create(zl).Field("m_position").GetValue<Vector3>(), pos);
-                if (d2 >= bestD) continue;
+                float dist = Geo.FlatDistance(Traverse.Create(zl).Field("m_position").GetValue<Vector3>(), pos);
+                if (dist >= bestD) continue;
                 float reach = Traverse.Create(data).Field("m_exteriorRadius").GetValue<float>();
-                if (d2 > Mathf.Max(reach, SearchRadius)) continue;
+                if (dist > Mathf.Max(reach, SearchRadius)) continue;
                 string p = Traverse.Create(data).Field("m_prefabName").GetValue<string>();
                 if (string.IsNullOrEmpty(p)) continue;
-                best = p; bestD = d2;
+                best = p; bestD = dist;
             }
             return best;
         }
@@ -158,9 +158,9 @@ namespace TheGreatestMap
             }
             catch (System.Exception e) { TheGreatestMapMod.Log.LogWarning("[TheGreatestMap] Could not read what stands at a place: " + e.Message); }
 
-            string here2 = ""; try { here2 = places != null ? At(pos, places) : At(pos); }
-            catch (System.Exception e2) { TheGreatestMapMod.Log.LogWarning("[TheGreatestMap] Could not name the place at a marker: " + e2.Message); }
-            if (!string.IsNullOrEmpty(here2)) found.Add(new KeyValuePair<float, string>(float.MaxValue, here2));
+            string place = ""; try { place = places != null ? At(pos, places) : At(pos); }
+            catch (System.Exception e) { TheGreatestMapMod.Log.LogWarning("[TheGreatestMap] Could not name the place at a marker: " + e.Message); }
+            if (!string.IsNullOrEmpty(place)) found.Add(new KeyValuePair<float, string>(float.MaxValue, place));
             found.Sort((a, b) => a.Key.CompareTo(b.Key));
 
             List<string> names = new List<string>();
@@ -168,10 +168,10 @@ namespace TheGreatestMap
             if (names.Count > Most)
             {
                 // The place stays the last of the eight even when something nearer took its slot.
-                bool keepPlace = !string.IsNullOrEmpty(here2) && names[names.Count - 1] == here2;
+                bool keepPlace = !string.IsNullOrEmpty(place) && names[names.Count - 1] == place;
                 int cut = keepPlace ? Most - 1 : Most;
                 names.RemoveRange(cut, names.Count - cut);
-                if (keepPlace) names.Add(here2);
+                if (keepPlace) names.Add(place);
             }
             return names;
         }

@@ -278,8 +278,8 @@ namespace TheGreatestMap
                 oCol.Var(owners.Of(p.OwnerId.ToString()));
                 aCol.Var(authors.Of(p.Author));
                 sCol.Var(sources.Of(p.Source));
-                iCol.Var(icons.Of(p.IconToStore));
-                kCol.Var(kinds.Of(p.KindToStore));
+                iCol.Var(icons.Of(p.StoredIcon));
+                kCol.Var(kinds.Of(p.StoredKind));
                 nCol.Str(p.Name);
 
                 long hx = SharedPin.Hundredths(p.Pos.x), hy = SharedPin.Hundredths(p.Pos.y), hz = SharedPin.Hundredths(p.Pos.z);

@@ -41,8 +41,6 @@ namespace TheGreatestMap
         // What the store holds (and format 8 writes), before anything is read off the source.
         public string StoredIcon => _icon;
         public string StoredKind => _kind;
-        public string IconToStore => _icon;
-        public string KindToStore => _kind;
 
         public PinKey Key => new PinKey(this);
 

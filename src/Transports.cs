@@ -635,7 +635,7 @@ internal static class Transports
         }
 
         // A kind being pointed at by Locate is shown even with its setting off.
-        if (TgmConfig.ShowKind.TryGetValue(kind, out ConfigEntry<bool> boat) && !boat.Value
+        if (TgmConfig.ShowKind.TryGetValue(kind, out ConfigEntry<bool> shown) && !shown.Value
             && !Locate.Pointing(kind))
         {
             return "\"Show " + Categories.Label(kind) + "\" is off";

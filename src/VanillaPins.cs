@@ -422,9 +422,9 @@ namespace TheGreatestMap
                 if (box == null) continue;
                 // Counts inactive objects too, and the box itself, so a box with two buttons
                 // reports at least three.
-                int seats = box.GetComponentsInChildren<Transform>(true).Length;
+                int objects = box.GetComponentsInChildren<Transform>(true).Length;
                 string up = box.transform.parent != null ? box.transform.parent.name : "none";
-                parts.Add(string.Format("{0} ({1} objects, parent {2}){3}", box.name, seats, up,
+                parts.Add(string.Format("{0} ({1} objects, parent {2}){3}", box.name, objects, up,
                     box.activeSelf ? "" : " -- hidden"));
             }
             int hints = map.m_hints != null ? map.m_hints.Count : 0;
@@ -436,10 +436,10 @@ namespace TheGreatestMap
         internal static int OursWearing(Minimap.PinType type)
         {
             string key = IconKey(type);
-            int shown = 0;
+            int wearing = 0;
             foreach (SharedPin pin in ClientPins.All)
-                if (ClientPins.KindOf(pin) == null && IconRegistry.SameKey(ClientPins.IconOf(pin), key)) shown++;
-            return shown;
+                if (ClientPins.KindOf(pin) == null && IconRegistry.SameKey(ClientPins.IconOf(pin), key)) wearing++;
+            return wearing;
         }
 
         internal static bool OursLit(Minimap.PinType type)
