@@ -2711,11 +2711,11 @@ namespace TheGreatestMap
 
         private sealed class Entry
         {
+            public Func<bool> Shown;
             /// <summary>
             /// Rows with Text set are action rows and all others are switch rows; Refresh tells
             /// them apart by this field.
             /// </summary>
-            public Func<bool> Shown;
             public Func<string> Text;
             public Func<string> Caption;
             public Func<bool> Quiet;

@@ -7,7 +7,6 @@ namespace TheGreatestMap
     internal sealed class MapStore
     {
         private const long Epoch = 637134336000000000L;
-        private const long TicksPerSecond = 10000000;
         public const int FormatVersion = 8;
         private const int CompressedMark = -2;
         public const int MaxParcelRecords = 10000;
@@ -240,8 +239,8 @@ namespace TheGreatestMap
             return result;
         }
 
-        private static long ToSeconds(long ticks) => ticks > Epoch ? (ticks - Epoch) / TicksPerSecond : 0;
-        private static long FromSeconds(long seconds) => Epoch + seconds * TicksPerSecond;
+        private static long ToSeconds(long ticks) => ticks > Epoch ? (ticks - Epoch) / TimeSpan.TicksPerSecond : 0;
+        private static long FromSeconds(long seconds) => Epoch + seconds * TimeSpan.TicksPerSecond;
 
         private List<SharedPin> InWritingOrder()
         {
