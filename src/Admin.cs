@@ -166,7 +166,7 @@ namespace TheGreatestMap
 
                 foreach (LocationNames.Standing standing in LocationNames.WhatStandsAt(pin.m_pos, reach, places))
                 {
-                    if (!Build(standing, out Found f))
+                    if (!Classify(standing, out Found f))
                     {
                         continue;
                     }
@@ -255,7 +255,7 @@ namespace TheGreatestMap
 
                 Count(byWord, Catalog.Prettify(pick.Source) + " (" + pick.Source + ")");
                 int crossedBefore = journal.Crossed.Count;
-                Verdict verdict = Consider(pick, apply, written, out PinKey wrote, out bool hadMarker, pin.m_checked, journal.Crossed);
+                Verdict verdict = Consider(pick, apply, written, out PinKey wrote, out bool _, pin.m_checked, journal.Crossed);
                 // `wrote` is only set when apply is true, so a dry run adds nothing to the
                 // journal.
                 if (verdict == Verdict.Written && apply)
@@ -1001,7 +1001,7 @@ namespace TheGreatestMap
             // Names are compared without case, and the first one seen wins. The named-prefab table
             // is read before m_prefabs, so a prefab in both is classified once.
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            void Consider(GameObject prefab)
+            void AddTemplate(GameObject prefab)
             {
                 if (prefab == null || string.IsNullOrEmpty(prefab.name) || !seen.Add(prefab.name))
                 {
@@ -1027,14 +1027,14 @@ namespace TheGreatestMap
             {
                 foreach (KeyValuePair<int, GameObject> pair in named)
                 {
-                    Consider(pair.Value);
+                    AddTemplate(pair.Value);
                 }
             }
             if (scene.m_prefabs != null)
             {
                 foreach (GameObject prefab in scene.m_prefabs)
                 {
-                    Consider(prefab);
+                    AddTemplate(prefab);
                 }
             }
             return found;
@@ -1174,7 +1174,7 @@ namespace TheGreatestMap
 
         // What the catalog makes of one thing standing near a pin: a location by its entry, a
         // built piece or a prefab by its own kind, with a mined-out deposit marked cleared.
-        private static bool Build(LocationNames.Standing standing, out Found found)
+        private static bool Classify(LocationNames.Standing standing, out Found found)
         {
             found = null;
             if (string.IsNullOrEmpty(standing.Prefab))
