@@ -142,7 +142,7 @@ namespace TheGreatestMap
             if (identifiedN == 0 && named == 0 && restored == 0 && retired == 0 && unnamed == 0 && forgotten == 0)
             {
                 TheGreatestMapMod.Log.LogInfo(
-                    "[TheGreatestMap] Nothing on this map needed bringing up to date; it is marked as tidied by 4.18.2 and those passes will not run on it again.");
+                    "[TheGreatestMap] Nothing on this map needed bringing up to date; it is marked as tidied by " + TheGreatestMapMod.Version + " and those passes will not run on it again.");
                 return;
             }
 
@@ -160,7 +160,7 @@ namespace TheGreatestMap
             TheGreatestMapMod.Log.LogInfo("[TheGreatestMap] Brought the map up to date: " + string.Join(", ", did.ToArray()) +
                                           ". Markers written before the mod recorded what a thing is " +
                                           "are filled in once, here, so nobody has to run anything -- and once, is once: " +
-                                          "this map is marked as tidied by 4.18.2 and these passes will not run on it again.");
+                                          "this map is marked as tidied by " + TheGreatestMapMod.Version + " and these passes will not run on it again.");
         }
 
         // Clears the kind of automatic markers without a source whose icon is missing or the
